@@ -1,0 +1,220 @@
+using System;
+using System.Threading;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using TalriVel.Core;
+using TalriVel.Module.MenuAssistant.Models;
+using TalriVel.Module.MenuAssistant.Services;
+
+namespace TalriVel.Module.MenuAssistant.ViewModels;
+
+public sealed partial class MenuAssistantViewModel : ObservableObject
+{
+    /// <summary>
+    /// The V1 suffix is part of the stored key, so renaming any of these keys orphans the values
+    /// users already saved under the old name.
+    /// </summary>
+    private const string EditorNumberingExclusionsSettingKey = "EditorNumberingExcludedDishesV1";
+    private const string EditorNumberingExclusionKeywordsSettingKey = "EditorNumberingExcludedDishKeywordsV1";
+    private const string ImportHistorySettingKey = "MenuImportHistoryV1";
+    private const string FormatLearningSettingKey = "MenuFormatLearningV1";
+    private const string MultiMealTemplateShortcutSettingKey = "MultiMealTemplateShortcutIdsV1";
+    /// <summary>
+    /// Newline-separated list of dish names left out of editor numbering by default; entries are
+    /// split on line breaks, so a name must not itself contain one.
+    /// </summary>
+    private const string DefaultEditorNumberingExclusions = "精美六味碟\n餐前时令水果盘";
+
+    private readonly IMenuAssistantService _service;
+    private readonly IMenuDataSourceCoordinator _dataSources;
+    private readonly IMenuSyncService _menuSync;
+    private readonly IEntityRealtimeClient _realtime;
+    private readonly INotificationService _notifications;
+    private readonly IAppLogger _logger;
+    private readonly IDialogService _dialogs;
+    private readonly IAppSettingsService _appSettings;
+    private readonly IWindowDisplayService _windowDisplay;
+    private readonly INavigationService _navigation;
+    private readonly IModulePathService _modulePaths;
+    /// <summary>
+    /// Dispatcher timers raise Tick on the UI thread, so their handlers may touch bound properties
+    /// directly.
+    /// </summary>
+    private readonly DispatcherTimer _draftTimer;
+    private readonly DispatcherTimer _syncTimer;
+    private readonly DispatcherTimer _dishNumberingTimer;
+    private readonly IEmbeddedWorkspace? _budgetMenuWorkspace;
+    private MenuType? _libraryMenuType;
+    /// <summary>
+    /// Re-entrancy guards: each is set while the code itself writes the matching state, so
+    /// property-change handlers can tell programmatic updates from user edits and avoid feedback
+    /// loops.
+    /// </summary>
+    private bool _isUpdatingMenuText;
+    private bool _isApplyingParsedMenu;
+    private bool _isUpdatingDishAnnotationText;
+    private bool _isSyncingNavigation;
+    private bool _isLoadingEditor;
+    private bool _isRestoringSchedulingEditor;
+    private bool _isApplyingRecognizedMenuType;
+    private bool _isMultiMealMenuTypeManuallySelected;
+    private string? _multiMealTableCountInputText;
+    /// <summary>
+    /// Tab to return to after printing; 6 is the default tab index used when no other tab was
+    /// recorded.
+    /// </summary>
+    private int _printReturnTabIndex = 6;
+    private string? _editorLoadedFingerprint;
+    private string? _lastAppliedMultiMealHeaderFingerprint;
+    private bool _returnToLibraryAfterMultiMealSave;
+    private string? _lastDraftFingerprint;
+    private string? _editorEntityType;
+    /// <summary>
+    /// Static, so it is shared by every instance in the process; an int rather than a bool so it
+    /// can be flipped once with Interlocked, letting draft recovery be offered at most once per
+    /// process.
+    /// </summary>
+    private static int _draftRecoveryOfferedForProcess;
+    /// <summary>
+    /// Server version the editor was loaded against, compared on save to detect that someone else
+    /// changed the record meanwhile.
+    /// </summary>
+    private long _editorServerVersion;
+    private string? _activeEditEntityType;
+    private Guid _activeEditEntityId;
+    private string? _activeBusinessLoadedFingerprint;
+    private Guid? _manualMergeConflictId;
+    /// <summary>
+    /// Debounce sources are cancelled and replaced on each new trigger, so only the last burst of
+    /// realtime, catalog or customer-search activity does work; dispose the old one when replacing
+    /// it.
+    /// </summary>
+    private CancellationTokenSource? _realtimeSyncDebounce;
+    private CancellationTokenSource? _catalogSearchDebounce;
+    private CancellationTokenSource? _customerSearchDebounce;
+    /// <summary>
+    /// Request counter for menu-type recognition: each new request takes a higher number, and a
+    /// result whose number is no longer the latest can be discarded instead of overwriting a newer
+    /// one.
+    /// </summary>
+    private long _menuTypeRecognitionRequest;
+    private MenuSchedulingEditorMode _activeSchedulingMode = MenuSchedulingEditorMode.Single;
+    private string? _activeImportSourcePath;
+    private MenuMealPlan? _multiMealEscortMarkerMeal;
+    [ObservableProperty]
+    private bool _isMultiMealTemplatePickerOpen;
+    [ObservableProperty]
+    private bool _isSingleMealTemplatePickerOpen;
+    [ObservableProperty]
+    private MenuRecord? _selectedSingleMealImportTemplate;
+    [ObservableProperty]
+    private bool _isMultiMealTemplateShortcutEditorOpen;
+    [ObservableProperty]
+    private MultiMealTemplateOption? _selectedMultiMealImportTemplate;
+    [ObservableProperty]
+    private MultiMealTemplateOption? _selectedMultiMealShortcutTemplate;
+    [ObservableProperty]
+    private bool _isMultiMealEscortMarkerOpen;
+    /// <summary>
+    /// Tab index 2 is the tab shown first when the screen opens.
+    /// </summary>
+    [ObservableProperty]
+    private int _selectedTabIndex = 2;
+    [ObservableProperty]
+    private decimal? _editorMealPrice;
+    [ObservableProperty]
+    private MenuDish? _selectedDish;
+    [ObservableProperty]
+    private MenuRecord? _selectedMenu;
+    [ObservableProperty]
+    private int? _searchGuests;
+    [ObservableProperty]
+    private decimal? _searchTotal;
+    [ObservableProperty]
+    private decimal? _searchPerPerson;
+    [ObservableProperty]
+    private int? _searchMeals;
+    [ObservableProperty]
+    private MenuType? _searchType;
+    [ObservableProperty]
+    private DateTime? _teamCopyStartDate;
+    [ObservableProperty]
+    private CustomerPreference? _selectedCustomer;
+    [ObservableProperty]
+    private CustomerPreference? _selectedCustomerRecord;
+    [ObservableProperty]
+    private MenuType _selectedMenuType;
+    [ObservableProperty]
+    private MenuType _recognizedMenuType;
+    [ObservableProperty]
+    private MenuTypeRule? _selectedMenuTypeRule;
+    [ObservableProperty]
+    private MenuRecord? _leftComparisonMenu;
+    [ObservableProperty]
+    private MenuRecord? _rightComparisonMenu;
+    [ObservableProperty]
+    private ExcelSheetInfo? _selectedImportSheet;
+    [ObservableProperty]
+    private bool _isUndatedPreplan;
+    /// <summary>
+    /// Remembers the single-meal use date before switching to an undated preplan, so turning the
+    /// undated mode off can restore it; the flag distinguishes a saved null date from no saved
+    /// state.
+    /// </summary>
+    private DateTime? _singleMealUseDateBeforeUndated;
+    private bool _hasSingleMealUndatedRestoreState;
+    [ObservableProperty]
+    private DateTime? _menuLibraryDate;
+    [ObservableProperty]
+    private bool _showPendingIngredientsOnly;
+    [ObservableProperty]
+    private bool _isDishEditorOpen;
+    [ObservableProperty]
+    private bool _isCustomerEditorOpen;
+    [ObservableProperty]
+    private MenuRecord? _previewMenu;
+    [ObservableProperty]
+    private bool _isMenuPreviewOpen;
+    [ObservableProperty]
+    private bool _isMenuPreviewEditing;
+    [ObservableProperty]
+    private bool _isDishAnnotationEditingEnabled;
+    [ObservableProperty]
+    private bool _showPreviewDishAnnotations;
+    [ObservableProperty]
+    private ContinuityChoice? _selectedContinuityChoice;
+    [ObservableProperty]
+    private bool _isShowingAllContinuities;
+    [ObservableProperty]
+    private MenuRecord? _selectedPreviousMenu;
+    [ObservableProperty]
+    private int _printPreviewPageIndex;
+    [ObservableProperty]
+    private int _tomorrowMenuCount;
+    [ObservableProperty]
+    private int _dayAfterTomorrowMenuCount;
+    [ObservableProperty]
+    private int _thirdDayMenuCount;
+    [ObservableProperty]
+    private bool _useCloudDataSource;
+    [ObservableProperty]
+    private int _pendingSyncCount;
+    [ObservableProperty]
+    private bool _isSyncInProgress;
+    [ObservableProperty]
+    private bool _isRealtimeConnected;
+    [ObservableProperty]
+    private bool _hasEditorCollaborationNotice;
+    [ObservableProperty]
+    private bool _hasEditorConflict;
+    [ObservableProperty]
+    private MenuSyncConflict? _selectedSyncConflict;
+    [ObservableProperty]
+    private bool _isSyncConflictComparisonOpen;
+    [ObservableProperty]
+    private BusinessSyncConflict? _selectedBusinessSyncConflict;
+    [ObservableProperty]
+    private bool _isBusinessSyncConflictComparisonOpen;
+    [ObservableProperty]
+    private MenuAssistantNavigationItem? _selectedNavigationItem;
+}
