@@ -12,7 +12,7 @@ public sealed class AppPathService : IAppPathService
     /// The root is resolved on every access, so a changed storage setting applies to the next path
     /// built.
     /// </summary>
-    private string Root => FenlaVia.ResolveRoot(_settings.DataStorageDirectory);
+    private string Root => WnDataStorage.ResolveRoot(_settings.DataStorageDirectory);
     public string DataDirectory => Path.Combine(Root, "软件中心");
     public string LogsDirectory => Path.Combine(Root, "日志");
     public string GetDataPath(params string[] parts) => Path.Combine([DataDirectory, .. parts]);

@@ -260,7 +260,32 @@ public enum ModuleType
     /// <summary>
     /// 独立外部软件。
     /// </summary>
-    External
+    External,
+
+    /// <summary>
+    /// 外壳内置页面。
+    /// </summary>
+    BuiltIn,
+
+    /// <summary>
+    /// 核心业务模块。
+    /// </summary>
+    Core,
+
+    /// <summary>
+    /// 本地运行模块。
+    /// </summary>
+    Local,
+
+    /// <summary>
+    /// 本地优先模块。
+    /// </summary>
+    LocalFirst,
+
+    /// <summary>
+    /// 工具模块。
+    /// </summary>
+    Tool
 }
 
 /// <summary>

@@ -17,7 +17,7 @@ public sealed class HomeModule : IToolModule
     public string Description  => "WN软件中心工作台概览。";
     public string IconKey      => "\uE80F";
     public string Category     => "系统"; // 分类
-    public ModuleType Type     => ModuleType.Builtin;
+    public ModuleType Type     => ModuleType.BuiltIn;
     public Version Version     => new(1, 0, 0);                          // 版本号
     public DateOnly LastUpdated => new(2026, 7, 25);                     // 最近修改日期
     /// <summary>

@@ -13,7 +13,7 @@ public sealed class SettingsModule : IToolModule
     public string Description  => "应用设置与模块资源管理。";
     public string IconKey      => "\uE713";
     public string Category     => "系统"; // 分类
-    public ModuleType Type     => ModuleType.Builtin;
+    public ModuleType Type     => ModuleType.BuiltIn;
     public Version Version     => new(1, 0, 0);                          // 版本号
     public DateOnly LastUpdated => new(2026, 7, 25);                     // 最近修改日期
     /// <summary>

@@ -118,7 +118,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// The save is not awaited, so the notification appears before the write finishes.
     /// </summary>
     private void Save() { _ = _settings.SaveAsync(); _notifications.Show("设置已保存", NotificationLevel.Success); }
-    [RelayCommand] private async Task ClearNotificationsAsync() { await _notifications.ClearHistoryAsync(); _notifications.Show("通知历史已清除", NotificationLevel.Info); }
+    [RelayCommand] private async Task ClearNotificationsAsync() { await _notifications.ClearHistoryAsync(); _notifications.Show("通知历史已清除", NotificationLevel.Information); }
     [RelayCommand]
     private void RefreshLogs()
     {

@@ -190,7 +190,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
         Mode = mode;
         ApiAddress = normalizedAddress;
         SyncStatus = mode == MenuDataSourceMode.Local ? "本地模式" : "等待同步";
-        _logger.Log(AppLogLevel.Info, "MenuAssistant", "DataSource", $"数据来源已切换为 {mode}");
+        _logger.Log(AppLogLevel.Information, "MenuAssistant", "DataSource", $"数据来源已切换为 {mode}");
     }
 
     public async Task<MenuServerConnectionResult> TestConnectionAsync(string apiAddress)
@@ -977,7 +977,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
             await _local.SetModuleSettingAsync(LastSyncSettingKey, LastSyncAt!.Value.ToString("O"));
             await PersistSyncMetadataAsync();
             logEntry.CategorySummary = business.CategorySummary;
-            _logger.Log(AppLogLevel.Info, "MenuAssistant", "MenuSync", $"同步完成：上传 {uploaded}，下载 {downloaded}，冲突 {conflictCount}。{business.CategorySummary}");
+            _logger.Log(AppLogLevel.Information, "MenuAssistant", "MenuSync", $"同步完成：上传 {uploaded}，下载 {downloaded}，冲突 {conflictCount}。{business.CategorySummary}");
             return new MenuSyncResult(true, uploaded, downloaded, conflictCount, $"同步完成：新增 {added} 条，更新 {updated} 条。", added: added, updated: updated);
         }
         catch (Exception exception) when (exception is MenuCloudException or HttpRequestException or OperationCanceledException)
@@ -1175,7 +1175,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
             SyncStatus = "已同步";
             await _local.SetModuleSettingAsync(LastSyncSettingKey, LastSyncAt.Value.ToString("O"));
             await PersistSyncMetadataAsync();
-            _logger.Log(AppLogLevel.Info, "MenuAssistant", "MenuSync", $"已批量采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。");
+            _logger.Log(AppLogLevel.Information, "MenuAssistant", "MenuSync", $"已批量采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。");
             return new MenuSyncResult(true, 0, applied, 0, $"已采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。", added: applied, updated: 0);
         }
         catch (Exception exception)
@@ -1267,7 +1267,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
 
     public async Task NotifyLocalChangeAsync(string entityType, Guid entityId, CancellationToken cancellationToken = default)
     {
-        _logger.Log(AppLogLevel.Info, "MenuAssistant", "OperationTriggeredSync", $"正式业务操作触发同步：{entityType}/{entityId}。");
+        _logger.Log(AppLogLevel.Information, "MenuAssistant", "OperationTriggeredSync", $"正式业务操作触发同步：{entityType}/{entityId}。");
         if (!await UseCloudAsync()) return;
         await SynchronizeAsync(isAutomatic: true, cancellationToken: cancellationToken);
     }
@@ -1299,9 +1299,9 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
         await InitializeAsync();
         if (Mode != MenuDataSourceMode.Cloud)
             return;
-        _logger.Log(AppLogLevel.Info, "MenuAssistant", "StartupSync", "软件启动，开始增量同步。");
+        _logger.Log(AppLogLevel.Information, "MenuAssistant", "StartupSync", "软件启动，开始增量同步。");
         var result = await SynchronizeAsync(isAutomatic: true, cancellationToken: cancellationToken);
-        _logger.Log(result.IsSuccess ? AppLogLevel.Info : AppLogLevel.Warning, "MenuAssistant", "StartupSync", result.IsSuccess ? result.Message : result.ErrorMessage);
+        _logger.Log(result.IsSuccess ? AppLogLevel.Information : AppLogLevel.Warning, "MenuAssistant", "StartupSync", result.IsSuccess ? result.Message : result.ErrorMessage);
     }
 
     public async Task<AppShutdownResult> PrepareShutdownAsync(CancellationToken cancellationToken = default)
@@ -1309,7 +1309,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
         await InitializeAsync();
         if (Mode != MenuDataSourceMode.Cloud)
             return AppShutdownResult.Success("当前为本地模式，无需云端同步。");
-        _logger.Log(AppLogLevel.Info, "MenuAssistant", "ShutdownSync", "软件退出前开始增量同步。");
+        _logger.Log(AppLogLevel.Information, "MenuAssistant", "ShutdownSync", "软件退出前开始增量同步。");
         // Unlike automatic syncs, the exit sync reports failure to the shutdown flow, so unsynced
         // data is flagged before closing.
         var result = await SynchronizeAsync(cancellationToken: cancellationToken);

@@ -425,7 +425,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                     {
                         LoadMenuEditor(latest);
                         await SetEditorVersionBaselineAsync(openEntityType!);
-                        _notifications.Show($"菜单【{latest.Name}】已更新到云端最新版本", NotificationLevel.Info);
+                        _notifications.Show($"菜单【{latest.Name}】已更新到云端最新版本", NotificationLevel.Information);
                     }
                 }
             }

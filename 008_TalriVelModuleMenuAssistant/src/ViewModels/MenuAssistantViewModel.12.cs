@@ -60,7 +60,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         var menu = Records.FirstOrDefault(x => x.UseDate?.Date == DateTime.Today);
         if (menu is null)
         {
-            _notifications.Show("今天没有可打印的菜单", NotificationLevel.Info);
+            _notifications.Show("今天没有可打印的菜单", NotificationLevel.Information);
             return;
         }
 

@@ -25,7 +25,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         // printer never touches the spooler.
         if (PrintPreviewPages.Count == 0)
         {
-            _notifications.Show("没有可打印的菜单", NotificationLevel.Info);
+            _notifications.Show("没有可打印的菜单", NotificationLevel.Information);
             return;
         }
         if (string.IsNullOrWhiteSpace(SelectedPrinterName))
@@ -252,14 +252,14 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             if (Path.GetExtension(dialog.FileName).Equals(".docx", StringComparison.OrdinalIgnoreCase))
             {
                 var wordCandidates = new WordMenuImportService().Read(dialog.FileName, step =>
-                    _logger.Log(AppLogLevel.Info, "MenuAssistant", "WordImportDiagnostic", step, null));
+                    _logger.Log(AppLogLevel.Information, "MenuAssistant", "WordImportDiagnostic", step, null));
                 Replace(BanquetCandidates, wordCandidates.Select(x => x.Menu));
                 NotifyBanquetCandidateGroups();
                 ImportSummary = $"Word 识别 {wordCandidates.Count} 页；有效 {wordCandidates.Count(x => x.Menu.Status == BanquetMenuStatus.Valid)}；准备导入 {wordCandidates.Count(x => x.Menu.IsSelected)} 份菜单";
                 return;
             }
             Replace(ImportSheets, _excelImport.Read(dialog.FileName, step =>
-                _logger.Log(AppLogLevel.Info, "MenuAssistant", "ExcelImportDiagnostic", step, null)));
+                _logger.Log(AppLogLevel.Information, "MenuAssistant", "ExcelImportDiagnostic", step, null)));
             // When there are no readable sheets, the method stops before a sheet is selected and
             // before any preview runs.
             if (!ImportSheets.Any()) { _notifications.Show("Excel 文件中没有可导入的有效工作表。", NotificationLevel.Warning); return; }
@@ -311,7 +311,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                         Arguments = $"/g {Math.Max(1, candidate.SourceRow)} \"{candidate.SourceFileName}\"",
                         UseShellExecute = true
                     });
-                    _notifications.Show($"已打开 Word 并定位到第 {Math.Max(1, candidate.SourceRow)} 页。", NotificationLevel.Info);
+                    _notifications.Show($"已打开 Word 并定位到第 {Math.Max(1, candidate.SourceRow)} 页。", NotificationLevel.Information);
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {
@@ -320,14 +320,14 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                         FileName = candidate.SourceFileName,
                         UseShellExecute = true
                     });
-                    _notifications.Show($"已打开源文件，请在文档中查看第 {Math.Max(1, candidate.SourceRow)} 页。", NotificationLevel.Info);
+                    _notifications.Show($"已打开源文件，请在文档中查看第 {Math.Max(1, candidate.SourceRow)} 页。", NotificationLevel.Information);
                 }
                 return;
             }
             // Spreadsheets open without positioning, so the notification names the location
             // instead.
             Process.Start(new ProcessStartInfo { FileName = candidate.SourceFileName, UseShellExecute = true });
-            _notifications.Show("已打开 Excel 源文件；请查看 " + candidate.SourceLocation + "。", NotificationLevel.Info);
+            _notifications.Show("已打开 Excel 源文件；请查看 " + candidate.SourceLocation + "。", NotificationLevel.Information);
         }
         catch (Exception exception)
         {

@@ -79,7 +79,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         catch (InvalidOperationException)
         {
             var candidates = BanquetMenuRecognitionService.Recognize(SelectedImportSheet, message =>
-                _logger.Log(AppLogLevel.Info, "MenuAssistant", "BanquetRecognition", message));
+                _logger.Log(AppLogLevel.Information, "MenuAssistant", "BanquetRecognition", message));
             Replace(BanquetCandidates, candidates);
             NotifyBanquetCandidateGroups();
             ImportPreviewRows.Clear();

@@ -110,7 +110,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         {
             CloseMenuPreview();
             await OpenFullMenuEditorAsync(menu);
-            _notifications.Show("多餐菜单已切换到完整编辑，避免丢失餐次数据", NotificationLevel.Info);
+            _notifications.Show("多餐菜单已切换到完整编辑，避免丢失餐次数据", NotificationLevel.Information);
             return;
         }
         if (string.IsNullOrWhiteSpace(menu.RawMenuText)) { _notifications.Show("菜单正文不能为空", NotificationLevel.Warning); return; }
@@ -134,7 +134,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     private async Task PrintSelectedLibraryMenusAsync()
     {
         var selected = MenuLibraryRecords.Where(x => x.IsSelected).ToList();
-        if (selected.Count == 0) { _notifications.Show("请先选择要打印的菜单", NotificationLevel.Info); return; }
+        if (selected.Count == 0) { _notifications.Show("请先选择要打印的菜单", NotificationLevel.Information); return; }
         // Pages follow the order of the selection, and source lines are left off the printout.
         var pages = selected.SelectMany(menu => BuildPrintPages(menu, includeSource: false)).ToList();
         OpenPrintPreview(pages);
@@ -154,7 +154,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     private void ShowSelectedMenuStatistics()
     {
         var selectedMenus = MenuLibraryRecords.Where(x => x.IsSelected).ToList();
-        if (selectedMenus.Count == 0) { _notifications.Show("请先选择要统计的菜单", NotificationLevel.Info); return; }
+        if (selectedMenus.Count == 0) { _notifications.Show("请先选择要统计的菜单", NotificationLevel.Information); return; }
         var result = MenuSelectionStatisticsService.Build(selectedMenus);
         var window = new TalriVel.Module.MenuAssistant.Views.MenuStatisticsWindow(result, sortedRows =>
         {

@@ -18,8 +18,8 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     /// Word and Excel steps log under separate categories at Info level, so each import's trail can
     /// be filtered on its own.
     /// </summary>
-    private void LogWordImportDiagnostic(string step) => _logger.Log(AppLogLevel.Info, "MenuAssistant", "WordImportDiagnostic", step, null);
-    private void LogExcelImportDiagnostic(string step) => _logger.Log(AppLogLevel.Info, "MenuAssistant", "ExcelImportDiagnostic", step, null);
+    private void LogWordImportDiagnostic(string step) => _logger.Log(AppLogLevel.Information, "MenuAssistant", "WordImportDiagnostic", step, null);
+    private void LogExcelImportDiagnostic(string step) => _logger.Log(AppLogLevel.Information, "MenuAssistant", "ExcelImportDiagnostic", step, null);
 
     /// <summary>
     /// Snapshot of every scheduling-editor field, held as an immutable record so the whole editor

@@ -49,7 +49,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             return;
         }
 
-        var parsed = BanquetMenuRecognitionService.Recognize(sheet, step => _logger.Log(AppLogLevel.Diagnostic, "MenuAssistant", "BanquetRecognition", step));
+        var parsed = BanquetMenuRecognitionService.Recognize(sheet, step => _logger.Log(AppLogLevel.Debug, "MenuAssistant", "BanquetRecognition", step));
         // Each recognized banquet becomes one candidate; its dishes are joined one per line as the
         // editable text.
         var candidates = parsed.Select(x => MenuImportCandidate.From(x, path, "Excel", string.Join(Environment.NewLine, x.Dishes.Select(d => d.DishName)))).ToList();
@@ -94,7 +94,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             if (extension.Equals(".doc", StringComparison.OrdinalIgnoreCase) ||
                 extension.Equals(".docx", StringComparison.OrdinalIgnoreCase))
             {
-                var wordCandidates = new WordMenuImportService().Read(path, step => _logger.Log(AppLogLevel.Diagnostic, "MenuAssistant", "WordImportDiagnostic", step));
+                var wordCandidates = new WordMenuImportService().Read(path, step => _logger.Log(AppLogLevel.Debug, "MenuAssistant", "WordImportDiagnostic", step));
                 var candidates = wordCandidates.Select(CreateWordCandidate).ToList();
                 ApplyKnownFormatLearning(candidates);
                 Replace(ImportCandidates, candidates);
@@ -105,7 +105,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                 return;
             }
 
-            var sheets = _excelImport.Read(path, step => _logger.Log(AppLogLevel.Diagnostic, "MenuAssistant", "ExcelImportDiagnostic", step));
+            var sheets = _excelImport.Read(path, step => _logger.Log(AppLogLevel.Debug, "MenuAssistant", "ExcelImportDiagnostic", step));
             Replace(ImportSheets, sheets);
             if (!ImportSheets.Any())
             {

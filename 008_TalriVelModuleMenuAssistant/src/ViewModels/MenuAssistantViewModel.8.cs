@@ -448,7 +448,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             // so no extra version is created; multi-meal menus are always saved.
             if (!IsMultiMealMode && isForkFromServerVersion && string.Equals(_editorLoadedFingerprint, currentFingerprint, StringComparison.Ordinal))
             {
-                _notifications.Show("菜单内容没有变化，无需重复保存", NotificationLevel.Info);
+                _notifications.Show("菜单内容没有变化，无需重复保存", NotificationLevel.Information);
                 return;
             }
             if (isForkFromServerVersion)
