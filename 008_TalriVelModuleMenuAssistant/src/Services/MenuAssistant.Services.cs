@@ -45,67 +45,6 @@ public sealed partial class MenuAssistantService(IModulePathService paths, ILogS
         logService.Information($"菜单助手数据库已从旧路径安全复制到：{DatabasePath}；旧数据库保留在：{LegacyDatabasePath}");
     }
 
-    public async Task InitializeAsync()
-    {
-        MigrateLegacyDatabaseIfNeeded();
-        Directory.CreateDirectory(DataDirectory);
-        Directory.CreateDirectory(Path.Combine(DataDirectory, "AppImages"));
-        await using var db = new SqliteConnection(ConnectionString);
-        await db.OpenAsync();
-        // CREATE TABLE IF NOT EXISTS never alters a table that already exists. Older databases
-        // therefore get their later columns from the EnsureColumn calls below. user_version is
-        // rewritten on every start.
-        await ExecuteAsync(db, "PRAGMA journal_mode=WAL;CREATE TABLE IF NOT EXISTS Menus(Id TEXT PRIMARY KEY,Name TEXT,MenuType INTEGER,CustomerName TEXT,Location TEXT,GuestCount INTEGER,PriceMode INTEGER,TotalPrice DECIMAL,PricePerPerson DECIMAL,MealCount INTEGER,UseDate DATETIME,UseTime TEXT,Notes TEXT,CreatedAt DATETIME,UpdatedAt DATETIME,IsTemplate INTEGER,IsArchived INTEGER,IsCompleted INTEGER DEFAULT 0,MenuNumber TEXT,TableCount INTEGER,MealPeriod TEXT,RawHeader TEXT,CustomerPreference TEXT,InternalNotes TEXT,RawMenuText TEXT,TeamName TEXT,BookingPerson TEXT,UnifiedNotes TEXT,HasEscortMeal INTEGER DEFAULT 0,EscortLocation TEXT,EscortGuestCount INTEGER,ShowMealStandardOnOutput INTEGER DEFAULT 0,CustomerId TEXT,IsUndatedPreplan INTEGER DEFAULT 0,ActualMealStandard DECIMAL);CREATE TABLE IF NOT EXISTS MenuDishes(Id TEXT PRIMARY KEY,MenuId TEXT,DishName TEXT,CustomName TEXT,UnitPrice DECIMAL,Quantity REAL,Unit TEXT,TotalPrice DECIMAL,PriceUnit TEXT,Category TEXT,SortOrder INTEGER,DishKind TEXT,Source TEXT DEFAULT 'standard',OriginalMatchedText TEXT,ComboGroup TEXT,ChoiceGroup TEXT,IsOptionalDish INTEGER DEFAULT 0,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);CREATE TABLE IF NOT EXISTS MenuMealPlans(Id TEXT PRIMARY KEY,MenuId TEXT,MealIndex INTEGER,UseDate DATETIME,MealPeriod TEXT,TimeText TEXT,GuestCount INTEGER,Region TEXT,TableCount INTEGER,RawMenuText TEXT,Notes TEXT,PriceMode INTEGER,TotalPrice DECIMAL,PricePerPerson DECIMAL,Location TEXT,GuestCountDefaulted INTEGER DEFAULT 0,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);CREATE TABLE IF NOT EXISTS MealStandardCache(Id TEXT PRIMARY KEY,MealStandardKey TEXT,SourceMenuId TEXT,NormalizedSnapshot TEXT,DateValidityFlag INTEGER DEFAULT 0,ApprovedByGm INTEGER DEFAULT 0,ApprovedBy TEXT,ApprovedAt DATETIME);CREATE TABLE IF NOT EXISTS MenuUsageLog(Id TEXT PRIMARY KEY,TemplateMenuId TEXT,GeneratedMenuId TEXT,CrudeOilMenuId TEXT,MenuPackageSnapshotId TEXT,BomSnapshotId TEXT,LetterOutputId TEXT,MenuSizeCode TEXT,NormalizedMenuSnapshot TEXT,SourceMealPlanId TEXT,CreatedAt DATETIME NOT NULL,FOREIGN KEY(TemplateMenuId) REFERENCES Menus(Id) ON DELETE SET NULL);CREATE TABLE IF NOT EXISTS DishMaster(Id TEXT PRIMARY KEY,DishCode TEXT,CanonicalName TEXT NOT NULL,DishType TEXT,OfficialLifecycleStatus TEXT NOT NULL,BaseUnit TEXT,SingleServingWeightGram REAL,MaxPortionQuantity REAL,CanFraction INTEGER NOT NULL,OutputNameForCustomer TEXT,OutputNameForInternal TEXT,OutputNameForProcurement TEXT,EffectiveCost DECIMAL,CostSource TEXT,CostEffectiveDate TEXT,IsActive INTEGER NOT NULL,TextMatchingOnly INTEGER NOT NULL,SourceDish TEXT,CreatedAt DATETIME NOT NULL);CREATE TABLE IF NOT EXISTS DishRelation(Id TEXT PRIMARY KEY,DishA TEXT NOT NULL,DishB TEXT NOT NULL,RelationType TEXT NOT NULL,Strength REAL NOT NULL,SuggestedPairWeight REAL NOT NULL,Evidence TEXT,CanAutoUse INTEGER NOT NULL);CREATE TABLE IF NOT EXISTS PairingRule(Id TEXT PRIMARY KEY,TriggerDish TEXT NOT NULL,PairedDish TEXT NOT NULL,RecommendationType TEXT NOT NULL,Priority TEXT NOT NULL,Reason TEXT,SourceMenuOrTable TEXT,CanMapToDish INTEGER NOT NULL,RescueExistingMenu INTEGER NOT NULL,Territory TEXT,EndTime TEXT);CREATE TABLE IF NOT EXISTS HistoricalMenuRecipe(Id TEXT PRIMARY KEY,SourceMenuName TEXT,DataRegion TEXT,MealStandard DECIMAL,MealType TEXT,GuestBand TEXT,DishName TEXT,DishRatio DECIMAL,PricePerMeal DECIMAL,OfficialDishName TEXT,MappingStatus TEXT NOT NULL,OfficialDishId TEXT,EvidenceSource TEXT,SourceSheetName TEXT,SourceRange TEXT,OriginalText TEXT,ParseConfidence REAL,CanUseAsRule INTEGER NOT NULL,Notes TEXT);CREATE TABLE IF NOT EXISTS BomRuleAction(Id TEXT PRIMARY KEY,SourceDishName TEXT NOT NULL,ActionType TEXT NOT NULL,TargetDishNameOrBom TEXT NOT NULL,OfficialDishId TEXT,Quantity REAL,QuantityUnit TEXT,WeightGram REAL,StepOrAppliesTo TEXT,IsStandardDish INTEGER NOT NULL,EvidenceSource TEXT,Confidence REAL NOT NULL,Notes TEXT);CREATE TABLE IF NOT EXISTS BomRecipeHeader(Id TEXT PRIMARY KEY,RecipeCode TEXT NOT NULL,RecipeName TEXT NOT NULL,RecipeType TEXT NOT NULL,BaseQuantity REAL,BaseUnit TEXT,ServingSize REAL,ApplicableSceneTags TEXT,ApplicableForm TEXT,Version INTEGER,RecommendedCost DECIMAL);CREATE TABLE IF NOT EXISTS BomRecipeItem(Id TEXT PRIMARY KEY,RecipeId TEXT NOT NULL,PlaceholderCode TEXT NOT NULL,ItemType TEXT NOT NULL,DefaultQuantity REAL,Unit TEXT,IsOptional INTEGER NOT NULL,IsBaseStapleOrBread INTEGER NOT NULL,PriceSource TEXT,PriceSourceId TEXT);CREATE TABLE IF NOT EXISTS TemplateRecommendation(Id TEXT PRIMARY KEY,SourceMenuName TEXT,DishName TEXT,FinalRatio DECIMAL,Count INTEGER,RankInMenu INTEGER,MenuType TEXT,MaxRankInMenuType INTEGER,EstimatedMealStandard DECIMAL,MainPath TEXT,OutputPath TEXT);CREATE TABLE IF NOT EXISTS LlmRecipeValidation(Id TEXT PRIMARY KEY,RecipeId TEXT NOT NULL,OverallScore REAL NOT NULL,NameRatioConsistency INTEGER NOT NULL,FunctionMatch INTEGER NOT NULL,SourceTraceable INTEGER NOT NULL,CookingFeasibility INTEGER NOT NULL,DuplicateOrConflict INTEGER NOT NULL,NeedsHumanReview INTEGER NOT NULL,IssueText TEXT,SuggestionText TEXT);CREATE TABLE IF NOT EXISTS LlmPairRuleValidation(Id TEXT PRIMARY KEY,PairRuleId TEXT NOT NULL,TriggerDishRatio REAL,PairDishRatio REAL,StrongCombo INTEGER NOT NULL,SuitableMealStandard TEXT,CanSubstituteWith TEXT,RiskText TEXT,FinalSuggestedPair TEXT,PairWeight REAL NOT NULL,Confidence TEXT,NeedsHumanReview INTEGER NOT NULL);CREATE TABLE IF NOT EXISTS StagingImportBatch(Id TEXT PRIMARY KEY,WorkbookPath TEXT NOT NULL,ImportedAt DATETIME NOT NULL,ToolVersion TEXT);CREATE TABLE IF NOT EXISTS StagingSheetRow(Id TEXT PRIMARY KEY,BatchId TEXT NOT NULL,SourceSheetName TEXT NOT NULL,RowIndex INTEGER NOT NULL,RowData TEXT NOT NULL);CREATE TABLE IF NOT EXISTS StagingImportLog(Id TEXT PRIMARY KEY,BatchId TEXT NOT NULL,Level TEXT NOT NULL,Source TEXT,Message TEXT NOT NULL,RawContent TEXT,TimestampUtc DATETIME NOT NULL,ResolvedAt DATETIME);CREATE TABLE IF NOT EXISTS MenuDishFunctionTags(Id TEXT PRIMARY KEY,MenuId TEXT NOT NULL,DishId TEXT NOT NULL,DishNameSnapshot TEXT NOT NULL,CurrentCostPriceSnapshot DECIMAL,LatestCostPriceSnapshot DECIMAL,PriceSource TEXT NOT NULL,ServingSize REAL,Unit TEXT,AddedManually INTEGER NOT NULL,Notes TEXT,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);CREATE TABLE IF NOT EXISTS MenuDishCoreFunctionTags(Id TEXT PRIMARY KEY,MenuId TEXT NOT NULL,DishId TEXT NOT NULL,TagCode TEXT NOT NULL,IsPrimary INTEGER NOT NULL,IsManual INTEGER NOT NULL,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);CREATE TABLE IF NOT EXISTS MenuDishFunctionRoles(Id TEXT PRIMARY KEY,MenuId TEXT NOT NULL,DishId TEXT NOT NULL,RoleCode TEXT NOT NULL,IsPrimary INTEGER NOT NULL,Strength REAL,ReasonCode TEXT,IsRequired INTEGER NOT NULL,IsManualOverride INTEGER NOT NULL,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);CREATE TABLE IF NOT EXISTS MenuStructureAnalysis(Id TEXT PRIMARY KEY,MenuId TEXT NOT NULL,MaleTendencyScore REAL NOT NULL,MealStandard DECIMAL,MenuSize TEXT NOT NULL,HasMainCourse INTEGER NOT NULL,CookMethodAuto TEXT,IsLlmSupplemented INTEGER NOT NULL,AnalysisDetail TEXT,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);PRAGMA user_version=" + CurrentSchemaVersion);
-        // Customers is created only when it is missing, so an existing table and its rows are
-        // never touched.
-        if (!await HasTable(db, "Customers")) await ExecuteAsync(db, "CREATE TABLE Customers(Id TEXT PRIMARY KEY,Name TEXT NOT NULL,ShortNamesJson TEXT,BookingPerson TEXT,Phone TEXT,PreferenceSummary TEXT,Notes TEXT,AvatarPath TEXT,IsArchived INTEGER NOT NULL,CreatedAt DATETIME NOT NULL,UpdatedAt DATETIME NOT NULL)");
-        // This table must exist before MigrateFavoritesToMenuFavoritesIfNeeded runs. ON DELETE
-        // CASCADE removes a favourite together with its menu.
-        await ExecuteAsync(db, "CREATE TABLE IF NOT EXISTS MenuFavorites(MenuId TEXT PRIMARY KEY,CreatedAt DATETIME NOT NULL,FOREIGN KEY(MenuId) REFERENCES Menus(Id) ON DELETE CASCADE);");
-        await EnsureColumn(db, "MenuMealPlans", "CoolProportion", "REAL");
-        await EnsureColumn(db, "MenuMealPlans", "StapleProportion", "REAL");
-        await EnsureColumn(db, "MenuMealPlans", "CustomName", "TEXT");
-        await EnsureColumn(db, "MenuMealPlans", "ResolvedLocation", "TEXT");
-        await EnsureColumn(db, "MenuMealPlans", "TeamName", "TEXT");
-        await EnsureColumn(db, "UserProfile", "BusinessPhone", "TEXT");
-        await EnsureColumn(db, "Menus", "CustomerId", "TEXT");
-        await EnsureColumn(db, "Menus", "IsUndatedPreplan", "INTEGER DEFAULT 0");
-        await EnsureColumn(db, "Menus", "ActualMealStandard", "DECIMAL");
-        await ExecuteAsync(db, "CREATE TABLE IF NOT EXISTS UserProfile(Id TEXT PRIMARY KEY,Nickname TEXT,Position TEXT,BusinessPhone TEXT,IsFavorite INTEGER,UsageCount INTEGER,LastUsedAt DATETIME)");
-        await EnsureColumn(db, "MenuDishes", "Source", "TEXT DEFAULT 'standard'");
-        // Favourites are migrated only after MenuFavorites has been created above.
-        await MigrateFavoritesToMenuFavoritesIfNeeded(db);
-        await EnsureColumn(db, "MenuDishes", "OriginalMatchedText", "TEXT");
-        await EnsureColumn(db, "MenuDishFunctionTags", "LatestCostPriceSnapshot", "DECIMAL");
-        await EnsureColumn(db, "MenuDishFunctionRoles", "RoleCode", "TEXT");
-        await EnsureColumn(db, "MenuDishFunctionRoles", "IsPrimary", "INTEGER");
-        await EnsureColumn(db, "MenuDishFunctionRoles", "Strength", "REAL");
-        await EnsureColumn(db, "MenuDishFunctionRoles", "ReasonCode", "TEXT");
-        await EnsureColumn(db, "MenuDishFunctionRoles", "IsRequired", "INTEGER");
-        await EnsureColumn(db, "MenuDishFunctionRoles", "IsManualOverride", "INTEGER");
-        await EnsureColumn(db, "Menus", "MenuNumber", "TEXT");
-        await EnsureColumn(db, "Menus", "TableCount", "INTEGER");
-        await EnsureColumn(db, "Menus", "MealPeriod", "TEXT");
-        await EnsureColumn(db, "Menus", "RawHeader", "TEXT");
-        await EnsureColumn(db, "Menus", "CustomerPreference", "TEXT");
-        await EnsureColumn(db, "Menus", "InternalNotes", "TEXT");
-        await EnsureColumn(db, "Menus", "RawMenuText", "TEXT");
-        await EnsureColumn(db, "Menus", "TeamName", "TEXT");
-        await EnsureColumn(db, "Menus", "BookingPerson", "TEXT");
-        await EnsureColumn(db, "Menus", "UnifiedNotes", "TEXT");
-        await EnsureColumn(db, "Menus", "HasEscortMeal", "INTEGER DEFAULT 0");
-        await EnsureColumn(db, "Menus", "EscortLocation", "TEXT");
-        await EnsureColumn(db, "Menus", "EscortGuestCount", "INTEGER");
-        await EnsureColumn(db, "Menus", "ShowMealStandardOnOutput", "INTEGER DEFAULT 0");
-        await EnsureColumn(db, "Menus", "IsCompleted", "INTEGER DEFAULT 0");
-        await EnsureColumn(db, "MenuDishes", "DishKind", "TEXT");
-        await EnsureColumn(db, "MenuDishes", "ComboGroup", "TEXT");
-        await EnsureColumn(db, "MenuDishes", "ChoiceGroup", "TEXT");
-        await EnsureColumn(db, "MenuDishes", "IsOptionalDish", "INTEGER DEFAULT 0");
-        // Cleanup runs last, after every column it may read has been ensured.
-        await CleanupLegacyStarterMenusAsync(db);
-    }
-
     public async Task<DashboardSummary> GetDashboardAsync(DateTime date)
     {
         // The dashboard counts only non-template, non-archived menus.

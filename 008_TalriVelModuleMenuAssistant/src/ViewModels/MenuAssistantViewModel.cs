@@ -98,7 +98,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     /// one.
     /// </summary>
     private long _menuTypeRecognitionRequest;
-    private MenuSchedulingEditorMode _activeSchedulingMode = MenuSchedulingEditorMode.Single;
+    private MenuSchedulingEditorMode _activeSchedulingMode = MenuSchedulingEditorMode.SingleMeal;
     private string? _activeImportSourcePath;
     private MenuMealPlan? _multiMealEscortMarkerMeal;
     [ObservableProperty]
@@ -217,4 +217,214 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     private bool _isBusinessSyncConflictComparisonOpen;
     [ObservableProperty]
     private MenuAssistantNavigationItem? _selectedNavigationItem;
+
+    // The property-change hooks below stood only in the checked-in generator output
+    // (TalriVel.Module.MenuAssistant.cs, kept out of the build).
+    partial void OnSelectedMultiMealImportTemplateChanged(global::TalriVel.Module.MenuAssistant.ViewModels.MultiMealTemplateOption? value)
+    {
+        this.MultiMealTemplateChoices.Clear();
+        if (value is null)
+        {
+            return;
+        }
+
+        for (int mealIndex = 0; mealIndex < value.Meals.Count; mealIndex++)
+        {
+            (string PackageTitle, string MenuText, int GuestCount, decimal? MealStandard) parsed = ParseMultiMealTemplateMeal(value.Meals[mealIndex], mealIndex, value);
+            this.MultiMealTemplateChoices.Add(new global::TalriVel.Module.MenuAssistant.ViewModels.MultiMealTemplateChoice
+            {
+                Template = value,
+                MealIndex = mealIndex,
+                PackageTitle = parsed.PackageTitle,
+                MenuText = parsed.MenuText,
+                GuestCount = parsed.GuestCount,
+                MealStandard = parsed.MealStandard,
+            });
+        }
+    }
+    partial void OnEditorGuestCountTextChanged(string value)
+    {
+        if (this._isLoadingEditor)
+        {
+            return;
+        }
+
+        this.Editor.GuestCount = int.TryParse(value?.Trim(), out int guestCount) && guestCount >= 0 ? guestCount : 0;
+        this.OnPropertyChanged(nameof(this.Editor));
+    }
+    partial void OnEditorEscortGuestCountTextChanged(string value)
+    {
+        if (this._isLoadingEditor)
+        {
+            return;
+        }
+
+        this.Editor.EscortGuestCount = int.TryParse(value?.Trim(), out int escortGuestCount) && escortGuestCount >= 0
+            ? escortGuestCount
+            : 0;
+        this.UpdateEscortActivation();
+    }
+    partial void OnEditorMealPriceTextChanged(string value)
+    {
+        if (this._isLoadingEditor)
+        {
+            return;
+        }
+
+        this.EditorMealPrice = decimal.TryParse(value?.Trim(), out decimal price) && price >= 0m
+            ? price
+            : null;
+    }
+    partial void OnSelectedTabIndexChanged(int value)
+    {
+        if (value != 1)
+        {
+            _ = this.LeaveEditorPresenceAsync();
+        }
+
+        if (this._isSyncingNavigation || value == 10)
+        {
+            return;
+        }
+
+        if (value == 1
+            && this.SelectedNavigationItem?.Key is "SingleScheduling" or "MultiScheduling")
+        {
+            this.SwitchSchedulingEditor(this.SelectedNavigationItem.Key == "MultiScheduling"
+                ? TalriVel.Module.MenuAssistant.Services.MenuSchedulingEditorMode.MultiMeal
+                : TalriVel.Module.MenuAssistant.Services.MenuSchedulingEditorMode.SingleMeal);
+        }
+
+        this._isSyncingNavigation = true;
+        this.SelectedNavigationItem = value == 1
+            ? this.NavigationItems.FirstOrDefault(x => x.Key == (this._activeSchedulingMode == TalriVel.Module.MenuAssistant.Services.MenuSchedulingEditorMode.MultiMeal ? "MultiScheduling" : "SingleScheduling"))
+            : this.NavigationItems.FirstOrDefault(x => x.TabIndex == value);
+        this._isSyncingNavigation = false;
+
+        if (value == 11)
+        {
+            _ = this.RefreshSyncCenterAsync();
+        }
+    }
+    partial void OnEditorMealPriceChanged(decimal? value)
+    {
+        if (this._isLoadingEditor)
+        {
+            return;
+        }
+
+        if (value is null)
+        {
+            this.Editor.PricePerPerson = null;
+            this.Editor.TotalPrice = null;
+        }
+        else if (this.Editor.PriceMode == TalriVel.Module.MenuAssistant.Models.PriceMode.PerPerson)
+        {
+            this.Editor.PricePerPerson = value;
+        }
+        else
+        {
+            this.Editor.TotalPrice = value;
+        }
+
+        this._isLoadingEditor = true;
+        this.EditorMealPriceText = value?.ToString("0.##") ?? string.Empty;
+        this._isLoadingEditor = false;
+        this.OnPropertyChanged(nameof(this.Editor));
+        this.RefreshEditorDiagnostics();
+    }
+    partial void OnMenuTextChanged(string value)
+    {
+        if (this._isUpdatingMenuText)
+        {
+            return;
+        }
+
+        Replace(this.EditorDishes, global::TalriVel.Module.MenuAssistant.Services.MenuDishTextInput.Parse(value, this.EditorDishes));
+        this.NormalizeDishOrder();
+        this.SelectedDish = this.EditorDishes.FirstOrDefault();
+        this.RefreshDishColumnDisplays(false);
+        this.RestartDishNumberingTimer();
+        this.OnPropertyChanged(nameof(this.EditorHeaderSeparatorWidth));
+        this.RefreshEditorDiagnostics();
+    }
+    partial void OnSelectedCustomerChanged(global::TalriVel.Module.MenuAssistant.Models.CustomerPreference? value)
+    {
+        if (this._isRestoringSchedulingEditor)
+        {
+            return;
+        }
+
+        if (value is not null)
+        {
+            this.Editor.CustomerName = value.Name;
+            this.Editor.CustomerId = value.Id;
+            if (!this._isLoadingEditor)
+            {
+                this.Editor.InternalNotes = value.Notes;
+            }
+        }
+        else if (!this._isLoadingEditor)
+        {
+            this.Editor.CustomerName = string.Empty;
+            this.Editor.CustomerId = null;
+        }
+
+        if (!this._isLoadingEditor)
+        {
+            this.RefreshMenuTextRemark();
+        }
+
+        this.UpdateSelectedCustomerNotes();
+        this.OnPropertyChanged(nameof(this.Editor));
+        _ = this.LoadPreviousCustomerMenusAsync(value?.Name);
+    }
+    partial void OnCustomerSearchKeywordChanged(string value)
+    {
+        this.QueueCustomerSearch();
+    }
+    partial void OnSelectedMenuTypeChanged(global::TalriVel.Module.MenuAssistant.Models.MenuType value)
+    {
+        this.Editor.MenuType = value;
+        if (this.IsMultiMealMode && !this._isLoadingEditor && !this._isRestoringSchedulingEditor && !this._isApplyingRecognizedMenuType)
+        {
+            this._isMultiMealMenuTypeManuallySelected = true;
+        }
+        this.NotifyEditorModeChanged();
+    }
+    partial void OnRecognizedMenuTypeChanged(global::TalriVel.Module.MenuAssistant.Models.MenuType value)
+    {
+        this.OnPropertyChanged(nameof(this.RecognizedMenuTypeName));
+    }
+    partial void OnSelectedImportSheetChanged(global::TalriVel.Module.MenuAssistant.Models.ExcelSheetInfo? value)
+    {
+        if (value is not null)
+        {
+            if (!string.IsNullOrWhiteSpace(this._activeImportSourcePath))
+            {
+                _ = this.BuildEditableImportCandidatesAsync(this._activeImportSourcePath);
+            }
+            else
+            {
+                _ = this.PreviewImportAsync();
+            }
+        }
+    }
+    partial void OnMenuLibrarySearchKeywordChanged(string value)
+    {
+        this.RefreshVisibleMenuLibrary();
+    }
+    partial void OnPastedMenuReferenceTextChanged(string value)
+    {
+        this.OnPropertyChanged(nameof(this.PreviousMenuReferenceText));
+        this.OnPropertyChanged(nameof(this.HasPreviousMenuReference));
+    }
+    partial void OnMenuLibraryDateChanged(global::System.DateTime? value)
+    {
+        this.RefreshVisibleMenuLibrary();
+    }
+    partial void OnMenuLibraryGuestMinimumTextChanged(string value)
+    {
+        this.RefreshVisibleMenuLibrary();
+    }
 }

@@ -101,10 +101,10 @@ public sealed class RenamePreviewItem : INotifyPropertyChanged
     public bool CanRename => Status == "可重命名";
 
     /// <summary>旧文件名中相对新文件名新增/修改/删除的连续片段。</summary>
-    public IReadOnlyList<RenameNamePart> OldNameParts => RenameNameDifference.GetFileNameParts(OldName, NewName, isNewName: false);
+    public IReadOnlyList<RenameNamePart> OldNameParts => RenameNameDifference.GetFileNameParts(OldName, NewName, forNewName: false);
 
     /// <summary>新文件名中相对原文件名新增/修改的连续片段。</summary>
-    public IReadOnlyList<RenameNamePart> NewNameParts => RenameNameDifference.GetFileNameParts(OldName, NewName, isNewName: true);
+    public IReadOnlyList<RenameNamePart> NewNameParts => RenameNameDifference.GetFileNameParts(OldName, NewName, forNewName: true);
 
     public void UpdateValidation(string status, string reason, string? conflictTarget = null)
     {
