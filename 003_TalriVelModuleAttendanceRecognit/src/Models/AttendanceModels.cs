@@ -11,7 +11,8 @@ public enum AttendanceStatus
     /// </summary>
     Blank = 0,
     Present = 1,
-    Rest = 2
+    Rest = 2,
+    Uncertain = 3
 }
 
 /// <summary>Kết quả nhận diện một ô ngày.</summary>

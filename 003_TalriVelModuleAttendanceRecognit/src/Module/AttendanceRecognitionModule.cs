@@ -43,6 +43,7 @@ public sealed class AttendanceRecognitionModule : IToolModule
     {
         services.AddSingleton<IAttendanceCellClassifier, RuleAttendanceCellClassifier>();
         services.AddSingleton<IAttendanceTemplateService, AttendanceTemplateService>();
+        services.AddSingleton<IAttendanceTemplateRegionService, AttendanceTemplateRegionService>();
         services.AddSingleton<IAttendanceExcelService, AttendanceExcelService>();
         services.AddSingleton<IAttendanceHistoryService, AttendanceHistoryService>();
         services.AddSingleton<IAttendanceOcrHistoryService, AttendanceOcrHistoryService>();

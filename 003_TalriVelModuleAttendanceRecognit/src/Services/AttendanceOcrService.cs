@@ -171,7 +171,7 @@ public sealed class AttendanceOcrService : IAttendanceOcrService
                     await SaveLearningSampleAsync(
                         context.TemplateId,
                         path,
-                        row,
+                        employeeIndex,
                         context.Days[dayIndex],
                         binaryCell,
                         interpretation.Status,

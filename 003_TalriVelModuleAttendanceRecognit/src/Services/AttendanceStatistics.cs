@@ -21,9 +21,9 @@ public static class AttendanceStatistics
 
         // Only these four statuses are counted. An empty input gives all zeros.
         return new AttendanceSummary(
-            PresentCount: counts.GetValueOrDefault(AttendanceStatus.Present),
-            RestCount: counts.GetValueOrDefault(AttendanceStatus.Rest),
-            BlankCount: counts.GetValueOrDefault(AttendanceStatus.Blank),
-            UncertainCount: counts.GetValueOrDefault(AttendanceStatus.Uncertain));
+            Present: counts.GetValueOrDefault(AttendanceStatus.Present),
+            Rest: counts.GetValueOrDefault(AttendanceStatus.Rest),
+            Blank: counts.GetValueOrDefault(AttendanceStatus.Blank),
+            Uncertain: counts.GetValueOrDefault(AttendanceStatus.Uncertain));
     }
 }

@@ -167,23 +167,13 @@ internal sealed class PpOcrRuntime : IDisposable
         var previous = -1;
         for (var row = 0; row < rows; row++)
         {
-            // Subtracting the row maximum keeps Math.Exp from overflowing without changing the
-            // softmax.
-            var max = float.MinValue;
-            for (var index = 0; index < classes; index++)
-            {
-                max = Math.Max(max, output[0, row, index]);
-            }
-            var sum = 0.0;
-            for (var index = 0; index < classes; index++)
-            {
-                sum += Math.Exp(output[0, row, index] - max);
-            }
+            // The PP-OCRv5 recognition graph ends in Softmax, so each row already holds the class
+            // probabilities.
             var best = 0;
             var confidence = double.MinValue;
             for (var index = 0; index < classes; index++)
             {
-                var probability = Math.Exp(output[0, row, index] - max) / sum;
+                double probability = output[0, row, index];
                 if (probability > confidence)
                 {
                     confidence = probability;

@@ -67,7 +67,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         if (menu is null) return;
         // Pushes local changes before the editable copy is looked up, so the editor starts from
         // the latest saved state.
-        await RunSyncAsync(pushRemote: true, pullRemote: false);
+        await RunSyncAsync(isAutomatic: true, notify: false);
         var sourceMenu = ResolveLibrarySourceMenu(menu);
         // Prefers the live instance from Templates or Records so edits land on the tracked object;
         // falls back to the resolved menu when it is not found.
@@ -136,7 +136,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         var selected = MenuLibraryRecords.Where(x => x.IsSelected).ToList();
         if (selected.Count == 0) { _notifications.Show("请先选择要打印的菜单", NotificationLevel.Information); return; }
         // Pages follow the order of the selection, and source lines are left off the printout.
-        var pages = selected.SelectMany(menu => BuildPrintPages(menu, includeSource: false)).ToList();
+        var pages = selected.SelectMany(menu => BuildPrintPages(menu, includeAnnotations: false)).ToList();
         OpenPrintPreview(pages);
         // Several library entries can share one source menu, so each source is recorded as printed
         // only once.

@@ -3,10 +3,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using System.Windows;
 using TalriVel.Core.Models;
-using TalriVel.Core.Services;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
-using TalriVel.UI.ViewModels;
 
 namespace TalriVel.Module.MenuAssistant.ViewModels;
 

@@ -452,7 +452,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                 // Guards the window between the delay finishing and a later cancel arriving.
                 if (!cancellation.IsCancellationRequested)
                 {
-                    await RunSyncAsync(selectCenter: false, showErrors: false);
+                    await RunSyncAsync(isAutomatic: true, notify: false);
                 }
             }
             catch (OperationCanceledException)
@@ -537,7 +537,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
 
                 break;
             case "templates":
-                if (await _service.GetMenusAsync(includeTemplates: true) is { } templates && templates.FirstOrDefault(item => item.Id == entityId) is { } template)
+                if (await _service.GetMenusAsync(templates: true) is { } templates && templates.FirstOrDefault(item => item.Id == entityId) is { } template)
                 {
                     LoadMenuEditor(template);
                 }

@@ -34,7 +34,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         DataSyncStatus = _dataSources.SyncStatus;
         // The connection text is only overwritten in local-database mode; otherwise its current
         // value stays.
-        if (_dataSources.Mode == DataSourceMode.LocalDatabase) ServerConnectionStatus = "本地数据库";
+        if (_dataSources.Mode == MenuDataSourceMode.Local) ServerConnectionStatus = "本地数据库";
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                 Name = UniqueDraftName(c.Name, names), MenuType = c.MenuType,
                 MenuNumber = c.Room, Location = c.Room, GuestCount = c.GuestCount ?? 0,
                 TableCount = c.TableCount ?? 1, UseDate = c.UseDate, MealPeriod = c.MealPeriod,
-                PriceMode = c.PriceMode, TotalPrice = c.PriceMode == PriceMode.TotalPrice ? c.MealPrice : c.GuestCount > 0 ? c.MealPrice * c.GuestCount : null,
+                PriceMode = c.PriceMode, TotalPrice = c.PriceMode == PriceMode.Total ? c.MealPrice : c.GuestCount > 0 ? c.MealPrice * c.GuestCount : null,
                 PricePerPerson = c.PriceMode == PriceMode.PerPerson ? c.MealPrice : c.GuestCount > 0 ? c.MealPrice / c.GuestCount : null,
                 RawHeader = c.RawTitle, Dishes = dishes,
             });

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Win32;
 using TalriVel.Core;
-using TalriVel.Core.Services;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
 using TalriVel.Module.MenuAssistant.Views;
@@ -182,7 +181,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
 
     public bool IsStatisticsPrintPreviewPage => IsStatisticsPage(CurrentPrintPreviewPage);
 
-    public string CurrentStatisticsPrintSummary => ParseStatisticsPrintContent(CurrentPrintPreviewPage?.Content).Summary;
+    public string CurrentStatisticsPrintSummary => ParseStatisticsPrintContent(CurrentPrintPreviewPage?.Content).MenuName;
 
     public IReadOnlyList<StatisticsPrintPreviewRow> CurrentStatisticsPrintRows => ParseStatisticsPrintContent(CurrentPrintPreviewPage?.Content).Rows;
 

@@ -3,10 +3,8 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TalriVel.Core;
-using TalriVel.Module.MenuAssistant.Data;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
-using TalriVel.UI;
 
 namespace TalriVel.Module.MenuAssistant.ViewModels;
 
@@ -61,11 +59,12 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         var first = candidates.FirstOrDefault();
         // A candidate counts as clean when its Warnings text is empty or whitespace, otherwise as
         // flagged. With no candidates the history gets an empty menu type.
-        await SaveImportHistoryAsync(path, first?.MenuType.ToString() ?? string.Empty, candidates.Count(x => string.IsNullOrWhiteSpace(x.Warnings)), candidates.Count(x => !string.IsNullOrWhiteSpace(x.Warnings)));
+        await SaveImportHistoryAsync(path, first?.MenuType.ToString() ?? string.Empty, candidates.Count(x => string.IsNullOrWhiteSpace(x.Warnings)), candidates.Count(x => !string.IsNullOrWhiteSpace(x.Warnings)), false);
         ImportSummary = $"识别菜单 {candidates.Count} 份；成功 {candidates.Count(x => string.IsNullOrWhiteSpace(x.Warnings))}；异常 {candidates.Count(x => !string.IsNullOrWhiteSpace(x.Warnings))}。成本/单价列不会进入菜品。";
         await Task.CompletedTask;
     }
 
+    [RelayCommand]
     private async Task ImportMenuAsync()
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
@@ -95,12 +94,12 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                 extension.Equals(".docx", StringComparison.OrdinalIgnoreCase))
             {
                 var wordCandidates = new WordMenuImportService().Read(path, step => _logger.Log(AppLogLevel.Debug, "MenuAssistant", "WordImportDiagnostic", step));
-                var candidates = wordCandidates.Select(CreateWordCandidate).ToList();
+                var candidates = wordCandidates.Select(c => MenuImportCandidate.From(c.Menu, path, "Word", c.RawText, c.PageNumber)).ToList();
                 ApplyKnownFormatLearning(candidates);
                 Replace(ImportCandidates, candidates);
                 NotifyBanquetCandidateGroups();
                 var first = candidates.FirstOrDefault();
-                await SaveImportHistoryAsync(path, first?.MenuType.ToString() ?? string.Empty, candidates.Count(x => string.IsNullOrWhiteSpace(x.Warnings)), candidates.Count(x => !string.IsNullOrWhiteSpace(x.Warnings)));
+                await SaveImportHistoryAsync(path, first?.MenuType.ToString() ?? string.Empty, candidates.Count(x => string.IsNullOrWhiteSpace(x.Warnings)), candidates.Count(x => !string.IsNullOrWhiteSpace(x.Warnings)), false);
                 ImportSummary = $"Word 识别 {candidates.Count} 页；成功 {candidates.Count(x => string.IsNullOrWhiteSpace(x.Warnings))}；异常 {candidates.Count(x => !string.IsNullOrWhiteSpace(x.Warnings))}。异常卡片可打开并定位源文件，修改后再重新识别。";
                 return;
             }

@@ -13,10 +13,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
-using TalriVel.Module.MenuAssistant.Presentation;
 using TalriVel.Module.MenuAssistant.Services;
 using TalriVel.Module.MenuAssistant.Views;
-using TalriVel.UI.Session;
 
 namespace TalriVel.Module.MenuAssistant.ViewModels;
 
@@ -84,7 +82,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             // synchronized data.
             if (UseCloudDataSource)
             {
-                await RunSyncAsync(initial: true, verbose: false);
+                await RunSyncAsync(isAutomatic: true, notify: false);
             }
             await RefreshAllAsync();
             await OfferDraftRecoveryAsync();
@@ -113,11 +111,11 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     private async Task RefreshAllAsync()
     {
         var summaryTask = _service.GetDashboardAsync(DateTime.Today);
-        var templatesTask = _service.GetMenusAsync(templatesOnly: true);
-        var menusTask = _service.GetMenusAsync(templatesOnly: false);
+        var templatesTask = _service.GetMenusAsync(templates: true);
+        var menusTask = _service.GetMenusAsync(templates: false);
         var workspaceItemsTask = _service.GetWorkspaceSyncItemsAsync();
         var favoritesTask = _service.GetFavoriteMenusAsync();
-        var notesTask = _service.GetCommonNotesAsync(includeInactive: false);
+        var notesTask = _service.GetCommonNotesAsync(includeDisabled: false);
         var draftsTask = _service.GetDraftsAsync();
         var recycleTask = _service.GetRecycleBinItemsAsync();
         var recycleEnabledTask = _service.GetRecycleBinEnabledAsync();
@@ -197,7 +195,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     [RelayCommand]
     private async Task OpenMenuLibraryAsync()
     {
-        await ShowLibraryAsync();
+        await ShowLibraryAsync(null);
         SelectedTabIndex = 2;
     }
 

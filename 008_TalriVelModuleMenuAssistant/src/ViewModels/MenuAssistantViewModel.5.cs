@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
-using TalriVel.UI.Services;
 using Microsoft.Data.Sqlite;
 
 namespace TalriVel.Module.MenuAssistant.ViewModels;
@@ -291,7 +290,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         var editor = new MenuRecord
         {
             MealCount = isMultiMeal ? 6 : 1,
-            MenuType = isMultiMeal ? MenuType.Preplan : MenuType.Normal,
+            MenuType = MenuType.Individual,
             MealPeriod = string.Empty
         };
         // A fresh multi-meal editor starts with 6 empty meals, numbered 1..6 to match MealCount.
@@ -351,7 +350,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             : parsedType;
         // A null type is shown as "All".
         SelectedLibraryMenuType = type ?? "All";
-        _librarySource = await _service.GetMenusAsync(includeDeleted: false, type: _libraryMenuType);
+        _librarySource = await _service.GetMenusAsync(templates: false, type: _libraryMenuType);
         RefreshVisibleMenuLibrary();
     }
 

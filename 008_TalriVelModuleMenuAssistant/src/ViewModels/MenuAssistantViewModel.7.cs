@@ -20,7 +20,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             return;
         }
 
-        var menus = (await _service.GetMenusAsync())
+        var menus = (await _service.GetMenusAsync(false))
             .Where(x => x.Id != Editor.Id && x.CustomerName.Equals(customerName, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.UseDate ?? DateTime.MinValue)
             .ThenByDescending(x => x.UpdatedAt)

@@ -364,7 +364,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         // The first dated meal, by sort order, supplies the date when the menu itself has none. An
         // undated preplan that has gained a date in this way is saved as a dated menu.
         var legacyUseDate = Editor.UseDate
-            ?? MultiMealEditors.OrderBy(plan => plan.SortOrder)
+            ?? MultiMealEditors.OrderBy(plan => plan.MealIndex)
                 .FirstOrDefault(plan => plan.UseDate is not null)?.UseDate;
         if (wasUndatedPreplan &&
             IsUndatedPreplan &&
@@ -409,7 +409,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         if (IsMultiMealMode)
         {
             SetMealCount(Editor.MealCount);
-            Editor.MealPlans = MultiMealEditors.Select(plan => plan with { Dishes = plan.Dishes }).ToList();
+            Editor.MealPlans = MultiMealEditors.Select(CloneMealPlan).ToList();
             // This reads meal 0, so it assumes SetMealCount has left at least one meal plan.
             Editor.RawMenuText = Editor.MealPlans[0].RawMenuText;
             Editor.Dishes = [];
@@ -427,7 +427,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             // no gaps.
             Editor.Dishes = EditorDishes
                 .Where(dish => !string.IsNullOrWhiteSpace(dish.DishName))
-                .Select((dish, index) => dish with { SortOrder = index + 1 })
+                .Select((dish, index) => { var copy = CloneDish(dish); copy.SortOrder = index + 1; return copy; })
                 .ToList();
         }
         Editor.IsTemplate = template;
@@ -486,7 +486,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             RefreshDataSourceState();
             // A conflict found while syncing stops the flow before the draft is deleted and before
             // the editor is reset, so the user can compare the two versions.
-            var pendingConflict = SyncConflicts.FirstOrDefault(conflict => conflict.EntityId == Editor.Id);
+            var pendingConflict = SyncConflicts.FirstOrDefault(conflict => conflict.MenuId == Editor.Id);
             if (pendingConflict is not null)
             {
                 await RefreshAllAsync();

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
-using TalriVel.UI.Theming;
 
 namespace TalriVel.Module.MenuAssistant.ViewModels;
 
@@ -261,7 +260,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         // Rules are tested against the visible menu text, the same text the parser and audit
         // receive.
         var visibleText = MenuTextPresentation.GetMenuText(RuleTestInput);
-        var auditResult = MenuRuleEngine.ApplyWithAudit(MenuTextParser.Parse(visibleText, rules: rules), visibleText, rules);
+        var auditResult = MenuRuleEngine.ApplyWithAudit(MenuTextParser.Parse(visibleText, supplementalRules: rules), visibleText, rules);
         var parsed = auditResult.Parsed;
         // A per-person amount is shown only when both the flag and the value are present.
         // Otherwise the total amount is shown, or "未识别" when it is absent.

@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
-using TalriVel.Module.MenuAssistant.Utilities;
-using TalriVel.UI.Services;
 
 namespace TalriVel.Module.MenuAssistant.ViewModels;
 
