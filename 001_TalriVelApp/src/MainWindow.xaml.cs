@@ -19,20 +19,25 @@ public partial class MainWindow : Window
     private readonly IReadOnlyList<IAppShutdownParticipant> _shutdownParticipants;
     private readonly IDialogService _dialogs;
     private readonly IAppLogger _logger;
+    private readonly IAppSettingsService _settings;
     private bool _isClosing;
     private bool _allowClose;
+    private bool _exitRequested;
+    private System.Windows.Forms.NotifyIcon? _trayIcon;
 
     public MainWindow(
         MainWindowViewModel viewModel,
         IEnumerable<IAppShutdownParticipant> shutdownParticipants,
         IDialogService dialogs,
-        IAppLogger logger)
+        IAppLogger logger,
+        IAppSettingsService settings)
     {
         InitializeComponent();
         // Snapshot once so each close attempt walks the same participants in a fixed order.
         _shutdownParticipants = shutdownParticipants.ToList();
         _dialogs = dialogs;
         _logger = logger;
+        _settings = settings;
         DataContext = viewModel;
         viewModel.PropertyChanged += OnViewModelPropertyChanged;
         // Applied here because the handler only reacts to later changes.
@@ -40,6 +45,7 @@ public partial class MainWindow : Window
         MouseMove += OnMouseMove;
         MouseLeave += (_, _) => SetHoveredToast(null);
         Closing += OnClosing;
+        Closed += (_, _) => _trayIcon?.Dispose();
     }
 
     /// <summary>
@@ -60,6 +66,17 @@ public partial class MainWindow : Window
             return;
         }
 
+        // CloseBehavior: MinimizeToTray hides the window to the tray; Ask lets the user choose
+        // between exiting and the tray; Exit goes straight on. Exiting from the tray menu skips this.
+        if (!_exitRequested && (_settings.CloseBehavior == CloseBehavior.MinimizeToTray ||
+            (_settings.CloseBehavior == CloseBehavior.Ask &&
+             !_dialogs.Confirm("关闭软件中心", "是否退出软件中心？\n\n选择“确定”退出；选择“取消”最小化到系统托盘。"))))
+        {
+            HideToTray();
+            return;
+        }
+
+        _exitRequested = false;
         _isClosing = true;
         ShutdownStatusText.Text = "正在同步数据...";
         ShutdownOverlay.Visibility = Visibility.Visible;
@@ -128,6 +145,46 @@ public partial class MainWindow : Window
                 IsEnabled = true;
             }
         }
+    }
+
+    private void HideToTray()
+    {
+        if (_trayIcon is null)
+        {
+            _trayIcon = new System.Windows.Forms.NotifyIcon
+            {
+                Icon = System.Drawing.SystemIcons.Application,
+                Text = "软件中心",
+                ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip()
+            };
+            _trayIcon.DoubleClick += (_, _) => RestoreFromTray();
+            _trayIcon.ContextMenuStrip.Items.Add("显示主窗口", null, (_, _) => RestoreFromTray());
+            _trayIcon.ContextMenuStrip.Items.Add("退出", null, (_, _) =>
+            {
+                RestoreFromTray();
+                _exitRequested = true;
+                Close();
+            });
+        }
+
+        _trayIcon.Visible = true;
+        Hide();
+    }
+
+    private void RestoreFromTray()
+    {
+        if (_trayIcon is not null)
+        {
+            _trayIcon.Visible = false;
+        }
+
+        Show();
+        if (WindowState == WindowState.Minimized)
+        {
+            WindowState = WindowState.Normal;
+        }
+
+        Activate();
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)

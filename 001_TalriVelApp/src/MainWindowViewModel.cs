@@ -65,7 +65,10 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         var module => $"首页  >  {module.Category}  >  {module.Name}"
     };
     public bool IsNotificationHistoryOpen { get => _isNotificationHistoryOpen; private set { _isNotificationHistoryOpen = value; OnChanged(); } }
-    public IReadOnlyList<NotificationMessage> NotificationHistory => _notifications.History;
+    /// <summary>
+    /// A new list on each read, so re-raising the property makes a bound list show the change.
+    /// </summary>
+    public IReadOnlyList<NotificationMessage> NotificationHistory => _notifications.History.ToList();
     public int UnreadNotificationCount => _notifications.UnreadCount;
     public ICommand NavigateModuleCommand { get; }
     public ICommand ReturnToRestaurantManagementCommand { get; }

@@ -43,7 +43,7 @@ public interface IDevelopmentDocumentService
 
     Task<DevelopmentProject> ImportAsync(ImportPreview preview);
 
-    Task<MigrationPreview> ScanLegacyMigrationAsync();
+    Task<MigrationPreview?> ScanLegacyMigrationAsync();
 
     /// <summary>
     /// Runs the migration from a preview, so scanning must come first.

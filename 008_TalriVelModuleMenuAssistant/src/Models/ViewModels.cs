@@ -11,3 +11,6 @@ public sealed record MenuLibraryMealGroup(string MealPeriod, IReadOnlyList<MenuR
     /// </summary>
     [JsonIgnore] public bool IsSelected => Menus.Count > 0 && Menus.All(x => x.IsSelected);
 }
+public sealed record MenuLibraryPriceFilterModeOption(MenuLibraryPriceFilterMode Value, string Name);
+public sealed record StatisticsPrintPreviewRow(string Name, string Quantity, string Source);
+public sealed record MenuImportHistoryEntry(string FileName, DateTime ImportedAt, string MenuType, int Success, int Warnings, bool Corrected);

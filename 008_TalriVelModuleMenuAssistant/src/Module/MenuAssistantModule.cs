@@ -11,7 +11,7 @@ public sealed class MenuAssistantModule : IToolModule
     public string Id => "MenuAssistant";
     public string Name => "菜单助手";
     public string Description => "排菜、模板、团队菜单与效率工作流。";
-    public string IconKey => "\\uE8FD";
+    public string IconKey => "\uE8FD";
     public string Category => "餐饮管理";
     public ModuleType Type => ModuleType.Core;
     public Version Version => new(1, 6, 3);

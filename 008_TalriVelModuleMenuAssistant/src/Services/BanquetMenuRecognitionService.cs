@@ -114,8 +114,8 @@ public static class BanquetMenuRecognitionService
             : title.Contains("中餐") || title.Contains("午") ? "中餐"
             : title.Contains("晚餐") || title.Contains("晚饭") || title.Contains("晚上") ? "晚餐"
             : string.Empty;
-        // Two or more dishes are Valid and preselected; exactly one is Suspicious; none is NoDish.
-        var status = dishes.Count >= 2 ? BanquetMenuStatus.Valid : dishes.Count == 1 ? BanquetMenuStatus.Suspicious : BanquetMenuStatus.NoDish;
+        // Two or more dishes are Valid and preselected; exactly one is Suspicious; none is Invalid.
+        var status = dishes.Count >= 2 ? BanquetMenuStatus.Valid : dishes.Count == 1 ? BanquetMenuStatus.Suspicious : BanquetMenuStatus.Invalid;
         var name = string.Join('-', new[] { named, date, meal }.Where(x => !string.IsNullOrWhiteSpace(x)));
         // Fallback name uses the one-based title row and the current local time, so it differs
         // between runs.
@@ -141,7 +141,7 @@ public static class BanquetMenuRecognitionService
             IsSelected = status == BanquetMenuStatus.Valid,
             Problem = status switch
             {
-                BanquetMenuStatus.NoDish => "未识别到有效菜品",
+                BanquetMenuStatus.Invalid => "未识别到有效菜品",
                 BanquetMenuStatus.Suspicious => "仅识别到 1 道菜，请确认",
                 _ => string.Empty
             },

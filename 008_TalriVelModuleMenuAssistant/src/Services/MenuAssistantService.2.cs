@@ -126,7 +126,7 @@ LIMIT $max
 
     public async Task<IReadOnlyList<DishStatistic>> GetDishStatisticsAsync(string keyword = "")
     {
-        var menus = await GetMenusAsync();
+        var menus = await GetMenusAsync(false);
         // ToDictionary throws if two catalogue names differ only by case or surrounding spaces.
         var catalog = (await GetDishCatalogAsync()).ToDictionary(x => x.Name.Trim(), StringComparer.OrdinalIgnoreCase);
         return menus

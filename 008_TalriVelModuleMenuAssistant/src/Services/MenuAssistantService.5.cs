@@ -310,8 +310,8 @@ public sealed partial class MenuAssistantService : IMenuAssistantService
             Guid id = MenuRuleDefaults.LegacyNumberingRuleId(mode, value);
             await ExecuteAsync(connection,
                 "INSERT OR IGNORE INTO MenuRules(Id,Name,Category,IsEnabled,MatchContent,MatchMode,Action,Priority,UpdatedAt) VALUES($id,$name,$category,1,$match,$mode,$action,100,$updated)",
-                ("$id", id.ToString()), ("$name", value), ("$category", (int)MenuRuleCategory.Numbering),
-                ("$match", value), ("$mode", (int)mode), ("$action", (int)MenuRuleAction.ExcludeFromNumbering),
+                ("$id", id.ToString()), ("$name", value), ("$category", (int)MenuRuleCategory.DishProcessing),
+                ("$match", value), ("$mode", (int)mode), ("$action", (int)MenuRuleAction.ExcludeNumbering),
                 ("$updated", DateTime.Now.ToString("O")));
         }
     }

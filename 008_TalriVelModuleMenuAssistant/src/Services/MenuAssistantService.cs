@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text;
 using System.Net.Http;
 using System.Linq;
-using TalriVel.Core.Memory;
 using TalriVel.Module.MenuAssistant.Models;
 
 namespace TalriVel.Module.MenuAssistant.Services

@@ -15,7 +15,7 @@ public static class MenuComparisonService
         {
             leftMap.TryGetValue(key, out var a);
             rightMap.TryGetValue(key, out var b);
-            var state = a is null ? MenuDifferenceState.OnlyRight : b is null ? MenuDifferenceState.OnlyLeft : Same(a, b) ? MenuDifferenceState.Same : MenuDifferenceState.Modified;
+            var state = a is null ? MenuDifferenceState.Added : b is null ? MenuDifferenceState.Removed : Same(a, b) ? MenuDifferenceState.Unchanged : MenuDifferenceState.Modified;
             // The left dish's name is shown when both sides have the dish.
             return new MenuDishDifference((a?.DishName ?? b!.DishName).Trim(), state, a, b);
         }).ToList();
@@ -38,7 +38,7 @@ public static class MenuComparisonService
         };
         // Ordinal comparison: two nulls count as Same, but null against an empty string counts as
         // Modified.
-        return values.Select(x => new MenuFieldDifference(x.Name, x.L, x.R, string.Equals(x.L, x.R, StringComparison.Ordinal) ? MenuDifferenceState.Same : MenuDifferenceState.Modified)).ToList();
+        return values.Select(x => new MenuFieldDifference(x.Name, x.L, x.R, string.Equals(x.L, x.R, StringComparison.Ordinal) ? MenuDifferenceState.Unchanged : MenuDifferenceState.Modified)).ToList();
     }
     /// <summary>
     /// Dishes are matched by a normalized name: ideographic spaces become ordinary spaces, runs of

@@ -978,7 +978,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
             await PersistSyncMetadataAsync();
             logEntry.CategorySummary = business.CategorySummary;
             _logger.Log(AppLogLevel.Information, "MenuAssistant", "MenuSync", $"同步完成：上传 {uploaded}，下载 {downloaded}，冲突 {conflictCount}。{business.CategorySummary}");
-            return new MenuSyncResult(true, uploaded, downloaded, conflictCount, $"同步完成：新增 {added} 条，更新 {updated} 条。", added: added, updated: updated);
+            return new MenuSyncResult(true, uploaded, downloaded, conflictCount, $"同步完成：新增 {added} 条，更新 {updated} 条。", AddedCount: added, UpdatedCount: updated);
         }
         catch (Exception exception) when (exception is MenuCloudException or HttpRequestException or OperationCanceledException)
         {
@@ -1176,7 +1176,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
             await _local.SetModuleSettingAsync(LastSyncSettingKey, LastSyncAt.Value.ToString("O"));
             await PersistSyncMetadataAsync();
             _logger.Log(AppLogLevel.Information, "MenuAssistant", "MenuSync", $"已批量采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。");
-            return new MenuSyncResult(true, 0, applied, 0, $"已采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。", added: applied, updated: 0);
+            return new MenuSyncResult(true, 0, applied, 0, $"已采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。", AddedCount: applied, UpdatedCount: 0);
         }
         catch (Exception exception)
         {

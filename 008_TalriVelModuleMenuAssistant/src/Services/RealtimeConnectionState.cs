@@ -1,4 +1,3 @@
-using TalriVel.Core.Services;
 
 namespace TalriVel.Module.MenuAssistant.Services;
 

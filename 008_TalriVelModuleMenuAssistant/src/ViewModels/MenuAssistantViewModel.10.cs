@@ -447,4 +447,6 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             IsSyncInProgress = false;
         }
     }
+
+    private void WriteMenuSyncProgress(MenuSyncProgress value) => SyncProgressText = value.Display;
 }

@@ -52,6 +52,14 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         await RefreshAllAsync();
     }
 
+    [RelayCommand] private async Task RestoreRecycleBinItemAsync(RecycleBinItem item)
+    {
+        if (item is null) return;
+        await _service.RestoreRecycleBinItemAsync(item.Id);
+        await RefreshAllAsync();
+        _notifications.Show($"已从回收站恢复“{item.Name}”", NotificationLevel.Success);
+    }
+
     [RelayCommand] private async Task ClearRecycleBinAsync()
     {
         if (!_dialogs.Confirm("清空回收站", "将永久删除回收站中的全部菜单和草稿，此操作不可撤销。是否继续？")) return;

@@ -146,6 +146,23 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         }
     }
 
+    private void ApplyPrinterList(List<string> names, string selected)
+    {
+        Replace(AvailablePrinters, names);
+        // A printer already chosen is kept while it is still installed.
+        if (string.IsNullOrWhiteSpace(SelectedPrinterName) || !names.Contains(SelectedPrinterName))
+            SelectedPrinterName = selected;
+    }
+
+    private static int GetPageCount(FlowDocument document)
+    {
+        var paginator = ((IDocumentPaginatorSource)document).DocumentPaginator;
+        if (double.IsFinite(document.PageWidth) && double.IsFinite(document.PageHeight))
+            paginator.PageSize = new Size(document.PageWidth, document.PageHeight);
+        paginator.ComputePageCount();
+        return paginator.PageCount;
+    }
+
     private FlowDocument BuildPrintDocument(MenuRecord menu, double pageWidth, double pageHeight)
     {
         var pageMargin = 48.0;

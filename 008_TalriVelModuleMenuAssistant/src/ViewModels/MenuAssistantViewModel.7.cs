@@ -468,6 +468,78 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             || !string.IsNullOrWhiteSpace(parsed.MealPeriod);
     }
 
+    /// <summary>
+    /// Parses pasted or typed menu text with the user's header rules, fills the editor header and
+    /// dishes from it and returns true; returns false, changing nothing, when no header is found.
+    /// </summary>
+    private async Task<bool> ApplyMenuTextAsync(string text, bool showHeaderWarning = true)
+    {
+        var visibleText = MenuTextPresentation.GetMenuText(text);
+        var rules = await _service.GetMenuRulesAsync();
+        var parsed = MenuRuleEngine.Apply(MenuTextParser.Parse(visibleText, supplementalRules: rules), visibleText, rules);
+        if (!HasRecognizableMenuHeader(parsed))
+        {
+            if (showHeaderWarning)
+                _notifications.Show("未识别到日期、包厢、人数或餐标等表头信息，请检查菜单文本。", NotificationLevel.Warning);
+            return false;
+        }
+
+        _isApplyingParsedMenu = true;
+        try
+        {
+            if (parsed.UseDate is not null) Editor.UseDate = parsed.UseDate;
+            if (!string.IsNullOrWhiteSpace(parsed.MealPeriod)) Editor.MealPeriod = NormalizeMealPeriod(parsed.MealPeriod);
+            if (!string.IsNullOrWhiteSpace(parsed.MenuNumber)) Editor.MenuNumber = parsed.MenuNumber.Trim();
+            if (parsed.TableCount is { } tableCount) Editor.TableCount = tableCount;
+            if (parsed.GuestCount is { } guestCount) Editor.GuestCount = guestCount;
+            if (parsed.IsPerPersonAmount && parsed.PerPersonAmount is not null)
+            {
+                Editor.PriceMode = PriceMode.PerPerson;
+                Editor.PricePerPerson = parsed.PerPersonAmount;
+            }
+            else if (parsed.Amount is not null)
+            {
+                Editor.PriceMode = PriceMode.Total;
+                Editor.TotalPrice = parsed.Amount;
+            }
+            RecalculateFromPriceMode();
+            Editor.RawHeader = parsed.RawHeader;
+            _isLoadingEditor = true;
+            try
+            {
+                EditorGuestCountText = Editor.GuestCount > 0 ? Editor.GuestCount.ToString() : string.Empty;
+                EditorMealPrice = Editor.PriceMode == PriceMode.PerPerson ? Editor.PricePerPerson : Editor.TotalPrice;
+                EditorMealPriceText = EditorMealPrice?.ToString("0.##") ?? string.Empty;
+            }
+            finally
+            {
+                _isLoadingEditor = false;
+            }
+            SetHeaderStates(
+                parsed.UseDate is not null,
+                !string.IsNullOrWhiteSpace(parsed.MealPeriod),
+                !string.IsNullOrWhiteSpace(parsed.MenuNumber),
+                parsed.TableCount is not null,
+                parsed.GuestCount is not null,
+                parsed.Amount is not null || parsed.PerPersonAmount is not null);
+            Replace(EditorDishes, parsed.Dishes.Select(CloneDish));
+            NormalizeDishOrder();
+            SelectedDish = EditorDishes.FirstOrDefault();
+            SetMenuTextFromEditorDishes();
+        }
+        finally
+        {
+            _isApplyingParsedMenu = false;
+        }
+
+        OnPropertyChanged(nameof(Editor));
+        OnPropertyChanged(nameof(EditorHeaderDisplay));
+        OnPropertyChanged(nameof(EditorMealPriceUnitLabel));
+        OnPropertyChanged(nameof(EditorMealPriceHeaderLabel));
+        await RefreshRecognizedMenuTypeAsync(text);
+        return true;
+    }
+
     private async Task RefreshRecognizedMenuTypeAsync(string text)
     {
         // Each call takes a new sequence number; if another recognition started while this one

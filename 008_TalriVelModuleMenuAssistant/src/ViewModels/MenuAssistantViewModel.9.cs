@@ -157,7 +157,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         // looks at the first two, even when the group is larger.
         var secondary = group.Menus[1];
         var differences = MenuComparisonService.Compare(primary, secondary)
-            .Where(item => item.State != MenuDishComparisonState.Identical)
+            .Where(item => item.State != MenuDifferenceState.Unchanged)
             .Select(item => $"{item.State}：{item.DishName}")
             .ToList();
         var differenceText = differences.Count == 0 ? "前两张菜单的菜品内容一致。" : "前两张菜单菜品差异：\n" + string.Join(Environment.NewLine, differences);

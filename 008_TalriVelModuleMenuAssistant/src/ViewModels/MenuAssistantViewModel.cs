@@ -427,4 +427,154 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     {
         this.RefreshVisibleMenuLibrary();
     }
+
+    // Property-change hooks that the code calls or relies on but that had no body anywhere.
+    partial void OnSelectedNavigationItemChanged(MenuAssistantNavigationItem? value)
+    {
+        if (value is null)
+        {
+            return;
+        }
+
+        if (value.Key != "Print")
+        {
+            _lastNonPrintNavigationKey = value.Key;
+        }
+
+        if (_isSyncingNavigation)
+        {
+            return;
+        }
+
+        // Items sharing a tab (single/multi scheduling on 1, the budget pages on 10) differ only
+        // in the embedded page and the scheduling mode, so those are applied here.
+        if (value.EmbeddedPage is not null)
+        {
+            _budgetMenuWorkspace?.Activate(value.EmbeddedPage);
+        }
+
+        if (value.TabIndex == 1)
+        {
+            SwitchSchedulingEditor(ToSchedulingEditorMode(value.Key));
+        }
+
+        SelectedTabIndex = value.TabIndex;
+    }
+
+    partial void OnUseCloudDataSourceChanged(bool value)
+    {
+        OnPropertyChanged(nameof(IsLocalDataSource));
+        OnPropertyChanged(nameof(IsCloudDataSource));
+    }
+
+    partial void OnSelectedContinuityChoiceChanged(ContinuityChoice? value)
+    {
+        if (value is null || _isLoadingEditor || _isRestoringSchedulingEditor)
+        {
+            return;
+        }
+
+        _ = ApplyContinuityChoiceAsync(value);
+    }
+
+    partial void OnDishSearchKeywordChanged(string value) => QueueCatalogRefresh();
+
+    partial void OnDishCategoryFilterChanged(string value) => QueueCatalogRefresh();
+
+    partial void OnDishIngredientFilterChanged(string value) => QueueCatalogRefresh();
+
+    partial void OnShowPendingIngredientsOnlyChanged(bool value) => QueueCatalogRefresh();
+
+    partial void OnSelectedDisplayResolutionChanged(string value)
+    {
+        _appSettings.DisplayResolution = value;
+        _windowDisplay.Apply(value);
+        _ = SaveDisplayResolutionAsync();
+    }
+
+    partial void OnMenuLibraryGuestMaximumTextChanged(string value) => RefreshVisibleMenuLibrary();
+
+    partial void OnMenuLibraryPriceMinimumTextChanged(string value) => RefreshVisibleMenuLibrary();
+
+    partial void OnMenuLibraryPriceMaximumTextChanged(string value) => RefreshVisibleMenuLibrary();
+
+    partial void OnSelectedMenuLibraryPriceFilterModeChanged(MenuLibraryPriceFilterModeOption value) => RefreshVisibleMenuLibrary();
+
+    partial void OnMenuLibraryCardHeightModeChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsFixedMenuLibraryCardHeight));
+        OnPropertyChanged(nameof(MenuLibraryCardHeightButtonLabel));
+        RefreshVisibleMenuLibrary();
+    }
+
+    partial void OnMultiMealLibraryViewModeChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsMultiMealLibraryTeamView));
+        OnPropertyChanged(nameof(IsMultiMealLibraryDateView));
+        RefreshVisibleMenuLibrary();
+    }
+
+    partial void OnSelectedLibraryMenuTypeChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsMultiMealLibrarySelected));
+        OnPropertyChanged(nameof(IsUndatedLibrarySelected));
+        OnPropertyChanged(nameof(IsLibraryTeamView));
+    }
+
+    partial void OnIsDishAnnotationEditingEnabledChanged(bool value)
+    {
+        OnPropertyChanged(nameof(DishAnnotationToggleLabel));
+        OnPropertyChanged(nameof(IsDishAnnotationReadOnly));
+    }
+
+    partial void OnEditorDishAnnotationTextChanged(string value)
+    {
+        if (_isUpdatingDishAnnotationText)
+        {
+            return;
+        }
+
+        // The reverse of RefreshDishColumnDisplays: annotation line i belongs to menu text line i,
+        // and the non-blank menu lines map in order onto EditorDishes.
+        var dishLines = MenuTextPresentation.GetMenuText(MenuText).Replace("\r", string.Empty).Split('\n');
+        var annotationLines = (value ?? string.Empty).Replace("\r", string.Empty).Split('\n');
+        var dishIndex = 0;
+        for (var line = 0; line < dishLines.Length && dishIndex < EditorDishes.Count; line++)
+        {
+            if (string.IsNullOrWhiteSpace(dishLines[line]))
+            {
+                continue;
+            }
+
+            EditorDishes[dishIndex++].Annotation = line < annotationLines.Length ? annotationLines[line].Trim() : string.Empty;
+        }
+    }
+
+    partial void OnPrintPreviewZoomPercentChanged(int value)
+    {
+        OnPropertyChanged(nameof(PrintPreviewDisplayWidth));
+        OnPropertyChanged(nameof(PrintPreviewDisplayHeight));
+    }
+
+    partial void OnSelectedPreviousMenuChanged(MenuRecord? value)
+    {
+        OnPropertyChanged(nameof(PreviousMenuReferenceText));
+        OnPropertyChanged(nameof(HasPreviousMenuReference));
+    }
+
+    partial void OnPrintPreviewPageIndexChanged(int value) => NotifyPrintPreviewChanged();
+
+    partial void OnAutoFitPrintToA4Changed(bool value) => RefreshPrintPreviewPagination();
+
+    partial void OnPrintFontSizeChanged(double value) => RefreshPrintPreviewPagination();
+
+    partial void OnPrintLineSpacingChanged(double value) => RefreshPrintPreviewPagination();
+
+    partial void OnCustomPrintCopiesTextChanged(string value)
+    {
+        if (int.TryParse(value?.Trim(), out var copies) && copies > 0)
+        {
+            PrintCopies = copies;
+        }
+    }
 }

@@ -11,7 +11,7 @@ public sealed class SoftwareRegistration
     public string Icon { get; set; } = string.Empty;
     public string Category { get; set; } = string.Empty;
     /// <summary>
-    /// When false, no process lookup runs, so the program always shows as Exited or Abnormal.
+    /// When false, no process lookup runs, so the program always shows as Stopped or Abnormal.
     /// </summary>
     public bool IsAutoDetect { get; set; } = true;
     /// <summary>

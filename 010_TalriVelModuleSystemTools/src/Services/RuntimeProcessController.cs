@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.ComponentModel;
 using TalriVel.Module.SystemTools.Models;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using TalriVel.Core;
 using TalriVel.Module.SystemTools.Models;
 
@@ -20,7 +21,7 @@ public sealed class SoftwareRuntimeService(
     private readonly string _appBase = Path.GetFullPath(appBase);
     /// <summary>
     /// Remembers the last failure message per software id, ignoring case; while it is present and
-    /// no process is found, Detect reports Abnormal instead of Exited.
+    /// no process is found, Detect reports Abnormal instead of Stopped.
     /// </summary>
     private readonly ConcurrentDictionary<string, string> _lastErrors = new(StringComparer.OrdinalIgnoreCase);
 
@@ -134,7 +135,7 @@ public sealed class SoftwareRuntimeService(
             var process = registration.IsAutoDetect ? _processes.Find(executable) : null;
             // The updater check applies only to this program's own entry; while the updater runs,
             // its state is Updating, not Running.
-            var state = process is null ? SoftwareRuntimeState.Exited : registration.SoftwareId == SelfSoftwareId && _processes.IsUpdaterRunning ? SoftwareRuntimeState.Updating : SoftwareRuntimeState.Running;
+            var state = process is null ? SoftwareRuntimeState.Stopped : registration.SoftwareId == SelfSoftwareId && _processes.IsUpdaterRunning ? SoftwareRuntimeState.Updating : SoftwareRuntimeState.Running;
             // A live process clears any stored error, so a program started outside this tool
             // recovers from Abnormal.
             if (process is not null) _lastErrors.TryRemove(registration.SoftwareId, out _);
