@@ -153,7 +153,6 @@ public sealed partial class UpdateCenterViewModel(
             notifications.Show(StatusMessage, NotificationLevel.Error);
             return;
         }
-        PackageState = UpdatePackageState.Installed;
         StatusMessage = "更新器已启动，软件即将退出并完成更新";
         ApplicationExitRequested?.Invoke(this, EventArgs.Empty);
     }

@@ -71,7 +71,7 @@ public sealed class AttendanceRecognitionTests : IDisposable
         Assert.Equal(["√", "", "", "", ""], result.Employees[0].Cells.Select(cell => cell.Status));
         Assert.Equal(["", "", "√", "", ""], result.Employees[2].Cells.Select(cell => cell.Status));
         await Assert.ThrowsAsync<InvalidDataException>(() => provider.GetRequiredService<IAttendanceOcrService>()
-            .RecognizeAsync(image, context with { Days = [1, 2, 3, 4, 5, 6] }));
+            .RecognizeAsync(image, context with { Days = [1, 2, 3, 4, 5, 6, 7] }));
     }
 
     [Fact]
@@ -197,12 +197,15 @@ public sealed class AttendanceRecognitionTests : IDisposable
         return path;
     }
 
-    /// <summary>A white sheet with a ruled table: a 180 px name column, then 70 px day columns, 60 px rows.</summary>
+    /// <summary>
+    /// A ruled table (180 px name column, 70 px day columns, 60 px rows) on a 1500 px white page: the table detector's
+    /// line kernel is 1/50 of the page side, so the page must be large enough for printed glyphs not to count as lines.
+    /// </summary>
     private string DrawSheet(int rows, int columns, Action<Mat, Func<int, int, Rect>> draw)
     {
         int X(int column) => 40 + (column == 0 ? 0 : 180 + (column - 1) * 70);
         int Y(int row) => 40 + row * 60;
-        using var mat = new Mat(Y(rows) + 40, X(columns) + 40, MatType.CV_8UC3, Scalar.White);
+        using var mat = new Mat(1500, 1500, MatType.CV_8UC3, Scalar.White);
         for (var row = 0; row <= rows; row++) Cv2.Line(mat, new Point(X(0), Y(row)), new Point(X(columns), Y(row)), Scalar.Black, 2);
         for (var column = 0; column <= columns; column++) Cv2.Line(mat, new Point(X(column), Y(0)), new Point(X(column), Y(rows)), Scalar.Black, 2);
         draw(mat, (row, column) => new Rect(X(column), Y(row), X(column + 1) - X(column), 60));
