@@ -24,9 +24,17 @@ public sealed class BudgetMenuWorkspace : IEmbeddedWorkspace
 
     /// <summary>
     /// Created on first use, on the UI thread that asks for it, with the view model as its own
-    /// DataContext so it does not inherit the host's.
+    /// DataContext so it does not inherit the host's. The host may show the view without calling
+    /// Activate (its navigation items do not), so the data is loaded here too.
     /// </summary>
-    public object View => _view ??= new BudgetMenuView { DataContext = _viewModel };
+    public object View => _view ??= CreateView();
+
+    private BudgetMenuView CreateView()
+    {
+        var view = new BudgetMenuView { DataContext = _viewModel };
+        _viewModel.EnsureLoaded();
+        return view;
+    }
 
     public void Activate(string pageId) => _viewModel.Activate(pageId);
 

@@ -161,6 +161,12 @@ public sealed partial class BudgetMenuViewModel : ObservableObject
             "Templates" => 2,
             _ => 0
         };
+        EnsureLoaded();
+    }
+
+    /// <summary>Starts the first load; later loads come from the refresh command and the saves.</summary>
+    public void EnsureLoaded()
+    {
         if (!_isLoaded)
             LoadCommand.Execute(null);
     }

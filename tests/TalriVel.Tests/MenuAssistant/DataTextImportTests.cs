@@ -140,7 +140,7 @@ public class DataTextImportTests
         Assert.Equal(string.Empty, candidate.Warnings);
         candidate.ApplyLearning(entry, overrideCurrent: true);
         Assert.Equal(("999", MenuType.Team), (candidate.Room, candidate.MenuType));
-        Assert.Equal(MenuDocumentCorrectionService.BuildCorrectedHeader(candidate).Replace("\r", string.Empty), "包厢：999\n餐标：120元/位\n日期：3.5\n餐别：晚餐\n人数：10位");
+        Assert.Equal("包厢：999\n餐标：120元/位\n日期：3.5\n餐别：晚餐\n人数：10位", MenuDocumentCorrectionService.BuildCorrectedHeader(candidate).Replace("\r", string.Empty));
     }
 
     [Fact]
@@ -165,7 +165,7 @@ public class DataTextImportTests
     public void ComparisonReportsAddedRemovedAndModifiedDishes()
     {
         var left = Menu("888", null, "晚餐", "清蒸鲈鱼", "红烧肉", "白灼虾");
-        var right = Menu("888", null, "晚餐", "清蒸  鲈鱼", "红烧肉", "老鸭汤");
+        var right = Menu("888", null, "晚餐", "　清蒸鲈鱼 ", "红烧肉", "老鸭汤");
         right.Dishes[1].Quantity = 2;
 
         var states = MenuComparisonService.Compare(left, right).ToDictionary(x => x.DishName, x => x.State);
