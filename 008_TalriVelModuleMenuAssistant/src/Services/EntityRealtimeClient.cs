@@ -7,7 +7,7 @@ namespace TalriVel.Module.MenuAssistant.Services;
 /// 实时协同客户端。
 /// 传输无法建立时会在后台持续重试；本地编辑数据不会因此丢失。
 /// </summary>
-public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposable, IAppShutdownParticipant
+public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposable, IDisposable, IAppShutdownParticipant
 {
     private readonly IAppLogger _logger;
     private readonly SemaphoreSlim _connectionLock = new(1, 1);
@@ -17,6 +17,7 @@ public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposab
     private string _apiAddress = string.Empty;
     private int _reconnectLoopRunning;
     private int _heartbeatLoopRunning;
+    private int _disposed;
 
     public EntityRealtimeClient(IAppLogger logger) => _logger = logger;
 
@@ -143,6 +144,9 @@ public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposab
 
     public async ValueTask DisposeAsync()
     {
+        // Shutdown disposes first and the container again at exit; only the first call runs.
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+            return;
         await _connectionLock.WaitAsync();
         try
         {
@@ -154,6 +158,9 @@ public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposab
             _connectionLock.Dispose();
         }
     }
+
+    /// <summary>The shell disposes its container synchronously at exit (MS.DI refuses an IAsyncDisposable-only singleton there).</summary>
+    public void Dispose() => Task.Run(() => DisposeAsync().AsTask()).GetAwaiter().GetResult();
 
     public async Task<AppShutdownResult> PrepareShutdownAsync(
         CancellationToken cancellationToken = default)

@@ -36,7 +36,7 @@ public static class MenuComparisonService
             ("地点", left.Location, right.Location),
             ("备注", left.Notes, right.Notes),
         };
-        // Ordinal comparison: two nulls count as Same, but null against an empty string counts as
+        // Ordinal comparison: two nulls count as Unchanged, but null against an empty string counts as
         // Modified.
         return values.Select(x => new MenuFieldDifference(x.Name, x.L, x.R, string.Equals(x.L, x.R, StringComparison.Ordinal) ? MenuDifferenceState.Unchanged : MenuDifferenceState.Modified)).ToList();
     }

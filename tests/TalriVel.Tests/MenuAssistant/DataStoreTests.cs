@@ -91,8 +91,6 @@ public class DataStoreTests
         var loaded = Assert.Single(await fixture.Store.GetMenusAsync(false));
 
         Assert.Equal(JsonSerializer.Serialize(menu), JsonSerializer.Serialize(loaded));
-        Assert.Equal(2, loaded.MealPlans.Count);
-        Assert.Equal(1.5m, loaded.Dishes[0].Quantity);
     }
 
     [Fact]
@@ -248,11 +246,10 @@ public class DataStoreTests
         var draft = Menu("草稿", DateTime.Today, 8, null, "鱼");
         await fixture.Store.SaveDraftAsync(draft);
         await fixture.Store.RenameDraftAsync(draft.Id, "午宴草稿");
-        var copy = await fixture.Store.CopyDraftAsync(draft.Id);
+        await fixture.Store.CopyDraftAsync(draft.Id);
         await fixture.Store.MoveDraftToRecycleBinAsync(draft.Id);
 
         Assert.Equal("午宴草稿（副本）", Assert.Single(await fixture.Store.GetDraftsAsync()).Menu.Name);
-        Assert.Equal(copy!.Menu.Id, (await fixture.Store.GetDraftsAsync())[0].Menu.Id);
         var binned = Assert.Single(await fixture.Store.GetRecycleBinItemsAsync());
         Assert.Equal((RecycleBinItemKind.Draft, "午宴草稿"), (binned.Kind, binned.Name));
     }

@@ -42,7 +42,7 @@ public class DataTextImportTests
             var editor = MenuTextPresentation.BuildEditorText(menu, dishes);
             Assert.Equal(string.Join(Environment.NewLine, "3月5日  晚餐", "888", "10位  89元/位", "精美六味碟", "清蒸鲈鱼", "米饭", "红烧肉"), formal);
             // The cold dish before the first hot dish and the excluded staple stay unnumbered.
-            Assert.EndsWith(string.Join(Environment.NewLine, "精美六味碟", "1. 清蒸鲈鱼", "米饭", "2. 红烧肉"), editor.Replace("\n", Environment.NewLine).Replace("\r\r", "\r"));
+            Assert.EndsWith("精美六味碟\n1. 清蒸鲈鱼\n米饭\n2. 红烧肉", editor.Replace("\r", string.Empty));
         }
         finally
         {

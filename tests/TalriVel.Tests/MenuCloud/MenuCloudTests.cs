@@ -54,6 +54,134 @@ public sealed class MenuCloudTests : IAsyncLifetime
         Assert.Equal("成功", dashboard.Logs.First().Status);
     }
 
+    [Fact]
+    public async Task MenuDeletedOnOneDeviceIsGoneOnTheOtherAndTheServerKeepsATombstone()
+    {
+        var menu = NewMenu("李女士家宴", "东坡肉");
+        await _a.Store.SaveMenuAsync(menu);
+        await _b.Sync.SynchronizeAsync();
+        Assert.Single(await _b.Store.GetMenusAsync(false));
+
+        await _b.Store.DeleteMenuAsync(menu.Id);
+        var result = await _a.Sync.SynchronizeAsync();
+
+        Assert.True(result.IsSuccess, result.ErrorMessage);
+        Assert.Empty(await _a.Store.GetMenusAsync(false));
+        var tombstone = Assert.Single(await new MenuApiClient(new NullLog()).GetMenusForSyncAsync(_address));
+        Assert.True(tombstone.IsDeleted);
+        Assert.Equal(2, tombstone.MenuVersion);
+    }
+
+    [Fact]
+    public async Task EditsOnBothDevicesBecomeAConflictThatEachResolutionSettles()
+    {
+        var menu = NewMenu("赵总商务宴", "北京烤鸭");
+        await _a.Store.SaveMenuAsync(menu);
+        await _b.Sync.SynchronizeAsync();
+
+        // Keep local: B's version goes up and A receives it.
+        var conflict = await ConflictOnBAsync(menu.Id, "A改1", "B改1");
+        Assert.Equal("A改1", conflict.CloudMenu!.Name);
+        Assert.True((await _b.Sync.ResolveConflictAsync(conflict.Id, MenuSyncConflictResolution.UseLocal)).IsSuccess);
+        await _a.Sync.SynchronizeAsync();
+        Assert.Equal("B改1", await NameOnAsync(_a, menu.Id));
+
+        // Use cloud: B takes A's version.
+        conflict = await ConflictOnBAsync(menu.Id, "A改2", "B改2");
+        await _b.Sync.ResolveConflictAsync(conflict.Id, MenuSyncConflictResolution.UseCloud);
+        Assert.Equal("A改2", await NameOnAsync(_b, menu.Id));
+
+        // Merge: the merged menu is uploaded and reaches A.
+        conflict = await ConflictOnBAsync(menu.Id, "A改3", "B改3");
+        var merged = conflict.LocalMenu!;
+        merged.Name = "合并版";
+        Assert.True((await _b.Sync.ResolveConflictWithMenuAsync(conflict.Id, merged)).IsSuccess);
+        await _a.Sync.SynchronizeAsync();
+        Assert.Equal("合并版", await NameOnAsync(_a, menu.Id));
+
+        // Use cloud for all.
+        await ConflictOnBAsync(menu.Id, "A改4", "B改4");
+        Assert.True((await _b.Sync.ResolveAllConflictsWithCloudAsync()).IsSuccess);
+        Assert.Equal("A改4", await NameOnAsync(_b, menu.Id));
+        Assert.Empty((await _b.Sync.GetSyncDashboardAsync()).Conflicts);
+        Assert.True((await _b.Sync.SynchronizeAsync()).IsSuccess);
+        Assert.Equal("A改4", await NameOnAsync(_a, menu.Id));
+    }
+
+    [Fact]
+    public async Task BusinessRecordsSyncBothWaysAndTheirConflictsResolve()
+    {
+        var customer = new CustomerPreference { Name = "王先生", Preference = "少辣" };
+        await _a.Store.SetModuleSettingAsync("DefaultGuestCount", "12");
+        await _a.Store.SaveCommonNoteAsync(new CommonNote { Content = "海鲜过敏" });
+        var template = NewMenu("标准婚宴模板", "龙虾");
+        template.IsTemplate = true;
+        await _a.Store.SaveMenuAsync(template);
+        await _a.Store.SaveCustomerAsync(customer);
+
+        Assert.True((await _b.Sync.SynchronizeAsync()).IsSuccess);
+        Assert.Equal("少辣", Assert.Single(await _b.Store.GetCustomersAsync()).Preference);
+        Assert.Equal("海鲜过敏", Assert.Single(await _b.Store.GetCommonNotesAsync()).Content);
+        Assert.Equal("标准婚宴模板", Assert.Single(await _b.Store.GetMenusAsync(true)).Name);
+        Assert.Equal("12", await _b.Store.GetModuleSettingAsync("DefaultGuestCount"));
+
+        // B → A, then both edit the same customer: B gets a conflict and keeps its own version.
+        await _b.Store.SaveCustomerAsync(new CustomerPreference { Id = customer.Id, Name = "王先生", Preference = "不吃香菜" });
+        await _a.Sync.SynchronizeAsync();
+        Assert.Equal("不吃香菜", Assert.Single(await _a.Store.GetCustomersAsync()).Preference);
+        await _a.Store.SaveCustomerAsync(new CustomerPreference { Id = customer.Id, Name = "王先生", Preference = "A改" });
+        await _b.Store.SaveCustomerAsync(new CustomerPreference { Id = customer.Id, Name = "王先生", Preference = "B改" });
+        var conflict = Assert.Single((await _b.Sync.GetSyncDashboardAsync()).BusinessConflicts!);
+        Assert.Equal("customers", conflict.Category);
+        await _b.Sync.ResolveBusinessConflictAsync(conflict.Id, MenuSyncConflictResolution.UseLocal);
+        Assert.True((await _a.Sync.SynchronizeAsync()).IsSuccess);
+        Assert.Equal("B改", Assert.Single(await _a.Store.GetCustomersAsync()).Preference);
+        Assert.Empty((await _a.Sync.GetSyncDashboardAsync()).BusinessConflicts!);
+        Assert.Empty((await _b.Sync.GetSyncDashboardAsync()).BusinessConflicts!);
+    }
+
+    [Fact]
+    public async Task DeviceBSeesDeviceAEditingAndIsToldOfItsNewVersion()
+    {
+        var menu = NewMenu("团队午餐", "宫保鸡丁");
+        await _a.Store.SaveMenuAsync(menu);
+        await _a.Realtime.ConfigureAsync(true, _address);
+        await _b.Realtime.ConfigureAsync(true, _address);
+        var presence = new TaskCompletionSource<EntityPresenceUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var version = new TaskCompletionSource<EntityVersionUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _b.Realtime.PresenceChanged += (_, update) => presence.TrySetResult(update);
+        _b.Realtime.VersionChanged += (_, update) => { if (update.EntityId == menu.Id) version.TrySetResult(update); };
+
+        var entered = await _a.Realtime.EnterEditAsync("menus", menu.Id, "device-a", "前台电脑", "张三", 1);
+        Assert.Single(entered!.Editors);
+        var seen = await presence.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(menu.Id, seen.EntityId);
+        Assert.Equal("device-a", Assert.Single(seen.Editors).DeviceId);
+
+        menu.Name = "团队午餐（改）";
+        await _a.Store.SaveMenuAsync(menu);
+        var change = await version.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("menus", 2L, "device-a", false), (change.EntityType, change.Version, change.UpdatedDevice, change.IsDeleted));
+    }
+
+    /// <summary>A saves one edit (uploaded at once), then B saves another: B's upload meets A's newer version.</summary>
+    private async Task<MenuSyncConflict> ConflictOnBAsync(Guid menuId, string nameOnA, string nameOnB)
+    {
+        await RenameAsync(_a, menuId, nameOnA);
+        await RenameAsync(_b, menuId, nameOnB);
+        return Assert.Single((await _b.Sync.GetSyncDashboardAsync()).Conflicts);
+    }
+
+    private static async Task RenameAsync(Device device, Guid menuId, string name)
+    {
+        var menu = (await device.Store.GetMenusAsync(false)).Single(item => item.Id == menuId);
+        menu.Name = name;
+        await device.Store.SaveMenuAsync(menu);
+    }
+
+    private static async Task<string> NameOnAsync(Device device, Guid menuId)
+        => (await device.Store.GetMenusAsync(false)).Single(item => item.Id == menuId).Name;
+
     private static MenuRecord NewMenu(string name, params string[] dishes) => new()
     {
         Name = name,
@@ -104,7 +232,6 @@ public sealed class MenuCloudTests : IAsyncLifetime
 
         public void Dispose()
         {
-            Realtime.DisposeAsync().AsTask().Wait();
             _provider.Dispose();
             if (Directory.Exists(_root)) Directory.Delete(_root, true);
         }
