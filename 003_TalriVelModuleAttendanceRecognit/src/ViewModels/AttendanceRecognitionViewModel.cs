@@ -208,7 +208,7 @@ public sealed partial class AttendanceRecognitionViewModel(
             recognitionCancellation = null;
             ModelStatus = models.GetStatus(AiModelService.PpOcrV5Id);
         }
-        await RefreshLearningAsync();
+        await RunAsync("读取学习样本失败", RefreshLearningAsync);
     }
 
     private bool CanRecognize() => !IsBusy;

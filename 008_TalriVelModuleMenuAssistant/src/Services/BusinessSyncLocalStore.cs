@@ -60,8 +60,9 @@ public sealed class BusinessSyncLocalStore : IWorkspaceSyncContributor
             if (!string.IsNullOrWhiteSpace(value))
             {
                 // The Id derives from the key alone, so each preference keeps one record across
-                // reads while UpdatedAt takes the current local time.
-                var preference = new WorkspacePreferenceSyncItem(DeterministicId("workspace-preference:" + key), key, value, DateTime.Now);
+                // reads; UpdatedAt stays fixed, since a read-time stamp would change the payload on
+                // every read and make two devices conflict on every sync.
+                var preference = new WorkspacePreferenceSyncItem(DeterministicId("workspace-preference:" + key), key, value, default);
                 records.Add(Create(preference.Id, "workspace-preferences", preference));
             }
         }

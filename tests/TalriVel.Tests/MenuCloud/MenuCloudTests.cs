@@ -3,7 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Services;
-using TalriVel.Stubs.MenuServer;
+using MenuServerApp = TalriVel.Stubs.MenuServer.MenuServerApp;
 
 namespace TalriVel.Tests.MenuCloud;
 
