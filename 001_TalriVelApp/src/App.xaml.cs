@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using TalriVel.Core;
-using TalriVel.Data;
 
 namespace TalriVel.App;
 
@@ -121,9 +120,10 @@ public partial class App
     {
         Log.Information("应用关闭");
         // Flushed before the provider is disposed. _provider is still null if startup failed
-        // before it was built.
+        // before it was built. Disposed asynchronously, off the UI thread, because the menu
+        // assistant's realtime client is only IAsyncDisposable.
         Log.CloseAndFlush();
-        _provider?.Dispose();
+        if (_provider is not null) Task.Run(async () => await _provider.DisposeAsync()).GetAwaiter().GetResult();
         base.OnExit(e);
     }
 

@@ -7,7 +7,7 @@ namespace TalriVel.Module.MenuAssistant.Services;
 /// 实时协同客户端。
 /// 传输无法建立时会在后台持续重试；本地编辑数据不会因此丢失。
 /// </summary>
-public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposable, IDisposable, IAppShutdownParticipant
+public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposable, IAppShutdownParticipant
 {
     private readonly IAppLogger _logger;
     private readonly SemaphoreSlim _connectionLock = new(1, 1);
@@ -158,9 +158,6 @@ public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposab
             _connectionLock.Dispose();
         }
     }
-
-    /// <summary>The shell disposes its container synchronously at exit (MS.DI refuses an IAsyncDisposable-only singleton there).</summary>
-    public void Dispose() => Task.Run(() => DisposeAsync().AsTask()).GetAwaiter().GetResult();
 
     public async Task<AppShutdownResult> PrepareShutdownAsync(
         CancellationToken cancellationToken = default)

@@ -428,6 +428,11 @@ public static class MenuTextPresentation
                     .Select(dish => dish.DishName)))
             : GetMenuText(menu.RawMenuText);
         var parsed = MenuTextParser.Parse(raw);
+        // A menu with neither text nor header has only its dish list, whose first dish the parser
+        // would take for the header; the stored dishes are used as they are.
+        var dishNames = string.IsNullOrWhiteSpace(menu.RawMenuText) && string.IsNullOrWhiteSpace(menu.RawHeader)
+            ? menu.Dishes.Where(dish => !string.IsNullOrWhiteSpace(dish.DishName)).Select(dish => dish.DishName).ToList()
+            : parsed.Dishes.Select(dish => dish.DishName).ToList();
         // Metadata is read only from the first line, and each field falls back to the record's own
         // values.
         var first = raw.Replace("\r", string.Empty).Split('\n').FirstOrDefault() ?? string.Empty;
@@ -453,7 +458,7 @@ public static class MenuTextPresentation
         // Text without dishes, or with no metadata in either the record or the first line, is
         // returned as is rather than being reformatted.
         if ((!hasMenuMetadata && !hasMetadata) ||
-            parsed.Dishes.Count == 0)
+            dishNames.Count == 0)
         {
             return raw.Trim();
         }
@@ -481,7 +486,7 @@ public static class MenuTextPresentation
         };
         // The footer is taken from the stored raw text, because the raw value used above has
         // already had its footer removed.
-        return AppendFooter(BuildFormalText(metadata, parsed.Dishes.Select(dish => dish.DishName)),
+        return AppendFooter(BuildFormalText(metadata, dishNames),
             GetFooterLines(menu.RawMenuText));
     }
 

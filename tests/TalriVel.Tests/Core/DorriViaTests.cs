@@ -38,7 +38,7 @@ public sealed class DorriViaTests : IDisposable
     [Fact]
     public async Task InstallsPackageKeepsDataAndWritesResult()
     {
-        var code = await Program.Main(Args(MakePackage()));
+        var code = await DorriVia.Program.Main(Args(MakePackage()));
 
         Assert.Equal(0, code);
         Assert.Equal("new", File.ReadAllText(Path.Combine(Target, "a.txt")));
@@ -55,7 +55,7 @@ public sealed class DorriViaTests : IDisposable
     {
         MakePackage();
 
-        var code = await Program.Main(Args(new string('0', 64)));
+        var code = await DorriVia.Program.Main(Args(new string('0', 64)));
 
         Assert.Equal(1, code);
         Assert.Equal("old", File.ReadAllText(Path.Combine(Target, "a.txt")));
@@ -77,9 +77,9 @@ public sealed class DorriViaTests : IDisposable
     }
 
     [Fact]
-    public void ParseRejectsMissingOption()
+    public async Task ParseRejectsMissingOption()
     {
         Assert.Throws<ArgumentException>(() => UpdateRequest.Parse(["--package", "p.zip", "--backup", "b.zip", "--sha256", "x", "--result", "r.json"]));
-        Assert.Equal(2, Program.Main(["--package", "p.zip"]).GetAwaiter().GetResult());
+        Assert.Equal(2, await DorriVia.Program.Main(["--package", "p.zip"]));
     }
 }

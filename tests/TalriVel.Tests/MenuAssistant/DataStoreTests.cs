@@ -2,13 +2,14 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
+using TalriVel.Module.MenuAssistant.Module;
 using TalriVel.Module.MenuAssistant.Services;
 
 namespace TalriVel.Tests.MenuAssistant;
 
 /// <summary>
-/// A temporary data root and the menu services registered as MenuAssistantModule.RegisterServices
-/// registers them (local mode: MenuDataSourceService in front of MenuAssistantService).
+/// A temporary data root and the menu services as MenuAssistantModule.RegisterServices registers
+/// them (local mode: MenuDataSourceService in front of MenuAssistantService).
 /// </summary>
 internal sealed class MenuStoreFixture : IDisposable
 {
@@ -22,13 +23,7 @@ internal sealed class MenuStoreFixture : IDisposable
         services.AddSingleton<IModulePathService>(new TempPaths(Root));
         services.AddSingleton<ILogService, NullLog>();
         services.AddSingleton<IAppLogger>(provider => provider.GetRequiredService<ILogService>());
-        // The same registrations as Module/MenuAssistantModule.RegisterServices (storage part).
-        services.AddSingleton<MenuAssistantService>();
-        services.AddSingleton<BusinessSyncLocalStore>();
-        services.AddSingleton<IWorkspaceSyncContributor>(provider => provider.GetRequiredService<BusinessSyncLocalStore>());
-        services.AddSingleton<IMenuApiClient>(provider => new MenuApiClient(provider.GetRequiredService<IAppLogger>()));
-        services.AddSingleton<MenuDataSourceService>();
-        services.AddSingleton<IMenuAssistantService>(provider => provider.GetRequiredService<MenuDataSourceService>());
+        new MenuAssistantModule().RegisterServices(services);
         _provider = services.BuildServiceProvider();
         Store = _provider.GetRequiredService<IMenuAssistantService>();
     }

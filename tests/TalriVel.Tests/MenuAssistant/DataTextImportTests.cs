@@ -8,6 +8,13 @@ using TalriVel.Module.MenuAssistant.Services;
 
 namespace TalriVel.Tests.MenuAssistant;
 
+/// <summary>
+/// EditorDishNumberingPolicy is process-wide, so these tests run while no other test does.
+/// </summary>
+[CollectionDefinition(nameof(DataTextImportTests), DisableParallelization = true)]
+public class DataTextImportCollection;
+
+[Collection(nameof(DataTextImportTests))]
 public class DataTextImportTests
 {
     private static readonly string[] BanquetDishes = ["清蒸鲈鱼", "红烧肉", "白灼虾", "蒜蓉西兰花", "宫保鸡丁", "糖醋排骨", "干锅花菜", "老鸭汤"];
@@ -54,6 +61,9 @@ public class DataTextImportTests
         var display = MenuTextPresentation.BuildDisplayText(menu);
         Assert.StartsWith("3月5日  晚餐", display);
         Assert.EndsWith("备注：少辣", display);
+        // A menu with only a dish list keeps its first dish.
+        var listOnly = Menu("888", new DateTime(2026, 3, 5), "晚餐", "清蒸鲈鱼", "红烧肉");
+        Assert.EndsWith("清蒸鲈鱼\n红烧肉", MenuTextPresentation.BuildDisplayText(listOnly).Replace("\r", string.Empty));
     }
 
     [Fact]

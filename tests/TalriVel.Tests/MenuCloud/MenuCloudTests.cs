@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
+using TalriVel.Module.MenuAssistant.Module;
 using TalriVel.Module.MenuAssistant.Services;
 using MenuServerApp = TalriVel.Stubs.MenuServer.MenuServerApp;
 
@@ -9,18 +10,20 @@ namespace TalriVel.Tests.MenuCloud;
 
 /// <summary>
 /// Cloud mode against the stand-in menu server (stubs/MenuServer) on a free loopback port, with two
-/// devices: each its own temporary data directory, device id and services registered as
-/// MenuAssistantModule.RegisterServices registers them.
+/// devices: each its own temporary data directory, device id and the services of
+/// MenuAssistantModule.RegisterServices.
 /// </summary>
 public sealed class MenuCloudTests : IAsyncLifetime
 {
+    /// <summary>A free loopback port; only warnings in the test log.</summary>
+    private static readonly string[] ServerArgs = ["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"];
     private WebApplication _server = null!;
     private string _address = "";
     private Device _a = null!, _b = null!;
 
     public async Task InitializeAsync()
     {
-        _server = MenuServerApp.Build(["--urls", "http://127.0.0.1:0"]);
+        _server = MenuServerApp.Build(ServerArgs);
         await _server.StartAsync();
         _address = _server.Urls.Single();
         _a = await Device.StartAsync("device-a", _address);
@@ -29,8 +32,8 @@ public sealed class MenuCloudTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        _a.Dispose();
-        _b.Dispose();
+        await _a.DisposeAsync();
+        await _b.DisposeAsync();
         await _server.StopAsync();
         await _server.DisposeAsync();
     }
@@ -42,9 +45,8 @@ public sealed class MenuCloudTests : IAsyncLifetime
         var menu = NewMenu("王先生寿宴", "清蒸石斑鱼", "白灼基围虾");
         await _a.Store.SaveMenuAsync(menu);
 
-        var result = await _b.Sync.SynchronizeAsync();
+        await _b.Sync.StartAsync(); // the start-up sync
 
-        Assert.True(result.IsSuccess, result.ErrorMessage);
         var copy = Assert.Single(await _b.Store.GetMenusAsync(false));
         Assert.Equal(menu.Id, copy.Id);
         Assert.Equal("王先生寿宴", copy.Name);
@@ -63,7 +65,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
         Assert.Single(await _b.Store.GetMenusAsync(false));
 
         await _b.Store.DeleteMenuAsync(menu.Id);
-        var result = await _a.Sync.SynchronizeAsync();
+        var result = await _a.Sync.PrepareShutdownAsync(); // the sync before exit
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.Empty(await _a.Store.GetMenusAsync(false));
@@ -149,7 +151,8 @@ public sealed class MenuCloudTests : IAsyncLifetime
         await _b.Realtime.ConfigureAsync(true, _address);
         var presence = new TaskCompletionSource<EntityPresenceUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
         var version = new TaskCompletionSource<EntityVersionUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _b.Realtime.PresenceChanged += (_, update) => presence.TrySetResult(update);
+        var left = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _b.Realtime.PresenceChanged += (_, update) => { presence.TrySetResult(update); if (update.Editors.Count == 0) left.TrySetResult(); };
         _b.Realtime.VersionChanged += (_, update) => { if (update.EntityId == menu.Id) version.TrySetResult(update); };
 
         var entered = await _a.Realtime.EnterEditAsync("menus", menu.Id, "device-a", "前台电脑", "张三", 1);
@@ -162,6 +165,34 @@ public sealed class MenuCloudTests : IAsyncLifetime
         await _a.Store.SaveMenuAsync(menu);
         var change = await version.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(("menus", 2L, "device-a", false), (change.EntityType, change.Version, change.UpdatedDevice, change.IsDeleted));
+        // What B's editor does with an unchanged copy: fetch the new version and apply it.
+        var snapshot = await _b.Sync.GetLatestMenuSnapshotAsync(menu.Id);
+        Assert.Equal(2, snapshot!.Version);
+        await _b.Sync.ApplyLatestMenuSnapshotAsync(snapshot);
+        Assert.Equal("团队午餐（改）", await NameOnAsync(_b, menu.Id));
+
+        // A's shutdown leaves edit mode: B is told nobody edits the menu any more.
+        Assert.True((await ((EntityRealtimeClient)_a.Realtime).PrepareShutdownAsync()).IsSuccess);
+        await left.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task AnUnreachableServerLeavesTheEditLocalAndPendingForTheNextSync()
+    {
+        await _server.StopAsync();
+        var menu = NewMenu("离线菜单", "扬州炒饭");
+        await _a.Store.SaveMenuAsync(menu);
+
+        Assert.Single(await _a.Store.GetMenusAsync(false));
+        var dashboard = await _a.Sync.GetSyncDashboardAsync();
+        Assert.Equal(("离线，等待同步", "失败"), (dashboard.Status, dashboard.Logs.First().Status));
+        await using var server = MenuServerApp.Build(ServerArgs);
+        await server.StartAsync();
+        await _a.Sync.SaveSettingsAsync(MenuDataSourceMode.Cloud, server.Urls.Single());
+        Assert.True((await _a.Sync.SynchronizeAsync()).IsSuccess);
+        Assert.Equal(menu.Id, Assert.Single(await new MenuApiClient(new NullLog()).GetMenusForSyncAsync(server.Urls.Single())).ClientId);
+        Assert.Equal(0, (await _a.Sync.GetSyncDashboardAsync()).PendingCount);
+        await server.StopAsync();
     }
 
     /// <summary>A saves one edit (uploaded at once), then B saves another: B's upload meets A's newer version.</summary>
@@ -194,7 +225,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
     };
 
     /// <summary>One device: a temporary data root, its own device id, cloud mode pointed at the stand-in.</summary>
-    private sealed class Device : IDisposable
+    private sealed class Device : IAsyncDisposable
     {
         private readonly ServiceProvider _provider;
         private readonly string _root = Path.Combine(Path.GetTempPath(), "menu-cloud-" + Guid.NewGuid().ToString("N"));
@@ -205,15 +236,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
             services.AddSingleton<IModulePathService>(new TempPaths(_root));
             services.AddSingleton<ILogService, NullLog>();
             services.AddSingleton<IAppLogger>(provider => provider.GetRequiredService<ILogService>());
-            // As in Module/MenuAssistantModule.RegisterServices.
-            services.AddSingleton<MenuAssistantService>();
-            services.AddSingleton<BusinessSyncLocalStore>();
-            services.AddSingleton<IWorkspaceSyncContributor>(provider => provider.GetRequiredService<BusinessSyncLocalStore>());
-            services.AddSingleton<IMenuApiClient>(provider => new MenuApiClient(provider.GetRequiredService<IAppLogger>()));
-            services.AddSingleton<IEntityRealtimeClient, EntityRealtimeClient>();
-            services.AddSingleton<MenuDataSourceService>();
-            services.AddSingleton<IMenuAssistantService>(provider => provider.GetRequiredService<MenuDataSourceService>());
-            services.AddSingleton<IMenuSyncService>(provider => provider.GetRequiredService<MenuDataSourceService>());
+            new MenuAssistantModule().RegisterServices(services);
             _provider = services.BuildServiceProvider();
         }
 
@@ -230,9 +253,10 @@ public sealed class MenuCloudTests : IAsyncLifetime
             return device;
         }
 
-        public void Dispose()
+        public async ValueTask DisposeAsync()
         {
-            _provider.Dispose();
+            // The realtime client is only IAsyncDisposable.
+            await _provider.DisposeAsync();
             if (Directory.Exists(_root)) Directory.Delete(_root, true);
         }
     }

@@ -14,7 +14,9 @@ public sealed class ShellTests : IDisposable
 
     public void Dispose()
     {
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        // Navigation saves settings and usage without awaiting: a save may still be writing here.
+        try { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
+        catch (IOException) { }
     }
 
     /// <summary>NavigationService without its WPF part (the DataTemplate for the module's view).</summary>
