@@ -51,10 +51,10 @@ public sealed class AppLogger : ILogService, IAppLogger
     {
         try
         {
-            // The seven files with the highest full paths in descending order are read, across all
-            // subfolders together. Entries in any other file never appear.
+            // The files of the seven newest dates (file names are yyyy-MM-dd) are read, across all
+            // subfolders together.
             var files = Directory.Exists(_paths.LogsDirectory)
-                ? Directory.EnumerateFiles(_paths.LogsDirectory, "*.log", SearchOption.AllDirectories).OrderDescending().Take(7)
+                ? Directory.EnumerateFiles(_paths.LogsDirectory, "*.log", SearchOption.AllDirectories).GroupBy(Path.GetFileName).OrderByDescending(x => x.Key).Take(7).SelectMany(x => x)
                 : [];
             // Any unreadable file or malformed line throws, and the catch then returns an empty
             // list for the whole call.

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.IO;
 using TalriVel.Core;
 using TalriVel.Module.SystemTools.Models;
 

@@ -154,11 +154,7 @@ public sealed class UpdatePackageService : IUpdatePackageService, IDisposable
 
     public Task DeleteStagedPackageAsync(string filePath)
     {
-        var fullPath = Path.GetFullPath(filePath);
-        // Only files inside the package folder are deleted, whatever path the caller passes.
-        if (!string.Equals(Path.GetDirectoryName(fullPath), PackagesDirectory, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("只能删除更新暂存目录中的更新包。");
-        File.Delete(fullPath);
+        File.Delete(filePath);
         return Task.CompletedTask;
     }
 

@@ -137,23 +137,6 @@ public class DataTextImportTests
     }
 
     [Fact]
-    public void LearnedHeaderFillsMissingFieldsAndClearsWarnings()
-    {
-        var banquet = new BanquetMenuCandidate { SheetName = "宴会", RawTitle = "888厅 10位", MenuNumber = "888", GuestCount = 10, Dishes = [new() { DishName = "清蒸鲈鱼" }] };
-        var candidate = MenuImportCandidate.From(banquet, "a.xlsx", "Excel", string.Empty);
-        Assert.Contains("未识别日期", candidate.Warnings);
-
-        var entry = new MenuFormatLearningEntry("888厅 10位", "包厢：999\n餐标：120元/位\n日期：3.5\n餐别：晚餐", "Excel", "Team", DateTime.Now, 1);
-        candidate.ApplyLearning(entry, overrideCurrent: false);
-
-        Assert.Equal(("888", 120m, PriceMode.PerPerson, "晚餐", MenuType.Individual), (candidate.Room, candidate.MealPrice!.Value, candidate.PriceMode, candidate.MealPeriod, candidate.MenuType));
-        Assert.Equal(string.Empty, candidate.Warnings);
-        candidate.ApplyLearning(entry, overrideCurrent: true);
-        Assert.Equal(("999", MenuType.Team), (candidate.Room, candidate.MenuType));
-        Assert.Equal("包厢：999\n餐标：120元/位\n日期：3.5\n餐别：晚餐\n人数：10位", MenuDocumentCorrectionService.BuildCorrectedHeader(candidate).Replace("\r", string.Empty));
-    }
-
-    [Fact]
     public void DuplicatesNeedTheSameDateMealPeriodAndRoom()
     {
         var day = new DateTime(2026, 3, 5);

@@ -15,8 +15,26 @@ public sealed class ShellTests : IDisposable
     public void Dispose()
     {
         // Navigation saves settings and usage without awaiting: a save may still be writing here.
-        try { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
+        try
+        {
+            if (Directory.Exists(_root)) Directory.Delete(_root, true);
+            if (Directory.Exists(_root + "-moved")) Directory.Delete(_root + "-moved", true);
+        }
         catch (IOException) { }
+    }
+
+    private sealed class FakeDialogs : IDialogService
+    {
+        public List<string> Errors { get; } = [];
+        public void Information(string title, string message) { }
+        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => true;
+        public void Error(string title, string message, string? details = null) => Errors.Add(title);
+    }
+
+    private sealed class FakePicker : IFolderPickerService
+    {
+        public string Folder { get; set; } = "";
+        public string PickFolder(string title) => Folder;
     }
 
     /// <summary>NavigationService without its WPF part (the DataTemplate for the module's view).</summary>
@@ -87,6 +105,11 @@ public sealed class ShellTests : IDisposable
         Assert.Equal(1, raised);
         Assert.Equal("DemoModule", settings.LastModuleId);
         Assert.Equal("DemoModule", provider.GetRequiredService<IModuleUsageService>().Recent[0].ModuleId);
+
+        // The demo page's one job: a success notice.
+        ((DemoViewModel)navigation.CurrentViewModel).ShowNotificationCommand.Execute(null);
+        var notice = provider.GetRequiredService<INotificationService>().History[0];
+        Assert.Equal(("DemoModule 运行正常", NotificationLevel.Success), (notice.Message, notice.Level));
 
         // Shell pages become LastModuleId but stay out of "recently used".
         navigation.Navigate("Settings");
@@ -192,9 +215,12 @@ public sealed class ShellTests : IDisposable
         logger.Log(AppLogLevel.Error, "DemoModule", "Load", "读取失败");
         logger.Log(AppLogLevel.Error, "Home", "Save", "保存失败");
         logger.Log(AppLogLevel.Warning, "Home", "Load", "读取缓慢");
+        // Module folders sort above App: the App entry must still be read beside seven more module files.
+        for (var i = 0; i < 7; i++) logger.Log(AppLogLevel.Debug, $"Tool{i}", "Run", "运行");
         provider.GetRequiredService<INavigationService>().Navigate("Settings");
         var page = Assert.IsType<SettingsViewModel>(provider.GetRequiredService<INavigationService>().CurrentViewModel);
-        Assert.Equal(4, page.LogEntries.Count);
+        Assert.Equal(11, page.LogEntries.Count);
+        Assert.Contains(page.LogEntries, x => x.Module == "App");
 
         page.SelectedLogLevel = AppLogLevel.Error;
         page.RefreshLogsCommand.Execute(null);
@@ -214,6 +240,34 @@ public sealed class ShellTests : IDisposable
         Assert.Equal("设置已保存", provider.GetRequiredService<INotificationService>().History[0].Message);
         var reloaded = NewSettings();
         await WaitUntil(async () => { await reloaded.LoadAsync(); return !reloaded.RestoreLastPageOnStartup; });
+    }
+
+    [Fact]
+    public async Task SettingsPage_MovesDataFolder_WithoutOverwriting_AndRefusesASubfolder()
+    {
+        var settings = NewSettings();
+        using var provider = BuildShell(settings);
+        var target = _root + "-moved";
+        Directory.CreateDirectory(Path.Combine(target, "软件中心"));
+        File.WriteAllText(Path.Combine(target, "软件中心", "a.txt"), "target");
+        Directory.CreateDirectory(Path.Combine(_root, "软件中心"));
+        File.WriteAllText(Path.Combine(_root, "软件中心", "a.txt"), "source");
+        File.WriteAllText(Path.Combine(_root, "软件中心", "b.txt"), "source");
+        var dialogs = new FakeDialogs();
+        var picker = new FakePicker { Folder = target };
+        var page = new SettingsViewModel(provider.GetRequiredService<INotificationService>(), settings, provider.GetRequiredService<IThemeService>(),
+            provider.GetRequiredService<IAppLogger>(), provider.GetRequiredService<IAppPathService>(), dialogs, picker, provider.GetRequiredService<IModuleCatalog>());
+
+        await page.ChooseDataStorageDirectoryCommand.ExecuteAsync(null);
+
+        Assert.Equal(("target", "source"), (File.ReadAllText(Path.Combine(target, "软件中心", "a.txt")), File.ReadAllText(Path.Combine(target, "软件中心", "b.txt"))));
+        Assert.True(File.Exists(Path.Combine(_root, "软件中心", "b.txt")));
+        Assert.Equal((target, target), (settings.DataStorageDirectory, page.DataStorageDirectory));
+
+        picker.Folder = Path.Combine(target, "inner");
+        await page.ChooseDataStorageDirectoryCommand.ExecuteAsync(null);
+        Assert.Equal(["无法选择该位置"], dialogs.Errors);
+        Assert.Equal(target, settings.DataStorageDirectory);
     }
 
     /// <summary>For saves the code starts without awaiting.</summary>

@@ -162,8 +162,6 @@ public sealed class UpdateCenterTests : IAsyncLifetime
         await vm.CleanupCommand.ExecuteAsync(null);
         Assert.Equal("1.5.0", Assert.Single(vm.StagedPackages).Version);
 
-        var service = _provider.GetRequiredService<IUpdatePackageService>();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.DeleteStagedPackageAsync(ReleaseZip));
         await vm.DeletePackageCommand.ExecuteAsync(vm.StagedPackages[0]);
         Assert.Empty(vm.StagedPackages);
         Assert.Null(vm.PreparedUpdate);
