@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     private readonly IAppSettingsService _settings;
     private bool _isClosing;
     private bool _allowClose;
-    private bool _exitRequested;
+    private bool _closedByUser;
     private System.Windows.Forms.NotifyIcon? _trayIcon;
 
     public MainWindow(
@@ -46,6 +46,18 @@ public partial class MainWindow : Window
         MouseLeave += (_, _) => SetHoveredToast(null);
         Closing += OnClosing;
         Closed += (_, _) => _trayIcon?.Dispose();
+        SourceInitialized += (_, _) => System.Windows.Interop.HwndSource.FromHwnd(
+            new System.Windows.Interop.WindowInteropHelper(this).Handle)?.AddHook(OnWindowMessage);
+    }
+
+    /// <summary>
+    /// Marks a close that the user asked for (title bar, Alt+F4, taskbar: WM_SYSCOMMAND with
+    /// SC_CLOSE); a close from code, such as the update center's exit, skips CloseBehavior.
+    /// </summary>
+    private IntPtr OnWindowMessage(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (message == 0x0112 && (wParam.ToInt64() & 0xFFF0) == 0xF060) _closedByUser = true;
+        return IntPtr.Zero;
     }
 
     /// <summary>
@@ -54,6 +66,8 @@ public partial class MainWindow : Window
     /// </summary>
     private async void OnClosing(object? sender, CancelEventArgs e)
     {
+        var closedByUser = _closedByUser;
+        _closedByUser = false;
         if (_allowClose)
         {
             return;
@@ -66,9 +80,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        // CloseBehavior: MinimizeToTray hides the window to the tray; Ask lets the user choose
-        // between exiting and the tray; Exit goes straight on. Exiting from the tray menu skips this.
-        if (!_exitRequested && (_settings.CloseBehavior == CloseBehavior.MinimizeToTray ||
+        // CloseBehavior applies when the user closes the window: MinimizeToTray hides it to the
+        // tray; Ask lets the user choose between exiting and the tray; Exit goes straight on.
+        if (closedByUser && (_settings.CloseBehavior == CloseBehavior.MinimizeToTray ||
             (_settings.CloseBehavior == CloseBehavior.Ask &&
              !_dialogs.Confirm("关闭软件中心", "是否退出软件中心？\n\n选择“确定”退出；选择“取消”最小化到系统托盘。"))))
         {
@@ -76,7 +90,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        _exitRequested = false;
         _isClosing = true;
         ShutdownStatusText.Text = "正在同步数据...";
         ShutdownOverlay.Visibility = Visibility.Visible;
@@ -162,7 +175,6 @@ public partial class MainWindow : Window
             _trayIcon.ContextMenuStrip.Items.Add("退出", null, (_, _) =>
             {
                 RestoreFromTray();
-                _exitRequested = true;
                 Close();
             });
         }

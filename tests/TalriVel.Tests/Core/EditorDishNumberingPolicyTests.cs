@@ -2,6 +2,8 @@ using TalriVel.Core;
 
 namespace TalriVel.Tests.Core;
 
+// The exclusion lists are process-wide: run with the other tests that set them, apart from the rest.
+[Collection("DataTextImportTests")]
 public sealed class EditorDishNumberingPolicyTests
 {
     [Fact]
