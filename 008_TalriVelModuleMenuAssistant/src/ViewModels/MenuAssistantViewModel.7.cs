@@ -510,6 +510,8 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
                 EditorGuestCountText = Editor.GuestCount > 0 ? Editor.GuestCount.ToString() : string.Empty;
                 EditorMealPrice = Editor.PriceMode == PriceMode.PerPerson ? Editor.PricePerPerson : Editor.TotalPrice;
                 EditorMealPriceText = EditorMealPrice?.ToString("0.##") ?? string.Empty;
+                OnPropertyChanged(nameof(Editor));
+                OnPropertyChanged(nameof(EditorHeaderDisplay));
             }
             finally
             {
@@ -532,8 +534,6 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             _isApplyingParsedMenu = false;
         }
 
-        OnPropertyChanged(nameof(Editor));
-        OnPropertyChanged(nameof(EditorHeaderDisplay));
         OnPropertyChanged(nameof(EditorMealPriceUnitLabel));
         OnPropertyChanged(nameof(EditorMealPriceHeaderLabel));
         await RefreshRecognizedMenuTypeAsync(text);
