@@ -1,8 +1,6 @@
 using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
 using OpenCvSharp;
-using TalriVel.Core;
-using TalriVel.Core.Models;
 using TalriVel.Module.AttendanceRecognition.Models;
 using TalriVel.Module.AttendanceRecognition.Module;
 using TalriVel.Module.AttendanceRecognition.Services;
@@ -15,25 +13,22 @@ public sealed class AttendanceRecognitionTests : IDisposable
 {
     private static readonly string[] Names = ["ANNA", "BOB", "CARL"];
     private readonly string root = Path.Combine(Path.GetTempPath(), "attendance-" + Guid.NewGuid().ToString("N"));
-    private readonly Dialogs dialogs = new();
     private readonly ServiceProvider provider;
+    private readonly RecordingDialogs dialogs;
 
     public AttendanceRecognitionTests()
     {
         Directory.CreateDirectory(root);
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(root);
         new AttendanceRecognitionModule().RegisterServices(services);
-        services.AddSingleton<IModulePathService>(new Paths(Path.Combine(root, "data")));
-        services.AddSingleton<IAiModelService>(new AiModelService(Path.Combine(root, "models")));
-        services.AddSingleton<INotificationService, Notifications>();
-        services.AddSingleton<IDialogService>(dialogs);
         provider = services.BuildServiceProvider();
+        dialogs = provider.GetRequiredService<RecordingDialogs>();
     }
 
     public void Dispose()
     {
         provider.Dispose();
-        Directory.Delete(root, true);
+        TestShell.Delete(root);
     }
 
     [Fact]
@@ -222,33 +217,4 @@ public sealed class AttendanceRecognitionTests : IDisposable
 
     private static void Text(Mat mat, Rect cell, string text) =>
         Cv2.PutText(mat, text, new Point(cell.X + 12, cell.Y + 42), HersheyFonts.HersheySimplex, 1.0, Scalar.Black, 2);
-
-    private sealed class Paths(string data) : IModulePathService
-    {
-        public string GetDataDirectory(string moduleId) => Path.Combine(data, moduleId);
-        public string GetModuleRoot(string moduleId) => throw new NotSupportedException();
-        public string GetSoftwareDirectory(string moduleId) => throw new NotSupportedException();
-        public string GetSourceDirectory(string moduleId) => throw new NotSupportedException();
-        public string GetDocumentsDirectory(string moduleId) => throw new NotSupportedException();
-        public string GetBackupDirectory(string moduleId) => throw new NotSupportedException();
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => throw new NotSupportedException();
-    }
-
-    private sealed class Notifications : INotificationService
-    {
-        public event EventHandler<NotificationMessage>? NotificationRaised;
-        public IReadOnlyList<NotificationMessage> History => [];
-        public int UnreadCount => 0;
-        public void Show(string message, NotificationLevel level = NotificationLevel.Information) { }
-        public void MarkAllRead() { }
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-    }
-
-    private sealed class Dialogs : IDialogService
-    {
-        public List<string> Errors { get; } = [];
-        public void Information(string title, string message) { }
-        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => true;
-        public void Error(string title, string message, string? details = null) => Errors.Add($"{title}: {message}");
-    }
 }

@@ -11,15 +11,11 @@ namespace TalriVel.Tests.BudgetMenu;
 public sealed class BudgetMenuTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "budget-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly Notifications _notifications = new();
     private readonly ServiceProvider _provider;
 
     public BudgetMenuTests()
     {
-        var services = new ServiceCollection();
-        services.AddSingleton<IModulePathService>(new Paths(_root));
-        services.AddSingleton<INotificationService>(_notifications);
-        services.AddSingleton<IDialogService, Dialogs>();
+        var services = new ServiceCollection().AddTestShell(_root);
         new BudgetMenuModule().RegisterServices(services);
         _provider = services.BuildServiceProvider();
     }
@@ -28,10 +24,11 @@ public sealed class BudgetMenuTests : IDisposable
     {
         _provider.Dispose();
         SqliteConnection.ClearAllPools();
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        TestShell.Delete(_root);
     }
 
     private IBudgetMenuService Service => _provider.GetRequiredService<IBudgetMenuService>();
+    private IModulePathService Paths => _provider.GetRequiredService<IModulePathService>();
 
     private async Task<BudgetMenuViewModel> NewViewModelAsync()
     {
@@ -290,9 +287,9 @@ public sealed class BudgetMenuTests : IDisposable
 
         await viewModel.BackupCommand.ExecuteAsync(null);
 
-        var backup = Assert.Single(Directory.GetFiles(Path.Combine(_root, "backup", "BudgetMenu")));
+        var backup = Assert.Single(Directory.GetFiles(Paths.GetBackupDirectory("BudgetMenu")));
         Assert.StartsWith("budget-menu-manual-", Path.GetFileName(backup));
-        Assert.Contains(_notifications.Shown, message => message.Contains(backup));
+        Assert.Contains(_provider.GetRequiredService<INotificationService>().History, notice => notice.Message.Contains(backup));
     }
 
     [Fact]
@@ -301,7 +298,7 @@ public sealed class BudgetMenuTests : IDisposable
         var viewModel = await NewViewModelAsync();
         Write(viewModel, "红烧肉");
         await viewModel.SavePlanCommand.ExecuteAsync(null);
-        var database = Path.Combine(_root, "data", "BudgetMenu", "budget-menu.db");
+        var database = Path.Combine(Paths.GetDataDirectory("BudgetMenu"), "budget-menu.db");
         await using (var connection = new SqliteConnection($"Data Source={database};Pooling=False"))
         {
             await connection.OpenAsync();
@@ -310,39 +307,10 @@ public sealed class BudgetMenuTests : IDisposable
             await command.ExecuteNonQueryAsync();
         }
 
-        var meal = (await new BudgetMenuService(new Paths(_root)).GetTeamsAsync()).Single().Days.Single().Meals.Single();
+        var meal = (await new BudgetMenuService(Paths).GetTeamsAsync()).Single().Days.Single().Meals.Single();
 
         Assert.Equal(("后厨", 3), (meal.EscortLocation, meal.EscortGuestCount));
         Assert.Equal("红烧肉\n\n\n司陪：后厨--3人带☆的菜", meal.MenuText);
-        Assert.Single(Directory.GetFiles(Path.Combine(_root, "backup", "BudgetMenu"), "budget-menu-migration-v11-*.db"));
-    }
-
-    private sealed class Paths(string root) : IModulePathService
-    {
-        public string GetModuleRoot(string moduleId) => Path.Combine(root, moduleId);
-        public string GetSoftwareDirectory(string moduleId) => Path.Combine(root, "software", moduleId);
-        public string GetSourceDirectory(string moduleId) => Path.Combine(root, "source", moduleId);
-        public string GetDataDirectory(string moduleId) => Path.Combine(root, "data", moduleId);
-        public string GetDocumentsDirectory(string moduleId) => Path.Combine(root, "documents", moduleId);
-        public string GetBackupDirectory(string moduleId) => Path.Combine(root, "backup", moduleId);
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => throw new NotSupportedException();
-    }
-
-    private sealed class Notifications : INotificationService
-    {
-        public List<string> Shown { get; } = [];
-        public event EventHandler<NotificationMessage>? NotificationRaised;
-        public IReadOnlyList<NotificationMessage> History => [];
-        public int UnreadCount => 0;
-        public void Show(string message, NotificationLevel level = NotificationLevel.Information) => Shown.Add(message);
-        public void MarkAllRead() { }
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-    }
-
-    private sealed class Dialogs : IDialogService
-    {
-        public void Information(string title, string message) { }
-        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => true;
-        public void Error(string title, string message, string? details = null) { }
+        Assert.Single(Directory.GetFiles(Paths.GetBackupDirectory("BudgetMenu"), "budget-menu-migration-v11-*.db"));
     }
 }

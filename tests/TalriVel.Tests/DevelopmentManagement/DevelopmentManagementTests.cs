@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using Microsoft.Extensions.DependencyInjection;
 using TalriVel.Core;
-using TalriVel.Core.Models;
 using TalriVel.Module.DevelopmentManagement.Models;
 using TalriVel.Module.DevelopmentManagement.Module;
 using TalriVel.Module.DevelopmentManagement.Services;
@@ -13,25 +12,25 @@ public sealed class DevelopmentManagementTests : IDisposable
 {
     private const string Requirements = "需求基线.md";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "dm-" + Guid.NewGuid().ToString("N"));
-    private readonly Fakes _fakes = new();
     private readonly ServiceProvider _provider;
+    private readonly RecordingDialogs _dialogs;
+    private readonly TestFolderPicker _picker;
 
     public DevelopmentManagementTests()
     {
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(_root);
         new DevelopmentManagementModule().RegisterServices(services);
         // The module's own service takes fixed D:\ roots; the constructor with roots points it at a temp folder.
-        services.AddSingleton<IDevelopmentDocumentService>(new DevelopmentDocumentService(Path.Combine(_root, "dev"), Path.Combine(_root, "legacy"), _fakes))
-            .AddSingleton<IAiModelService>(new AiModelService(Path.Combine(_root, "models")))
-            .AddSingleton<INotificationService>(_fakes).AddSingleton<IDialogService>(_fakes)
-            .AddSingleton<IFolderPickerService>(_fakes).AddSingleton<IAppLogger>(_fakes);
+        services.AddSingleton<IDevelopmentDocumentService>(sp => new DevelopmentDocumentService(Path.Combine(_root, "dev"), Path.Combine(_root, "legacy"), sp.GetRequiredService<IAppLogger>()));
         _provider = services.BuildServiceProvider();
+        _dialogs = _provider.GetRequiredService<RecordingDialogs>();
+        _picker = _provider.GetRequiredService<TestFolderPicker>();
     }
 
     public void Dispose()
     {
         _provider.Dispose();
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        TestShell.Delete(_root);
     }
 
     private async Task<DevelopmentManagementViewModel> CreateAsync(string name = "测试项目")
@@ -63,7 +62,7 @@ public sealed class DevelopmentManagementTests : IDisposable
     public async Task CreatingAProjectWritesItsFourDocumentsAndSelectsIt()
     {
         var vm = await CreateAsync();
-        Assert.Empty(_fakes.Errors);
+        Assert.Empty(_dialogs.Errors);
         Assert.Equal("测试项目", vm.SelectedProject!.Name);
         Assert.All(new[] { Requirements, "版本记录.md", "未来规划.md", "开发规范.md" }, x => Assert.True(File.Exists(PathOf(vm, x))));
         Assert.All(vm.Documents, x => Assert.True(x.Exists));
@@ -137,7 +136,7 @@ public sealed class DevelopmentManagementTests : IDisposable
         Assert.Equal(1, vm.SelectedProject!.PendingRuleCount);
 
         await vm.ArchiveLatestChangesCommand.ExecuteAsync(null);
-        Assert.Empty(_fakes.Errors);
+        Assert.Empty(_dialogs.Errors);
         var saved = File.ReadAllText(PathOf(vm, Requirements));
         Assert.Contains("- 旧规则", Section(saved, "已确认规则"));
         Assert.Contains("- 菜单打印显示价格", Section(saved, "已确认规则"));
@@ -152,7 +151,7 @@ public sealed class DevelopmentManagementTests : IDisposable
         var vm = await CreateAsync();
         var before = File.ReadAllText(PathOf(vm, Requirements));
         await vm.ArchiveLatestChangesCommand.ExecuteAsync(null);
-        Assert.Contains("最新更改规则为空。", _fakes.Errors);
+        Assert.Contains("最新更改规则为空。", _dialogs.Errors.Select(x => x.Message));
         Assert.Equal(before, File.ReadAllText(PathOf(vm, Requirements)));
     }
 
@@ -171,16 +170,16 @@ public sealed class DevelopmentManagementTests : IDisposable
     public async Task ExportWritesAZipAndImportPreviewsThenAppendsMarkdown()
     {
         var vm = await CreateAsync();
-        _fakes.Folder = Path.Combine(_root, "out");
+        _picker.Folder = Path.Combine(_root, "out");
         await vm.ExportProjectCommand.ExecuteAsync(null);
-        using (var zip = ZipFile.OpenRead(Path.Combine(_fakes.Folder, "测试项目_开发资料.zip")))
+        using (var zip = ZipFile.OpenRead(Path.Combine(_picker.Folder, "测试项目_开发资料.zip")))
             Assert.Contains(zip.Entries, x => x.FullName == Requirements);
 
         var source = Directory.CreateDirectory(Path.Combine(_root, "导入项目")).FullName;
         File.WriteAllText(Path.Combine(source, "旧需求基线.md"), "- 导入的规则");
         File.WriteAllText(Path.Combine(source, "版本说明.txt"), "v1");
         File.WriteAllBytes(Path.Combine(source, "shot.png"), [1]);
-        _fakes.Folder = source;
+        _picker.Folder = source;
         await vm.ScanImportCommand.ExecuteAsync(null);
         var preview = vm.ImportPreview!;
         Assert.Equal((1, 1, 1, 1), (preview.MarkdownCount, preview.DocumentCount, preview.VersionReportCount, preview.ImageCount));
@@ -214,7 +213,7 @@ public sealed class DevelopmentManagementTests : IDisposable
         await vm.ScanMigrationCommand.ExecuteAsync(null);
         Assert.Equal(1, vm.MigrationPreview!.CopyCount);
         await vm.ExecuteMigrationCommand.ExecuteAsync(null);
-        Assert.Empty(_fakes.Errors);
+        Assert.Empty(_dialogs.Errors);
         Assert.Equal("旧资料", File.ReadAllText(Path.Combine(_root, "dev", "本地媒体管理器", "说明.md")));
 
         await vm.ScanMigrationCommand.ExecuteAsync(null);
@@ -287,7 +286,7 @@ public sealed class DevelopmentManagementTests : IDisposable
 
         vm.RequirementText = " ";
         await vm.AnalyzeRequirementCommand.ExecuteAsync(null);
-        Assert.Contains("需求内容不能为空。", _fakes.Errors);
+        Assert.Contains("需求内容不能为空。", _dialogs.Errors.Select(x => x.Message));
     }
 
     [Fact]
@@ -307,33 +306,14 @@ public sealed class DevelopmentManagementTests : IDisposable
         var vm = await CreateAsync();
         vm.RequirementText = "增加数据库字段";
         await vm.ExportReportCommand.ExecuteAsync(null);
-        Assert.Contains("请先生成分析报告。", _fakes.Errors);
+        Assert.Contains("请先生成分析报告。", _dialogs.Errors.Select(x => x.Message));
 
         await vm.GenerateReportCommand.ExecuteAsync(null);
         Assert.StartsWith("# 测试项目 开发分析报告", vm.ReportMarkdown);
         Assert.Contains("涉及数据结构变化", vm.ReportMarkdown);
-        _fakes.Folder = Path.Combine(_root, "reports");
+        _picker.Folder = Path.Combine(_root, "reports");
         await vm.ExportReportCommand.ExecuteAsync(null);
-        var file = Assert.Single(Directory.GetFiles(_fakes.Folder, "测试项目_AI分析报告_*.md"));
+        var file = Assert.Single(Directory.GetFiles(_picker.Folder, "测试项目_AI分析报告_*.md"));
         Assert.Equal(vm.ReportMarkdown, File.ReadAllText(file));
-    }
-
-    private sealed class Fakes : INotificationService, IDialogService, IFolderPickerService, IAppLogger
-    {
-        public List<string> Errors { get; } = [];
-        public string Folder { get; set; } = string.Empty;
-        public event EventHandler<NotificationMessage>? NotificationRaised;
-        public IReadOnlyList<NotificationMessage> History => [];
-        public int UnreadCount => 0;
-        public void Show(string message, NotificationLevel level = NotificationLevel.Information) { }
-        public void MarkAllRead() { }
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-        public void Information(string title, string message) { }
-        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => true;
-        public void Error(string title, string message, string? details = null) => Errors.Add(message);
-        public string PickFolder(string title) => Folder;
-        public void Log(AppLogLevel level, string module, string operation, string message, Exception? exception = null) { }
-        public IReadOnlyList<AppLogEntry> ReadRecent(DateOnly? date = null, AppLogLevel? level = null, string? module = null, string? keyword = null, int skip = 0, int take = 100) => [];
-        public void CleanupExpiredLogs() { }
     }
 }

@@ -13,16 +13,14 @@ namespace TalriVel.Tests.MenuAssistant;
 /// </summary>
 internal sealed class MenuStoreFixture : IDisposable
 {
-    public string Root { get; } = Path.Combine(Path.GetTempPath(), "menu-data-" + Guid.NewGuid().ToString("N"));
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "menu-data-" + Guid.NewGuid().ToString("N"));
     private readonly ServiceProvider _provider;
     public IMenuAssistantService Store { get; }
+    public IModulePathService Paths => _provider.GetRequiredService<IModulePathService>();
 
     public MenuStoreFixture()
     {
-        var services = new ServiceCollection();
-        services.AddSingleton<IModulePathService>(new TempPaths(Root));
-        services.AddSingleton<ILogService, NullLog>();
-        services.AddSingleton<IAppLogger>(provider => provider.GetRequiredService<ILogService>());
+        var services = new ServiceCollection().AddTestShell(_root);
         new MenuAssistantModule().RegisterServices(services);
         _provider = services.BuildServiceProvider();
         Store = _provider.GetRequiredService<IMenuAssistantService>();
@@ -31,27 +29,7 @@ internal sealed class MenuStoreFixture : IDisposable
     public void Dispose()
     {
         _provider.Dispose();
-        if (Directory.Exists(Root)) Directory.Delete(Root, true);
-    }
-
-    private sealed class TempPaths(string root) : IModulePathService
-    {
-        public string GetModuleRoot(string moduleId) => Path.Combine(root, moduleId);
-        public string GetSoftwareDirectory(string moduleId) => Path.Combine(root, moduleId, "Software");
-        public string GetSourceDirectory(string moduleId) => Path.Combine(root, moduleId, "Source");
-        public string GetDataDirectory(string moduleId) => Path.Combine(root, moduleId, "Data");
-        public string GetDocumentsDirectory(string moduleId) => Path.Combine(root, moduleId, "Documents");
-        public string GetBackupDirectory(string moduleId) => Path.Combine(root, moduleId, "Backup");
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => new(moduleId, true, []);
-    }
-
-    private sealed class NullLog : ILogService
-    {
-        public void Information(string message) { }
-        public void Error(string message, Exception exception) { }
-        public void Log(AppLogLevel level, string module, string operation, string message, Exception? exception = null) { }
-        public IReadOnlyList<AppLogEntry> ReadRecent(DateOnly? date = null, AppLogLevel? level = null, string? module = null, string? keyword = null, int skip = 0, int take = 100) => [];
-        public void CleanupExpiredLogs() { }
+        TestShell.Delete(_root);
     }
 }
 
@@ -284,7 +262,7 @@ public class DataStoreTests
         await fixture.Store.SaveMenuAsync(Menu("备份", DateTime.Today, 8, null, "鱼"));
         await fixture.Store.BackupAsync();
 
-        var backup = Assert.Single(Directory.GetFiles(Path.Combine(fixture.Root, "MenuAssistant", "Backup"), "menu-assistant-*.db"));
-        Assert.Equal(new FileInfo(Path.Combine(fixture.Root, "MenuAssistant", "Data", "menu-assistant.db")).Length, new FileInfo(backup).Length);
+        var backup = Assert.Single(Directory.GetFiles(fixture.Paths.GetBackupDirectory("MenuAssistant"), "menu-assistant-*.db"));
+        Assert.Equal(new FileInfo(Path.Combine(fixture.Paths.GetDataDirectory("MenuAssistant"), "menu-assistant.db")).Length, new FileInfo(backup).Length);
     }
 }

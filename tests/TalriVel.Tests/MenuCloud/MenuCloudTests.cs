@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using TalriVel.Core;
 using TalriVel.Module.MenuAssistant.Models;
 using TalriVel.Module.MenuAssistant.Module;
 using TalriVel.Module.MenuAssistant.Services;
@@ -69,7 +68,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.Empty(await _a.Store.GetMenusAsync(false));
-        var tombstone = Assert.Single(await new MenuApiClient(new NullLog()).GetMenusForSyncAsync(_address));
+        var tombstone = Assert.Single(await _a.Api.GetMenusForSyncAsync(_address));
         Assert.True(tombstone.IsDeleted);
         Assert.Equal(2, tombstone.MenuVersion);
     }
@@ -190,7 +189,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
         await server.StartAsync();
         await _a.Sync.SaveSettingsAsync(MenuDataSourceMode.Cloud, server.Urls.Single());
         Assert.True((await _a.Sync.SynchronizeAsync()).IsSuccess);
-        Assert.Equal(menu.Id, Assert.Single(await new MenuApiClient(new NullLog()).GetMenusForSyncAsync(server.Urls.Single())).ClientId);
+        Assert.Equal(menu.Id, Assert.Single(await _a.Api.GetMenusForSyncAsync(server.Urls.Single())).ClientId);
         Assert.Equal(0, (await _a.Sync.GetSyncDashboardAsync()).PendingCount);
         await server.StopAsync();
     }
@@ -232,10 +231,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
 
         private Device()
         {
-            var services = new ServiceCollection();
-            services.AddSingleton<IModulePathService>(new TempPaths(_root));
-            services.AddSingleton<ILogService, NullLog>();
-            services.AddSingleton<IAppLogger>(provider => provider.GetRequiredService<ILogService>());
+            var services = new ServiceCollection().AddTestShell(_root);
             new MenuAssistantModule().RegisterServices(services);
             _provider = services.BuildServiceProvider();
         }
@@ -243,6 +239,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
         public MenuDataSourceService Sync => _provider.GetRequiredService<MenuDataSourceService>();
         public IMenuAssistantService Store => _provider.GetRequiredService<IMenuAssistantService>();
         public IEntityRealtimeClient Realtime => _provider.GetRequiredService<IEntityRealtimeClient>();
+        public IMenuApiClient Api => _provider.GetRequiredService<IMenuApiClient>();
 
         public static async Task<Device> StartAsync(string deviceId, string address)
         {
@@ -257,27 +254,7 @@ public sealed class MenuCloudTests : IAsyncLifetime
         {
             // The realtime client is only IAsyncDisposable.
             await _provider.DisposeAsync();
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
+            TestShell.Delete(_root);
         }
-    }
-
-    private sealed class TempPaths(string root) : IModulePathService
-    {
-        public string GetModuleRoot(string moduleId) => Path.Combine(root, moduleId);
-        public string GetSoftwareDirectory(string moduleId) => Path.Combine(root, moduleId, "Software");
-        public string GetSourceDirectory(string moduleId) => Path.Combine(root, moduleId, "Source");
-        public string GetDataDirectory(string moduleId) => Path.Combine(root, moduleId, "Data");
-        public string GetDocumentsDirectory(string moduleId) => Path.Combine(root, moduleId, "Documents");
-        public string GetBackupDirectory(string moduleId) => Path.Combine(root, moduleId, "Backup");
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => new(moduleId, true, []);
-    }
-
-    private sealed class NullLog : ILogService
-    {
-        public void Information(string message) { }
-        public void Error(string message, Exception exception) { }
-        public void Log(AppLogLevel level, string module, string operation, string message, Exception? exception = null) { }
-        public IReadOnlyList<AppLogEntry> ReadRecent(DateOnly? date = null, AppLogLevel? level = null, string? module = null, string? keyword = null, int skip = 0, int take = 100) => [];
-        public void CleanupExpiredLogs() { }
     }
 }

@@ -11,25 +11,23 @@ public sealed class RenameCleanerTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rc-" + Guid.NewGuid().ToString("N"));
     private readonly string _folder;
-    private readonly Fakes _fakes;
     private readonly ServiceProvider _provider;
+    private readonly RecordingDialogs _dialogs;
 
     public RenameCleanerTests()
     {
         _folder = Directory.CreateDirectory(Path.Combine(_root, "files")).FullName;
-        _fakes = new Fakes(_root) { Folder = _folder };
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(_root);
         new RenameCleanerModule().RegisterServices(services);
-        services.AddSingleton<IModulePathService>(_fakes).AddSingleton<ILogService>(_fakes)
-            .AddSingleton<IFolderPickerService>(_fakes).AddSingleton<INotificationService>(_fakes)
-            .AddSingleton<IDialogService>(_fakes);
         _provider = services.BuildServiceProvider();
+        _provider.GetRequiredService<TestFolderPicker>().Folder = _folder;
+        _dialogs = _provider.GetRequiredService<RecordingDialogs>();
     }
 
     public void Dispose()
     {
         _provider.Dispose();
-        Directory.Delete(_root, true);
+        TestShell.Delete(_root);
     }
 
     private string Touch(string name)
@@ -76,7 +74,7 @@ public sealed class RenameCleanerTests : IDisposable
     [Fact]
     public async Task LegacyRulesFileIsCopiedOnFirstLoad()
     {
-        var software = Directory.CreateDirectory(Path.Combine(_root, "software")).FullName;
+        var software = Directory.CreateDirectory(_provider.GetRequiredService<IModulePathService>().GetSoftwareDirectory("RenameCleaner")).FullName;
         File.WriteAllLines(Path.Combine(software, "remove_chars.txt"), ["# header", "", "suffix:-x", "regex:\\d+"]);
         var state = await _provider.GetRequiredService<IRenameCleanerService>().LoadAsync();
         Assert.Equal(["suffix:-x", "regex:\\d+"], state.Rules);
@@ -118,7 +116,7 @@ public sealed class RenameCleanerTests : IDisposable
         var run = Assert.Single(vm.History);
         Assert.Equal(new RenameBackupItem(Path.Combine(_folder, "[AD]Show.mkv"), Path.Combine(_folder, "Show.mkv")), Assert.Single(run.Items));
         Assert.True(vm.HasBackup);
-        Assert.Empty(_fakes.Errors);
+        Assert.Empty(_dialogs.Errors);
     }
 
     [Fact]
@@ -133,7 +131,7 @@ public sealed class RenameCleanerTests : IDisposable
 
         await vm.UndoCommand.ExecuteAsync(null);
         Assert.Equal(["[AD]a.txt", "[AD]b.txt"], Directory.GetFiles(_folder).Select(Path.GetFileName).Order());
-        Assert.Empty(_fakes.Errors);
+        Assert.Empty(_dialogs.Errors);
     }
 
     [Fact]
@@ -145,7 +143,8 @@ public sealed class RenameCleanerTests : IDisposable
         Touch("a.txt");
         await vm.ExecuteCommand.ExecuteAsync(null);
 
-        Assert.Contains("目标文件已存在", Assert.Single(_fakes.Errors));
+        var error = Assert.Single(_dialogs.Errors);
+        Assert.Contains("目标文件已存在", error.Message + error.Details);
         Assert.Empty(vm.History);
         Assert.Equal("a.txt", File.ReadAllText(Path.Combine(_folder, "a.txt")));
     }
@@ -194,11 +193,11 @@ public sealed class RenameCleanerTests : IDisposable
         vm.ConflictStrategy = RenameConflictStrategy.ConfirmOverwrite;
         await vm.ScanCommand.ExecuteAsync(null);
 
-        _fakes.ConfirmResult = false;
+        _dialogs.ConfirmResult = false;
         await vm.ExecuteCommand.ExecuteAsync(null);
         Assert.Equal(2, Directory.GetFiles(_folder).Length);
 
-        _fakes.ConfirmResult = true;
+        _dialogs.ConfirmResult = true;
         await vm.ExecuteCommand.ExecuteAsync(null);
         Assert.Equal("[AD]a.txt", File.ReadAllText(Assert.Single(Directory.GetFiles(_folder))));
     }
@@ -268,37 +267,8 @@ public sealed class RenameCleanerTests : IDisposable
         File.Delete(Path.Combine(_folder, "a.txt"));
         await vm.DeleteFileCommand.ExecuteAsync(vm.PreviewItems[0]);
 
-        Assert.Equal("文件不存在或已被移除", Assert.Single(_fakes.Errors));
+        var error = Assert.Single(_dialogs.Errors);
+        Assert.Equal("文件不存在或已被移除", error.Message + error.Details);
         Assert.Single(vm.PreviewItems);
-    }
-
-    private sealed class Fakes(string root) : IModulePathService, ILogService, IFolderPickerService, INotificationService, IDialogService
-    {
-        public string Folder = string.Empty;
-        public bool ConfirmResult = true;
-        public List<string> Errors { get; } = [];
-
-        public string GetModuleRoot(string moduleId) => root;
-        public string GetSoftwareDirectory(string moduleId) => Path.Combine(root, "software");
-        public string GetSourceDirectory(string moduleId) => root;
-        public string GetDataDirectory(string moduleId) => Path.Combine(root, "data");
-        public string GetDocumentsDirectory(string moduleId) => root;
-        public string GetBackupDirectory(string moduleId) => root;
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => throw new NotSupportedException();
-        public void Information(string message) { }
-        public void Error(string message, Exception exception) { }
-        public void Log(AppLogLevel level, string module, string operation, string message, Exception? exception = null) { }
-        public IReadOnlyList<AppLogEntry> ReadRecent(DateOnly? date = null, AppLogLevel? level = null, string? module = null, string? keyword = null, int skip = 0, int take = 100) => [];
-        public void CleanupExpiredLogs() { }
-        public string PickFolder(string title) => Folder;
-        public event EventHandler<NotificationMessage>? NotificationRaised;
-        public void Show(string message, NotificationLevel level = NotificationLevel.Information) { }
-        public IReadOnlyList<NotificationMessage> History => [];
-        public int UnreadCount => 0;
-        public void MarkAllRead() { }
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-        public void Information(string title, string message) { }
-        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => ConfirmResult;
-        public void Error(string title, string message, string? details = null) => Errors.Add(message + details);
     }
 }

@@ -15,26 +15,8 @@ public sealed class ShellTests : IDisposable
     public void Dispose()
     {
         // Navigation saves settings and usage without awaiting: a save may still be writing here.
-        try
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-            if (Directory.Exists(_root + "-moved")) Directory.Delete(_root + "-moved", true);
-        }
-        catch (IOException) { }
-    }
-
-    private sealed class FakeDialogs : IDialogService
-    {
-        public List<string> Errors { get; } = [];
-        public void Information(string title, string message) { }
-        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => true;
-        public void Error(string title, string message, string? details = null) => Errors.Add(title);
-    }
-
-    private sealed class FakePicker : IFolderPickerService
-    {
-        public string Folder { get; set; } = "";
-        public string PickFolder(string title) => Folder;
+        TestShell.Delete(_root);
+        TestShell.Delete(_root + "-moved");
     }
 
     /// <summary>NavigationService without its WPF part (the DataTemplate for the module's view).</summary>
@@ -61,12 +43,14 @@ public sealed class ShellTests : IDisposable
         public void RegisterServices(IServiceCollection services) { }
     }
 
-    private AppSettingsService NewSettings() => new(Path.Combine(_root, "settings", "settings.json")) { DataStorageDirectory = _root };
+    private AppSettingsService NewSettings() => TestShell.Settings(_root);
+
+    private static AppSettingsService SettingsOf(ServiceProvider provider) => (AppSettingsService)provider.GetRequiredService<IAppSettingsService>();
 
     /// <summary>The container as App.OnStartup builds it, on a temp data root.</summary>
-    private ServiceProvider BuildShell(AppSettingsService settings)
+    private ServiceProvider BuildShell()
     {
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(_root);
         var catalog = new ModuleCatalog();
         foreach (var module in new IToolModule[] { new HomeModule(), new DemoModule(), new EarlyTool(), new SettingsModule() })
         {
@@ -75,15 +59,7 @@ public sealed class ShellTests : IDisposable
         }
 
         services.AddSingleton<IModuleCatalog>(catalog);
-        services.AddSingleton<IAppSettingsService>(settings);
-        services.AddSingleton<IAppPathService, AppPathService>();
-        services.AddSingleton<IAppLogger, AppLogger>();
-        services.AddSingleton<NotificationService>();
-        services.AddSingleton<INotificationService>(provider => provider.GetRequiredService<NotificationService>());
-        services.AddSingleton<IModulePathService, ModulePathService>();
         services.AddSingleton<INavigationService, HeadlessNavigationService>();
-        services.AddSingleton<IDialogService, DialogService>();
-        services.AddSingleton<IFolderPickerService, FolderPickerService>();
         services.AddSingleton<IModuleUsageService, ModuleUsageService>();
         services.AddSingleton<IThemeService, ThemeService>();
         return services.BuildServiceProvider();
@@ -92,8 +68,8 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public async Task Navigation_ResolvesModuleViewModel_AndRecordsUsageAndLastModule()
     {
-        var settings = NewSettings();
-        using var provider = BuildShell(settings);
+        using var provider = BuildShell();
+        var settings = SettingsOf(provider);
         var navigation = provider.GetRequiredService<INavigationService>();
         var raised = 0;
         navigation.CurrentViewChanged += (_, _) => raised++;
@@ -131,7 +107,7 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public void Home_ListsToolsInSortOrder_AndFollowsUsage()
     {
-        using var provider = BuildShell(NewSettings());
+        using var provider = BuildShell();
         var navigation = provider.GetRequiredService<INavigationService>();
         navigation.Navigate("Home");
         var home = Assert.IsType<HomeViewModel>(navigation.CurrentViewModel);
@@ -147,7 +123,7 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public void ModulePaths_AreSeparatePerModule_AndMissingFolderIsReported()
     {
-        using var provider = BuildShell(NewSettings());
+        using var provider = BuildShell();
         var paths = provider.GetRequiredService<IModulePathService>();
 
         Assert.NotEqual(paths.GetDataDirectory("A"), paths.GetDataDirectory("B"));
@@ -187,7 +163,7 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public void Notifications_DropRepeatWithinFiveSeconds_AndKeepTwenty()
     {
-        using var provider = BuildShell(NewSettings());
+        using var provider = BuildShell();
         var notifications = provider.GetRequiredService<INotificationService>();
         var raised = 0;
         notifications.NotificationRaised += (_, _) => raised++;
@@ -208,8 +184,8 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public async Task SettingsPage_SavesToggle_AndFiltersLogs()
     {
-        var settings = NewSettings();
-        using var provider = BuildShell(settings);
+        using var provider = BuildShell();
+        var settings = SettingsOf(provider);
         var logger = provider.GetRequiredService<IAppLogger>();
         logger.Log(AppLogLevel.Information, "App", "Start", "启动完成");
         logger.Log(AppLogLevel.Error, "DemoModule", "Load", "读取失败");
@@ -245,18 +221,18 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public async Task SettingsPage_MovesDataFolder_WithoutOverwriting_AndRefusesASubfolder()
     {
-        var settings = NewSettings();
-        using var provider = BuildShell(settings);
+        using var provider = BuildShell();
+        var settings = SettingsOf(provider);
         var target = _root + "-moved";
         Directory.CreateDirectory(Path.Combine(target, "软件中心"));
         File.WriteAllText(Path.Combine(target, "软件中心", "a.txt"), "target");
         Directory.CreateDirectory(Path.Combine(_root, "软件中心"));
         File.WriteAllText(Path.Combine(_root, "软件中心", "a.txt"), "source");
         File.WriteAllText(Path.Combine(_root, "软件中心", "b.txt"), "source");
-        var dialogs = new FakeDialogs();
-        var picker = new FakePicker { Folder = target };
-        var page = new SettingsViewModel(provider.GetRequiredService<INotificationService>(), settings, provider.GetRequiredService<IThemeService>(),
-            provider.GetRequiredService<IAppLogger>(), provider.GetRequiredService<IAppPathService>(), dialogs, picker, provider.GetRequiredService<IModuleCatalog>());
+        var dialogs = provider.GetRequiredService<RecordingDialogs>();
+        var picker = provider.GetRequiredService<TestFolderPicker>();
+        picker.Folder = target;
+        var page = provider.GetRequiredService<SettingsViewModel>();
 
         await page.ChooseDataStorageDirectoryCommand.ExecuteAsync(null);
 
@@ -266,7 +242,7 @@ public sealed class ShellTests : IDisposable
 
         picker.Folder = Path.Combine(target, "inner");
         await page.ChooseDataStorageDirectoryCommand.ExecuteAsync(null);
-        Assert.Equal(["无法选择该位置"], dialogs.Errors);
+        Assert.Equal(["无法选择该位置"], dialogs.Errors.Select(x => x.Title));
         Assert.Equal(target, settings.DataStorageDirectory);
     }
 

@@ -10,13 +10,13 @@ public sealed class StartTests : IDisposable
 
     public void Dispose()
     {
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        TestShell.Delete(_root);
     }
 
     /// <summary>App.OnStartup's module list and registrations, with the shell services that run without WPF.</summary>
     private (ServiceProvider Provider, IToolModule[] Modules) BuildAppContainer()
     {
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(_root);
         var modules = new IToolModule[]
         {
             new Module.Home.Module.HomeModule(), new Module.RenameCleaner.Module.RenameCleanerModule(),
@@ -33,20 +33,10 @@ public sealed class StartTests : IDisposable
         }
         new Module.BudgetMenu.Module.BudgetMenuModule().RegisterServices(services);
         services.AddSingleton<IModuleCatalog>(catalog);
-        services.AddSingleton<IAppSettingsService>(new AppSettingsService(Path.Combine(_root, "settings.json")) { DataStorageDirectory = _root });
-        services.AddSingleton<IAppPathService, AppPathService>();
-        services.AddSingleton<IAppLogger, AppLogger>();
-        services.AddSingleton<ILogService>(provider => (AppLogger)provider.GetRequiredService<IAppLogger>());
-        services.AddSingleton<NotificationService>();
-        services.AddSingleton<INotificationService>(provider => provider.GetRequiredService<NotificationService>());
-        services.AddSingleton<IModulePathService, ModulePathService>();
         services.AddSingleton<INavigationService, NavigationService>();
-        services.AddSingleton<IDialogService, DialogService>();
-        services.AddSingleton<IFolderPickerService, FolderPickerService>();
         services.AddSingleton<IWindowDisplayService, WindowDisplayService>();
         services.AddSingleton<IModuleUsageService, ModuleUsageService>();
         services.AddSingleton<IThemeService, ThemeService>();
-        services.AddSingleton<TalriVel.Core.Models.IAiModelService>(new TalriVel.Core.Models.AiModelService(Path.Combine(_root, "models")));
         return (services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true }), modules);
     }
 

@@ -19,7 +19,6 @@ public sealed class SystemToolsTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "st-" + Guid.NewGuid().ToString("N"));
     private readonly string _install;
-    private readonly Fakes _fakes;
     private readonly ServiceProvider _provider;
     private readonly List<int> _pids = [];
 
@@ -27,11 +26,8 @@ public sealed class SystemToolsTests : IDisposable
     {
         _install = Directory.CreateDirectory(Path.Combine(_root, "install")).FullName;
         WriteWorker(Path.Combine(_install, "tvworker"));
-        _fakes = new Fakes(_root);
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(_root);
         new SystemToolsModule().RegisterServices(services);
-        services.AddSingleton<IModulePathService>(_fakes).AddSingleton<IAppLogger>(_fakes)
-            .AddSingleton<INotificationService>(_fakes).AddSingleton<IDialogService>(_fakes);
         _provider = services.BuildServiceProvider();
     }
 
@@ -42,8 +38,11 @@ public sealed class SystemToolsTests : IDisposable
             try { using var process = Process.GetProcessById(pid); process.Kill(); process.WaitForExit(); }
             catch (ArgumentException) { }
         }
+        var dialogs = _provider.GetRequiredService<RecordingDialogs>();
         _provider.Dispose();
-        Directory.Delete(_root, true);
+        TestShell.Delete(_root);
+        // No job here should reach an error dialog.
+        Assert.Empty(dialogs.Errors);
     }
 
     /// <summary>
@@ -103,7 +102,7 @@ public sealed class SystemToolsTests : IDisposable
         Assert.Empty(await registry.LoadAsync());
         var vm = await OpenAsync(Entry("worker"), Entry("gone", "missing"));
 
-        Assert.Equal(Path.Combine(_root, "data", "software-registry.json"), vm.ConfigurationPath);
+        Assert.Equal(Path.Combine(_provider.GetRequiredService<IModulePathService>().GetDataDirectory("SystemTools"), "software-registry.json"), vm.ConfigurationPath);
         Assert.True(File.Exists(vm.ConfigurationPath));
         var worker = Row(vm, "worker");
         Assert.Equal(("已停止", "--", true, false), (worker.StateText, worker.ProcessIdText, worker.CanStart, worker.CanStop));
@@ -165,7 +164,7 @@ public sealed class SystemToolsTests : IDisposable
 
         await vm.RestartCommand.ExecuteAsync(vm.Items[0]);
         Assert.Equal("该软件不允许在运行管理中重启。", vm.Items[0].ErrorMessage);
-        Assert.Equal(NotificationLevel.Error, _fakes.LastLevel);
+        Assert.Equal(NotificationLevel.Error, _provider.GetRequiredService<INotificationService>().History[0].Level);
     }
 
     [Fact]
@@ -193,43 +192,11 @@ public sealed class SystemToolsTests : IDisposable
         var inBase = Entry("base", "install/tvworker");
         inBase.InstallPath = string.Empty;
         await registry.SaveAsync([relative, inBase]);
-        var service = new SoftwareRuntimeService(registry, new RuntimeProcessController(), _fakes, _root);
+        var service = new SoftwareRuntimeService(registry, new RuntimeProcessController(), _provider.GetRequiredService<IAppLogger>(), _root);
 
         var rows = await service.RefreshAsync();
         Assert.All(rows, x => Assert.Equal(SoftwareRuntimeState.Stopped, x.State));
         Assert.Equal(_install, rows.Single(x => x.Registration.Name == "worker").ResolvedInstallPath);
         Assert.Equal(_root, rows.Single(x => x.Registration.Name == "base").ResolvedInstallPath);
-    }
-
-    private sealed class Fakes(string root) : IModulePathService, IAppLogger, INotificationService, IDialogService
-    {
-        private readonly List<AppLogEntry> _entries = [];
-        public NotificationLevel? LastLevel { get; private set; }
-
-        public string GetModuleRoot(string moduleId) => root;
-        public string GetSoftwareDirectory(string moduleId) => root;
-        public string GetSourceDirectory(string moduleId) => root;
-        public string GetDataDirectory(string moduleId) => Path.Combine(root, "data");
-        public string GetDocumentsDirectory(string moduleId) => root;
-        public string GetBackupDirectory(string moduleId) => root;
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => throw new NotSupportedException();
-        public void Log(AppLogLevel level, string module, string operation, string message, Exception? exception = null)
-        {
-            lock (_entries) _entries.Insert(0, new AppLogEntry(DateTimeOffset.Now, level, module, operation, message, exception?.Message));
-        }
-        public IReadOnlyList<AppLogEntry> ReadRecent(DateOnly? date = null, AppLogLevel? level = null, string? module = null, string? keyword = null, int skip = 0, int take = 100)
-        {
-            lock (_entries) return _entries.Where(x => module is null || x.Module == module).Skip(skip).Take(take).ToList();
-        }
-        public void CleanupExpiredLogs() { }
-        public event EventHandler<NotificationMessage>? NotificationRaised { add { } remove { } }
-        public void Show(string message, NotificationLevel level = NotificationLevel.Information) => LastLevel = level;
-        public IReadOnlyList<NotificationMessage> History => [];
-        public int UnreadCount => 0;
-        public void MarkAllRead() { }
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-        public void Information(string title, string message) { }
-        public bool Confirm(string title, string message, bool isDangerous = false, string? details = null) => true;
-        public void Error(string title, string message, string? details = null) => throw new Xunit.Sdk.XunitException(message);
     }
 }

@@ -19,7 +19,6 @@ public sealed class UpdateCenterTests : IAsyncLifetime
 {
     private const string Notes = "界面更清爽\n## 新增功能\n- 历史筛选\n## 修复问题\n- 解决启动慢\n## 注意事项\n- 请先关闭其他窗口";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "uc-" + Guid.NewGuid().ToString("N"));
-    private readonly Fakes _fakes = new();
     private WebApplication _server = null!;
     private ServiceProvider _provider = null!;
     private string PackagesFolder => Path.Combine(_root, "server");
@@ -28,7 +27,6 @@ public sealed class UpdateCenterTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _fakes.Root = _root;
         var content = Directory.CreateDirectory(Path.Combine(_root, "release")).FullName;
         Directory.CreateDirectory(Path.Combine(content, "Data"));
         File.WriteAllText(Path.Combine(content, "a.txt"), "new");
@@ -44,22 +42,21 @@ public sealed class UpdateCenterTests : IAsyncLifetime
         _server = UpdateServerApp.Build(["--urls", "http://127.0.0.1:0", "--packages", PackagesFolder, "--Logging:LogLevel:Default=Warning"]);
         await _server.StartAsync();
 
-        var services = new ServiceCollection();
+        var services = new ServiceCollection().AddTestShell(_root);
         new UpdateCenterModule().RegisterServices(services);
-        services.AddSingleton<IModulePathService>(_fakes).AddSingleton<IAppLogger>(_fakes)
-            .AddSingleton<INotificationService>(_fakes).AddSingleton<IApplicationVersionProvider>(_fakes)
-            .AddSingleton<IUpdatePackageService>(sp => new UpdatePackageService(_fakes, new HttpClient(), Path.Combine(_root, "staging")))
-            .AddSingleton<IUpdateHistoryService>(sp => new UpdateHistoryService(_fakes, _fakes, Path.Combine(_root, "results")))
+        services.AddSingleton<IApplicationVersionProvider, FixedVersion>()
+            .AddSingleton<IUpdatePackageService>(sp => new UpdatePackageService(sp.GetRequiredService<IAppLogger>(), new HttpClient(), Path.Combine(_root, "staging")))
+            .AddSingleton<IUpdateHistoryService>(sp => new UpdateHistoryService(sp.GetRequiredService<IModulePathService>(), sp.GetRequiredService<IAppLogger>(), Path.Combine(_root, "results")))
             .AddSingleton<IUpdateInstallerLauncher>(sp => new EngineLauncher(sp.GetRequiredService<IUpdateHistoryService>(), Target));
         _provider = services.BuildServiceProvider();
-        await new UpdateCenterSettingsService(_fakes).SaveAsync(new UpdateCenterSettings { ApiAddress = _server.Urls.Single() });
+        await _provider.GetRequiredService<IUpdateCenterSettingsService>().SaveAsync(new UpdateCenterSettings { ApiAddress = _server.Urls.Single() });
     }
 
     public async Task DisposeAsync()
     {
         await _provider.DisposeAsync();
         await _server.DisposeAsync();
-        Directory.Delete(_root, true);
+        TestShell.Delete(_root);
     }
 
     private async Task<UpdateCenterViewModel> OpenAsync()
@@ -237,25 +234,8 @@ public sealed class UpdateCenterTests : IAsyncLifetime
         }
     }
 
-    private sealed class Fakes : IModulePathService, IAppLogger, INotificationService, IApplicationVersionProvider
+    private sealed class FixedVersion : IApplicationVersionProvider
     {
-        public string Root { get; set; } = "";
         public string CurrentVersion => "1.4.0";
-        public string GetDataDirectory(string moduleId) => Path.Combine(Root, "data", moduleId);
-        public string GetModuleRoot(string moduleId) => Root;
-        public string GetSoftwareDirectory(string moduleId) => Root;
-        public string GetSourceDirectory(string moduleId) => Root;
-        public string GetDocumentsDirectory(string moduleId) => Root;
-        public string GetBackupDirectory(string moduleId) => Root;
-        public ModuleIntegrityResult CheckIntegrity(string moduleId) => throw new NotSupportedException();
-        public void Log(AppLogLevel level, string module, string operation, string message, Exception? exception = null) { }
-        public IReadOnlyList<AppLogEntry> ReadRecent(DateOnly? date = null, AppLogLevel? level = null, string? module = null, string? keyword = null, int skip = 0, int take = 100) => [];
-        public void CleanupExpiredLogs() { }
-        public event EventHandler<NotificationMessage>? NotificationRaised;
-        public void Show(string message, NotificationLevel level = NotificationLevel.Information) { }
-        public IReadOnlyList<NotificationMessage> History => [];
-        public int UnreadCount => 0;
-        public void MarkAllRead() { }
-        public Task ClearHistoryAsync() => Task.CompletedTask;
     }
 }
