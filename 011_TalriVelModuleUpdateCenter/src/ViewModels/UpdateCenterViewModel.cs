@@ -55,7 +55,6 @@ public sealed partial class UpdateCenterViewModel(
     private async Task LoadAsync()
     {
         ApiAddress = (await settings.LoadAsync()).ApiAddress;
-        await history.ConsumeUpdaterResultsAsync();
         await RefreshHistoryAsync();
         await RefreshStagedPackagesAsync();
     }
@@ -157,9 +156,13 @@ public sealed partial class UpdateCenterViewModel(
         ApplicationExitRequested?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// DorriVia writes its result after the restarted program has opened this page, so each refresh reads it first.
+    /// </summary>
     [RelayCommand]
     private async Task RefreshHistoryAsync()
     {
+        await history.ConsumeUpdaterResultsAsync();
         _allHistory.Clear();
         _allHistory.AddRange(await history.LoadAsync());
         ApplyHistoryFilter();

@@ -169,10 +169,13 @@ public sealed class UpdateCenterTests : IAsyncLifetime
     {
         var results = Directory.CreateDirectory(Path.Combine(_root, "results")).FullName;
         var now = DateTimeOffset.Now;
-        WriteResult(results, new UpdateResult("a", now, "1.9.0", "2.0.1", 12, "b.zip", true, "安装完成", null!));
         WriteResult(results, new UpdateResult("b", now.AddDays(-40), "1.8.0", "1.9.0", 0, "b.zip", false, "安装失败", "更新包 SHA256 校验失败。"));
-
         var vm = await OpenAsync();
+        Assert.Equal(["失败"], vm.History.Select(x => x.StatusText));
+
+        // DorriVia writes its result only after the restarted program has opened the page.
+        WriteResult(results, new UpdateResult("a", now, "1.9.0", "2.0.1", 12, "b.zip", true, "安装完成", null!));
+        await vm.RefreshHistoryCommand.ExecuteAsync(null);
 
         Assert.Empty(Directory.EnumerateFiles(results));
         Assert.Equal(["成功", "失败"], vm.History.Select(x => x.StatusText));
