@@ -113,7 +113,7 @@ public sealed class AttendanceCellLearningSampleService : IAttendanceCellLearnin
         var corrections = confirmed.Sum(sample => sample.CorrectionCount);
         // Each sample counts at least one confirmation, so the denominator is never zero.
         var successRate = confirmed.Length == 0 ? 0 : 1 - (corrections / (double)confirmed.Sum(sample => Math.Max(1, sample.ConfirmationCount)));
-        var confirmedRate = successRate;
+        var confirmedRate = all.Length == 0 ? 0 : confirmed.Length / (double)all.Length;
         // A sample counts as reliable when it has at least 3 confirmations and an error score
         // below 0.15.
         var reliable = confirmed.Count(sample => sample.ConfirmationCount >= 3 && sample.ErrorScore < 0.15);
