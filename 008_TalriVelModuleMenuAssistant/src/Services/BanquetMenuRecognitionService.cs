@@ -99,6 +99,7 @@ public static class BanquetMenuRecognitionService
         !string.IsNullOrWhiteSpace(text)
         && !Regex.IsMatch(text, @"^(合计|总计|说明|备注|制单|审核|上菜时间|厅号|桌号|页\s*\d+|\d+)$")
         && !Regex.IsMatch(text, @"^\d+(\.\d+)?\s*(元|圆)$")
+        && !IsCostOrTimeValue(text)
         && !IsHeader(text, out _);
 
     private static BanquetMenuCandidate Parse(string sheetName, int row, int column, string title, string features, List<MenuDish> dishes, int endRow)
