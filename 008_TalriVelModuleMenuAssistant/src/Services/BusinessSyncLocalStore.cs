@@ -210,5 +210,6 @@ public sealed class BusinessSyncLocalStore : IWorkspaceSyncContributor
         // An unreadable payload makes the item skipped instead of failing the whole read.
         try { return Read<RecycleBinSyncItem>(item.Payload).Kind == RecycleBinItemKind.Menu; }
         catch (InvalidDataException) { return false; }
+        catch (JsonException) { return false; }
     }
 }
