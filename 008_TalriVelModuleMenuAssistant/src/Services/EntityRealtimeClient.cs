@@ -338,6 +338,11 @@ public sealed class EntityRealtimeClient : IEntityRealtimeClient, IAsyncDisposab
         finally
         {
             Interlocked.Exchange(ref _reconnectLoopRunning, 0);
+            // A connection that replaced this one while the loop was running gets its own loop.
+            var current = _connection;
+            if (_enabled && current is not null && !ReferenceEquals(current, connection) &&
+                current.State != HubConnectionState.Connected)
+                _ = ReconnectUntilConnectedAsync(current);
         }
     }
 
