@@ -166,9 +166,9 @@ public sealed partial class MenuAssistantService(IModulePathService paths, ILogS
                     var guests = meal.GuestCount > 0 ? meal.GuestCount : menu.GuestCount;
                     var amount = meal.TotalPrice ?? menu.PricePerPerson;
                     // In per-person mode the amount is already a unit price. Otherwise it is
-                    // divided by guests, for example 2000 / 25 = 80. With no guests or no amount
+                    // divided by guests, for example 2000 / 25 = 80. With no guests or no meal total
                     // it falls back to the menu's PricePerPerson.
-                    var unit = menu.PriceMode == PriceMode.PerPerson ? amount : guests > 0 && amount.HasValue ? amount.Value / guests : menu.PricePerPerson;
+                    var unit = menu.PriceMode == PriceMode.PerPerson ? amount : guests > 0 && meal.TotalPrice.HasValue ? meal.TotalPrice.Value / guests : menu.PricePerPerson;
                     // The label prefers TeamName, then CustomerName, then Location. UseDate is
                     // non-null here because IsReminderDate rejects null.
                     reminders.Add(new(menu.Id, $"{menu.Name} · 第{meal.MealIndex}/{menu.MealCount}餐 {meal.MealPeriod}", meal.UseDate!.Value, !string.IsNullOrWhiteSpace(menu.TeamName) ? menu.TeamName : string.IsNullOrWhiteSpace(menu.CustomerName) ? menu.Location : menu.CustomerName, guests, unit, (meal.UseDate.Value.Date - date.Date).Days));
