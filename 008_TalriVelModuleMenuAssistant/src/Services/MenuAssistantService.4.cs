@@ -165,9 +165,9 @@ public sealed partial class MenuAssistantService : IMenuAssistantService
         cmd.CommandText = "SELECT SettingValue FROM MenuSettings WHERE SettingKey=$key";
         cmd.Parameters.AddWithValue("$key", key);
         var value = await cmd.ExecuteScalarAsync();
-        // A missing key makes ExecuteScalar return null, and Convert.ToString turns that into
-        // null. Callers therefore get null rather than an empty string.
-        return Convert.ToString(value);
+        // A missing key makes ExecuteScalar return null, which is passed on as null. Callers
+        // therefore get null rather than an empty string.
+        return value is null ? null : Convert.ToString(value);
     }
 
     public async Task SetModuleSettingAsync(string key, string value)
