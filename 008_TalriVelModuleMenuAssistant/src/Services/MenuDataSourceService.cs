@@ -813,6 +813,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
         try
         {
             EnsureCloudConfigured();
+            var syncStartedAt = DateTime.Now;
             // Taken before anything is written locally. RestoreCloudChangesIfNeededAsync rolls
             // back to this point when a run fails after applying cloud data.
             syncBackupPath = await _local.CreateSyncBackupAsync();
@@ -964,7 +965,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
             downloaded += business.Downloaded;
             added += business.Added;
             updated += business.Updated;
-            LastSyncAt = DateTime.Now;
+            LastSyncAt = syncStartedAt;
             var conflictCount = _syncConflicts.Count(conflict => conflict.Resolution == MenuSyncConflictResolution.Pending)
                 + _businessSyncConflicts.Count(conflict => conflict.Resolution == MenuSyncConflictResolution.Pending);
             SyncStatus = conflictCount == 0 ? "已同步" : $"发现 {conflictCount} 条冲突";
@@ -1171,9 +1172,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
                 // is not counted as applied.
                 conflict.Resolution = MenuSyncConflictResolution.UseCloud;
             }
-            LastSyncAt = DateTime.Now;
             SyncStatus = "已同步";
-            await _local.SetModuleSettingAsync(LastSyncSettingKey, LastSyncAt.Value.ToString("O"));
             await PersistSyncMetadataAsync();
             _logger.Log(AppLogLevel.Information, "MenuAssistant", "MenuSync", $"已批量采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。");
             return new MenuSyncResult(true, 0, applied, 0, $"已采用云端版本：菜单 {menuConflicts.Count} 条，业务资料 {businessConflicts.Count} 条。", AddedCount: applied, UpdatedCount: 0);
