@@ -34,7 +34,7 @@ public static partial class MenuFilterParser
 
 public static class MenuImportParsingService
 {
-    private static readonly Regex Number = new(@"[-+]?\d{1,3}(?:,\d{3})*(?:\.\d+)?|[-+]?\d+(?:\.\d+)?", RegexOptions.Compiled);
+    private static readonly Regex Number = new(@"[-+]?\d{1,3}(?:,\d{3})*(?:\.\d+)?(?!\d)|[-+]?\d+(?:\.\d+)?", RegexOptions.Compiled);
 
     public static bool TryParseGuestCount(string? value, out int guests)
     {
