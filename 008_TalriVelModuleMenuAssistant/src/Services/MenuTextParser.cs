@@ -95,9 +95,10 @@ public static partial class MenuTextParser
             MatchDecimal(Amount(), headerText),
             isPerPerson);
 
-        // The room is taken, in order, from a leading 3+ digit number, a labelled 包厢/包间/餐厅 field,
-        // a name ending in a room suffix, and finally the first non-metadata header line.
-        var room = Match(HeaderNumber(), headerText);
+        // The room is taken, in order, from a leading 3+ digit number on the first header line that is
+        // not an amount, date, count or meal line, a labelled 包厢/包间/餐厅 field, a name ending in a
+        // room suffix, and finally the first non-metadata header line.
+        var room = Match(HeaderNumber(), header.FirstOrDefault(line => !IsNonRoomMetadataLine(line)) ?? string.Empty);
         if (string.IsNullOrWhiteSpace(room))
         {
             room = LabeledRoom().Match(headerText).Groups[1].Value.Trim();
@@ -254,7 +255,7 @@ public static partial class MenuTextParser
     /// <summary>
     /// Accepts 月, dot, slash or hyphen separators, for example "5月12日" or "5/12".
     /// </summary>
-    [GeneratedRegex(@"(\d{1,2})\s*(?:月|[./-])\s*(\d{1,2})(?:日)?")]
+    [GeneratedRegex(@"(?<!\d)(\d{1,2})\s*(?:月|[./-])\s*(\d{1,2})(?!\d)(?!\s*元)(?:日)?")]
     private static partial Regex DatePattern();
 
     [GeneratedRegex(@"^\s*[\d,]+(?:\.\d+)?\s*元(?:\s*/\s*位)?\s*$")]
