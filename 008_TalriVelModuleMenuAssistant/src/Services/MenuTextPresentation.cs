@@ -465,10 +465,13 @@ public static class MenuTextPresentation
 
         var isPerPerson = raw.Contains("元/位", StringComparison.Ordinal);
         var guestCount = menu.GuestCount > 0 ? menu.GuestCount : guests ?? 0;
-        var total = menu.TotalPrice ?? parsedTotal;
-        // When "元/位" appears and there is no stored per-person price, it is derived from the
-        // total: 1,200元 for 12 guests gives 100 per person.
-        var perPerson = menu.PricePerPerson ?? (isPerPerson && total is not null && guestCount > 0
+        var parsedPerPerson = TryDecimal(first, @"([\d,]+(?:\.\d+)?)\s*元/位");
+        var total = menu.TotalPrice ?? (parsedPerPerson is null
+            ? parsedTotal
+            : guestCount > 0 ? parsedPerPerson * guestCount : null);
+        // When "元/位" appears and there is no stored or first-line per-person price, it is derived
+        // from the total: 1,200元 for 12 guests gives 100 per person.
+        var perPerson = menu.PricePerPerson ?? parsedPerPerson ?? (isPerPerson && total is not null && guestCount > 0
             ? total.Value / guestCount
             : null);
 
