@@ -54,9 +54,9 @@ public sealed class WordMenuImportService
                     foreach (var cell in row.Elements().Where(x => x.Name.LocalName == "tc"))
                     {
                         var text = ExtractText(cell);
-                        if (!string.IsNullOrWhiteSpace(text))
+                        foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                         {
-                            pages[^1].Add(text);
+                            pages[^1].Add(line);
                         }
                     }
                 }
@@ -376,9 +376,14 @@ public sealed class WordMenuImportService
 
     private static string ExtractText(XElement element)
     {
-        return string.Concat(element.Descendants()
-                .Where(x => x.Name.LocalName == "t")
-                .Select(x => x.Value))
+        return string.Join('\n', element.Descendants()
+                .Where(p => p.Name.LocalName == "p" &&
+                            p.Ancestors().TakeWhile(a => a != element).All(a => a.Name.LocalName != "p"))
+                .Select(p => string.Concat(p.Descendants()
+                        .Where(x => x.Name.LocalName == "t")
+                        .Select(x => x.Value))
+                    .Trim())
+                .Where(line => line.Length > 0))
             .Trim();
     }
 
