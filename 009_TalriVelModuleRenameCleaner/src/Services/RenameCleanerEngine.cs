@@ -96,13 +96,14 @@ public sealed class RenameCleanerEngine
                 var targetPath = Path.Combine(Path.GetDirectoryName(path)!, target);
                 // The short-circuit means planned.Add runs only when nothing exists on disk. It
                 // records the name so a later file cannot claim the same target, ignoring case.
-                if (File.Exists(targetPath) || Directory.Exists(targetPath) || !planned.Add(Path.GetFullPath(targetPath)))
+                var sameFile = string.Equals(Path.GetFullPath(targetPath), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase);
+                if ((!sameFile && (File.Exists(targetPath) || Directory.Exists(targetPath))) || !planned.Add(Path.GetFullPath(targetPath)))
                 {
                     if (options.ConflictStrategy == RenameConflictStrategy.AppendNumber)
                     {
-                        // This builds "stem (n)ext" from the cleaned stem, starting at n = 1 and
+                        // This builds "stem (n)ext" from the templated stem, starting at n = 1 and
                         // skipping names taken on disk or already planned.
-                        target = FindAvailableName(Path.GetDirectoryName(path)!, clean, extension, planned);
+                        target = FindAvailableName(Path.GetDirectoryName(path)!, target[..^extension.Length], extension, planned);
                         targetPath = Path.Combine(Path.GetDirectoryName(path)!, target);
                         planned.Add(Path.GetFullPath(targetPath));
                         status = "可重命名";
@@ -169,7 +170,7 @@ public sealed class RenameCleanerEngine
             var option = options.IncludeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             // C# forbids yield inside a try with a catch, so only starting the enumeration is
             // guarded and the yielding happens outside the try.
-            try { files = Directory.EnumerateFiles(folder, "*", option); }
+            try { files = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = option == SearchOption.AllDirectories, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch (UnauthorizedAccessException) { continue; }
 
             foreach (var file in files)
