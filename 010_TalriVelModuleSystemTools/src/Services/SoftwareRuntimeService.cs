@@ -94,7 +94,7 @@ public sealed class SoftwareRuntimeService(
         if (!registration.AllowManagement) return LogFailure(registration, "重启", "该软件不允许在运行管理中重启。", Detect(registration));
         var stopped = await StopAsync(registration, cancellationToken);
         // Only a failed stop aborts; a stop that found nothing running still goes on to start.
-        if (stopped.State == SoftwareRuntimeState.Abnormal) return stopped;
+        if (stopped.State == SoftwareRuntimeState.Abnormal && stopped.ProcessId is not null) return stopped;
         var started = await StartAsync(registration, cancellationToken);
         // A successful restart logs three entries: stop, start and restart.
         if (started.State == SoftwareRuntimeState.Running) LogSuccess(registration, "重启", "重启成功");
