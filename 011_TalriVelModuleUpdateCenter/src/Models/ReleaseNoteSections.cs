@@ -31,10 +31,11 @@ public sealed record ReleaseNoteSections(
                 continue;
             }
 
-            // Any line containing a keyword switches the section and is dropped, not only a marked
-            // heading. Keywords are checked in order, so a line matching both new and fix goes to
-            // new.
-            var heading = line.TrimStart('#', ' ', '[', '【').TrimEnd(']', '】', ':', '：').Trim();
+            // Any line other than a bullet entry that contains a keyword switches the section and is
+            // dropped, not only a marked heading. Keywords are checked in order, so a line matching
+            // both new and fix goes to new.
+            var isBullet = line[0] is '-' or '•' || (line[0] == '*' && !line.StartsWith("**", System.StringComparison.Ordinal));
+            var heading = isBullet ? string.Empty : line.TrimStart('#', ' ', '[', '【').TrimEnd(']', '】', ':', '：').Trim();
             if (heading.Contains("新增", System.StringComparison.OrdinalIgnoreCase) || heading.Contains("功能", System.StringComparison.OrdinalIgnoreCase))
             {
                 current = "new";
