@@ -173,14 +173,22 @@ public sealed class UpdaterEngine
             return;
         }
 
-        using var zip = ZipFile.Open(backupPath, ZipArchiveMode.Create);
-        foreach (var file in Directory.EnumerateFiles(targetDirectory, "*", SearchOption.AllDirectories))
+        var partialPath = backupPath + ".partial";
+        if (File.Exists(partialPath))
         {
-            // Entry names are relative to the install root. TryRollback looks them up again after
-            // separator normalization.
-            var entryName = Path.GetRelativePath(targetDirectory, file);
-            zip.CreateEntryFromFile(file, entryName, CompressionLevel.Fastest);
+            File.Delete(partialPath);
         }
+        using (var zip = ZipFile.Open(partialPath, ZipArchiveMode.Create))
+        {
+            foreach (var file in Directory.EnumerateFiles(targetDirectory, "*", SearchOption.AllDirectories))
+            {
+                // Entry names are relative to the install root. TryRollback looks them up again
+                // after separator normalization.
+                var entryName = Path.GetRelativePath(targetDirectory, file);
+                zip.CreateEntryFromFile(file, entryName, CompressionLevel.Fastest);
+            }
+        }
+        File.Move(partialPath, backupPath);
     }
 
     private static string ExtractSafely(string packagePath, string targetDirectory)
@@ -388,7 +396,14 @@ public sealed class UpdaterEngine
         {
             if (!file.Equals(currentBackup, StringComparison.OrdinalIgnoreCase))
             {
-                File.Delete(file);
+                try
+                {
+                    File.Delete(file);
+                }
+                catch
+                {
+                    // 旧备份清理失败不影响安装结果。
+                }
             }
         }
     }
