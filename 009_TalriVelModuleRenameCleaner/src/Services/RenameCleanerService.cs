@@ -117,7 +117,9 @@ public sealed class RenameCleanerService : IRenameCleanerService
             var destination = Path.Combine(item.Directory, item.NewName);
             try
             {
-                if (File.Exists(destination) || Directory.Exists(destination))
+                // A change of letter case only finds the source itself on a case-insensitive disk.
+                var sameFile = string.Equals(Path.GetFullPath(destination), Path.GetFullPath(item.Source), StringComparison.OrdinalIgnoreCase);
+                if (!sameFile && (File.Exists(destination) || Directory.Exists(destination)))
                 {
                     if (strategy != RenameConflictStrategy.ConfirmOverwrite)
                     {
@@ -214,9 +216,11 @@ public sealed class RenameCleanerService : IRenameCleanerService
             try
             {
                 // Restores only when the new name still exists and the old name is free, so no
-                // existing entry is overwritten.
+                // existing entry is overwritten. After a change of letter case only, the old name is the
+                // same entry.
+                var sameFile = string.Equals(Path.GetFullPath(item.New), Path.GetFullPath(item.Old), StringComparison.OrdinalIgnoreCase);
                 if ((!File.Exists(item.New) && !Directory.Exists(item.New)) ||
-                    File.Exists(item.Old) || Directory.Exists(item.Old))
+                    (!sameFile && (File.Exists(item.Old) || Directory.Exists(item.Old))))
                 {
                     throw new IOException("当前文件状态不允许恢复");
                 }
