@@ -110,7 +110,7 @@ public static class BanquetMenuRecognitionService
         var tables = MatchInt(title, @"(?:\d+\s*[-~至]\s*)?(\d+)\s*桌");
         var guests = MatchInt(title, @"(\d+)\s*(人|位)");
         var amountMatch = Regex.Match(title, @"(\d+(\.\d+)?)\s*(元|圆)");
-        var date = Regex.Match(title, @"\d+(月|[./-])\d+(日)?").Value;
+        var date = Regex.Match(title, @"(?<!\d)\d{1,2}(月|[./-])\d{1,2}(?!\d)(?!\s*(元|圆))(日)?").Value;
         var meal = title.Contains("早餐") || title.Contains("早饭") ? "早餐"
             : title.Contains("中餐") || title.Contains("午") ? "中餐"
             : title.Contains("晚餐") || title.Contains("晚饭") || title.Contains("晚上") ? "晚餐"
