@@ -80,6 +80,14 @@ public class DataStoreTests
 
         Assert.Equal((1, 10, 1000m, 2, 2), (summary.TodayMenuCount, summary.TodayGuestCount, summary.TodayAmount, summary.ReminderCount, summary.WeekMenuCount));
         Assert.Equal(new[] { 0, 1 }, reminders.Select(x => x.DaysAhead).OrderBy(x => x));
+
+        // A meal without its own total is reminded at the menu's price per guest as it stands.
+        var team = Menu("团队", null, 10, null, "鱼");
+        team.MealCount = 2;
+        team.PricePerPerson = 100m;
+        team.MealPlans = [new() { MealIndex = 1, MealPeriod = "中餐", UseDate = today, GuestCount = 10 }];
+        await fixture.Store.SaveMenuAsync(team);
+        Assert.Equal(100m, (await fixture.Store.GetRemindersAsync(today, 1)).Single(x => x.MenuId == team.Id).PricePerPerson);
     }
 
     [Fact]

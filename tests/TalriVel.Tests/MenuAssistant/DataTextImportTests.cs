@@ -35,6 +35,10 @@ public class DataTextImportTests
         Assert.Equal((10, 2, 100m, 1000m, true), (parsed.GuestCount!.Value, parsed.TableCount!.Value, parsed.PerPersonAmount!.Value, parsed.Amount!.Value, parsed.IsPerPersonAmount));
         Assert.Equal("晚餐", MenuMealPeriod.Normalize(parsed.MealPeriod));
         Assert.Equal(new[] { "清蒸鲈鱼", "红烧肉" }, parsed.Dishes.Select(x => x.DishName));
+
+        // A large guest count is not the room, and a price before the date is not the date.
+        var priced = MenuTextParser.Parse("120位\n888厅 12.50元 3月6日晚餐\n清蒸鲈鱼", new DateTime(2026, 1, 1));
+        Assert.Equal(("888", new DateTime(2026, 3, 6)), (priced.MenuNumber, priced.UseDate));
     }
 
     [Fact]
@@ -64,6 +68,9 @@ public class DataTextImportTests
         // A menu with only a dish list keeps its first dish.
         var listOnly = Menu("888", new DateTime(2026, 3, 5), "晚餐", "清蒸鲈鱼", "红烧肉");
         Assert.EndsWith("清蒸鲈鱼\n红烧肉", MenuTextPresentation.BuildDisplayText(listOnly).Replace("\r", string.Empty));
+        // A price per seat on the first line stays the price per guest.
+        var perSeat = new MenuRecord { RawMenuText = "888 10位 100元/位\n清蒸鲈鱼\n红烧肉" };
+        Assert.Contains("10位  100元/位", MenuTextPresentation.BuildDisplayText(perSeat));
     }
 
     [Fact]
@@ -75,13 +82,15 @@ public class DataTextImportTests
             using (var workbook = new XLWorkbook())
             {
                 var list = workbook.AddWorksheet("菜品");
-                string[][] rows = [["菜名", "分类", "数量", "备注"], ["清蒸鲈鱼", "热菜", "2", "少盐"], ["红烧肉", "热菜", "两份", ""], ["清蒸鲈鱼", "热菜", "1", ""], ["白灼虾", "热菜", "", ""], ["合计", "", "", ""]];
+                string[][] rows = [["菜名", "分类", "数量", "备注"], ["清蒸鲈鱼", "热菜", "2", "少盐"], ["红烧肉", "热菜", "两份", ""], ["清蒸鲈鱼", "热菜", "1", ""], ["白灼虾", "热菜", "", ""], ["合计", "", "", ""], ["老鸭汤", "汤", "1200", ""]];
                 for (var r = 0; r < rows.Length; r++)
                     for (var c = 0; c < rows[r].Length; c++) list.Cell(r + 1, c + 1).Value = rows[r][c];
                 var banquet = workbook.AddWorksheet("宴会");
                 banquet.Cell(1, 1).Value = "888厅 10位 3月5日晚餐 1000元";
                 banquet.Cell(1, 3).Value = "666包厢 8位 3月6日中午";
                 for (var i = 0; i < 3; i++) { banquet.Cell(i + 2, 1).Value = BanquetDishes[i]; banquet.Cell(i + 2, 3).Value = BanquetDishes[i + 3]; }
+                // A serving time under the dishes is not a dish.
+                banquet.Cell(5, 1).Value = "11:30";
                 workbook.SaveAs(file);
             }
 
@@ -91,7 +100,8 @@ public class DataTextImportTests
             var candidates = BanquetMenuRecognitionService.Recognize(sheets.Single(x => x.Name == "宴会"))
                 .Select(x => MenuImportCandidate.From(x, file, "Excel", string.Empty)).ToList();
 
-            Assert.Equal(new[] { ImportRowStatus.Importable, ImportRowStatus.Error, ImportRowStatus.Duplicate, ImportRowStatus.Duplicate }, preview.Rows.Select(x => x.Status));
+            Assert.Equal(new[] { ImportRowStatus.Importable, ImportRowStatus.Error, ImportRowStatus.Duplicate, ImportRowStatus.Duplicate, ImportRowStatus.Importable }, preview.Rows.Select(x => x.Status));
+            Assert.Equal(1200m, preview.Rows[^1].Dish.Quantity);
             Assert.Equal((2m, "少盐"), (preview.Rows[0].Dish.Quantity, preview.Rows[0].Dish.Notes));
             Assert.Equal(new[] { "888", "666" }, candidates.Select(x => x.Room));
             var first = candidates[0];

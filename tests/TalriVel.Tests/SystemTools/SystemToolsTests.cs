@@ -181,6 +181,11 @@ public sealed class SystemToolsTests : IDisposable
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(SoftwareRuntimeState.Abnormal, vm.Items[0].State);
         Assert.NotNull(vm.Items[0].ErrorMessage);
+
+        // Once the program is mended, restart starts it although the failed start is still shown.
+        WriteWorker(broken);
+        await vm.RestartCommand.ExecuteAsync(vm.Items[0]);
+        Assert.Equal(SoftwareRuntimeState.Running, Row(vm, "broken").State);
     }
 
     [Fact]

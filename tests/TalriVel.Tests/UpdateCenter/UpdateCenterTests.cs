@@ -17,7 +17,7 @@ namespace TalriVel.Tests.UpdateCenter;
 /// </summary>
 public sealed class UpdateCenterTests : IAsyncLifetime
 {
-    private const string Notes = "界面更清爽\n## 新增功能\n- 历史筛选\n## 修复问题\n- 解决启动慢\n## 注意事项\n- 请先关闭其他窗口";
+    private const string Notes = "界面更清爽\n## 新增功能\n- 历史筛选\n## 修复问题\n- 解决启动慢\n- 修复打印问题\n## 注意事项\n- 请先关闭其他窗口";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "uc-" + Guid.NewGuid().ToString("N"));
     private WebApplication _server = null!;
     private ServiceProvider _provider = null!;
@@ -95,7 +95,7 @@ public sealed class UpdateCenterTests : IAsyncLifetime
         Assert.True(release.HasUpdate);
         Assert.True(release.IsMandatory);
         Assert.Equal(("1.5.0", "1.2.0", new FileInfo(ReleaseZip).Length), (release.LatestVersion, release.MinimumVersion, release.FileSize));
-        Assert.Equal(("界面更清爽", "历史筛选", "解决启动慢", "请先关闭其他窗口"),
+        Assert.Equal(("界面更清爽", "历史筛选", "解决启动慢" + Environment.NewLine + "修复打印问题", "请先关闭其他窗口"),
             (vm.ReleaseNoteSections!.Summary, vm.ReleaseNoteSections.NewFeatures, vm.ReleaseNoteSections.FixedIssues, vm.ReleaseNoteSections.Notices));
     }
 
