@@ -3,7 +3,7 @@ namespace TalriVel.Module.MenuAssistant.ViewModels;
 public sealed partial class MenuAssistantViewModel
 {
     /// <summary>
-    /// The members SyncUntilCurrentAsync (MenuAssistantViewModel.23.cs) reads: the token that a
+    /// The members SyncUntilCurrentAsync (MenuAssistantViewModel.SyncAndEditableImport.cs) reads: the token that a
     /// newer request cancels, the owning view model and the sync it runs.
     /// </summary>
     private sealed partial class DebounceState(MenuAssistantViewModel owner)

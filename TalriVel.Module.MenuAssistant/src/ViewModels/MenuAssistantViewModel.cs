@@ -219,7 +219,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
     private MenuAssistantNavigationItem? _selectedNavigationItem;
 
     // The property-change hooks below stood only in the checked-in generator output
-    // (TalriVel.Module.MenuAssistant.cs, kept out of the build).
+    // (MenuAssistantViewModel.GeneratedProperties.cs, kept out of the build).
     partial void OnSelectedMultiMealImportTemplateChanged(global::TalriVel.Module.MenuAssistant.ViewModels.MultiMealTemplateOption? value)
     {
         this.MultiMealTemplateChoices.Clear();
