@@ -22,10 +22,9 @@ public static class RenameNameDifference
         // target "ab_x" gives "ab", "_" flagged, then "x".
         while (targetIndex < target.Length)
         {
-            var commonChar = commonIndex < common.Length ? common[commonIndex] : '\0';
             // A character matches greedily against the next common character, so repeated letters
             // may line up differently from the table's path.
-            var isCommon = commonIndex < common.Length && target[targetIndex] == commonChar;
+            var isCommon = commonIndex < common.Length && target[targetIndex] == common[commonIndex];
             var start = targetIndex;
             while (targetIndex < target.Length)
             {
