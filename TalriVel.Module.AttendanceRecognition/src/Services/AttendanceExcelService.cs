@@ -63,17 +63,17 @@ public sealed class AttendanceExcelService : IAttendanceExcelService
         try
         {
             using var workbook = new XLWorkbook(request.OutputPath);
-            var worksheet = GetRange(GetWorksheet(workbook, request.Template.WorksheetName), request.Template.AttendanceRange, "考勤填写区域");
+            var attendance = GetRange(GetWorksheet(workbook, request.Template.WorksheetName), request.Template.AttendanceRange, "考勤填写区域");
             foreach (var input in request.Inputs)
             {
                 // Offsets are checked against the attendance range itself, so a mark can never
                 // land outside the configured area.
-                if (input.RowOffset < 0 || input.RowOffset >= worksheet.RowCount() || input.DayOffset < 0 || input.DayOffset >= worksheet.ColumnCount())
+                if (input.RowOffset < 0 || input.RowOffset >= attendance.RowCount() || input.DayOffset < 0 || input.DayOffset >= attendance.ColumnCount())
                     throw new InvalidDataException("考勤数据超出模板配置区域。");
                 // An empty status is allowed and clears the cell.
                 if (!ValidStatuses.Contains(input.Status))
                     throw new InvalidDataException("不支持的考勤状态：" + input.Status);
-                worksheet.Cell(input.RowOffset + 1, input.DayOffset + 1).Value = input.Status;
+                attendance.Cell(input.RowOffset + 1, input.DayOffset + 1).Value = input.Status;
                 written++;
             }
             workbook.Save();

@@ -89,12 +89,12 @@ public sealed class AttendanceImagePreprocessor : IAttendanceImagePreprocessor
         Cv2.Threshold(gray, mask, 0, 255, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
         Cv2.FindContours(mask, out var contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
         // Only contours covering at least 20% of the image are treated as the sheet outline.
-        var imageArea = source.Width * source.Height * 0.20;
+        var minimumArea = source.Width * source.Height * 0.20;
         foreach (var contour in contours.OrderByDescending(contour => Cv2.ContourArea(contour)))
         {
             // Contours are sorted by area descending, so once one falls below the limit none later
             // can pass.
-            if (Cv2.ContourArea(contour) < imageArea) break;
+            if (Cv2.ContourArea(contour) < minimumArea) break;
             var perimeter = Cv2.ArcLength(contour, true);
             var quadrilateral = Cv2.ApproxPolyDP(contour, perimeter * 0.02, true);
             if (quadrilateral.Length != 4) continue;
