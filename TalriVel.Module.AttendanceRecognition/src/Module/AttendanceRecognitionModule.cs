@@ -9,7 +9,7 @@ using TalriVel.Module.AttendanceRecognition.Views;
 namespace TalriVel.Module.AttendanceRecognition.Module;
 
 /// <summary>
-/// 考勤识别工具模块（ADR-023）。
+/// 考勤识别工具模块。
 /// </summary>
 public sealed class AttendanceRecognitionModule : IToolModule
 {
