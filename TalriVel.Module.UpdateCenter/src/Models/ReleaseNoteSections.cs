@@ -58,13 +58,13 @@ public sealed record ReleaseNoteSections(
             groups[current].Add(line.TrimStart('-', '*', '•', ' '));
         }
 
-        static string join(IReadOnlyCollection<string> values, string fallback)
+        static string Join(IReadOnlyCollection<string> values, string fallback)
             => values.Count == 0 ? fallback : string.Join(System.Environment.NewLine, values);
 
         return new ReleaseNoteSections(
-            join(groups["summary"], "版本更新说明"),
-            join(groups["new"], "未单独列出"),
-            join(groups["fix"], "未单独列出"),
-            join(groups["notice"], "无"));
+            Join(groups["summary"], "版本更新说明"),
+            Join(groups["new"], "未单独列出"),
+            Join(groups["fix"], "未单独列出"),
+            Join(groups["notice"], "无"));
     }
 }
