@@ -50,7 +50,7 @@ public sealed partial class MenuAssistantService(IModulePathService paths, ILogS
         // The dashboard counts only non-template, non-archived menus.
         var menus = await GetMenusAsync(false);
         var current = menus.Where(x => IsDate(x.UseDate, date)).ToList();
-        var week = menus.Count(x => isweek(x.UseDate));
+        var week = menus.Count(x => IsInWeek(x.UseDate));
         var month = menus.Count(x => x.UseDate?.Month == date.Month && x.UseDate?.Year == date.Year);
         // This is the most frequent per-person price. GroupBy keeps first-seen order and
         // OrderByDescending is stable, so a tie goes to the price of the most recently updated
@@ -69,7 +69,7 @@ public sealed partial class MenuAssistantService(IModulePathService paths, ILogS
         static bool IsDate(DateTime? value, DateTime day) => value?.Date == day.Date;
         // This counts a rolling seven days from `date` through `date`+6 inclusive, not a calendar
         // week. Menus with no date are never counted.
-        bool isweek(DateTime? value) => value.HasValue && (value.Value.Date - date.Date).TotalDays is >= 0 and <= 6;
+        bool IsInWeek(DateTime? value) => value.HasValue && (value.Value.Date - date.Date).TotalDays is >= 0 and <= 6;
     }
 
     public async Task<IReadOnlyList<MenuRecord>> GetMenusAsync(bool templates, MenuType? type = null)

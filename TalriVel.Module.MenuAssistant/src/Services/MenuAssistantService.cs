@@ -13,10 +13,10 @@ namespace TalriVel.Module.MenuAssistant.Services
     {
         public async Task<IReadOnlyList<ReminderSyncItem>> GetCustomRemindersAsync()
         {
-            var handled = (await GetWorkspaceSyncItemsAsync()).Where(i => i.Category == "reminders" && !i.IsDeleted);
+            var reminderItems = (await GetWorkspaceSyncItemsAsync()).Where(i => i.Category == "reminders" && !i.IsDeleted);
             // Payloads that deserialize to null are dropped rather than failing the list.
             // Reminders are sorted by ReminderDate.
-            return handled.Select(i => JsonSerializer.Deserialize<ReminderSyncItem>(i.Payload)).Where(i => i is not null).Cast<ReminderSyncItem>().OrderBy(i => i.ReminderDate).ToList();
+            return reminderItems.Select(i => JsonSerializer.Deserialize<ReminderSyncItem>(i.Payload)).Where(i => i is not null).Cast<ReminderSyncItem>().OrderBy(i => i.ReminderDate).ToList();
         }
         public Task SaveCustomReminderAsync(ReminderSyncItem reminder)
         {
