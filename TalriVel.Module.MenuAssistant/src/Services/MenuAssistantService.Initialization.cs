@@ -26,7 +26,7 @@ public sealed partial class MenuAssistantService : IMenuAssistantService
             long previousVersion = createdOrEmpty ? 0 : GetDatabaseVersion();
             // Only existing databases below version 132 are copied, before any connection opens or
             // alters the file.
-            if (!createdOrEmpty && previousVersion < 132)
+            if (!createdOrEmpty && previousVersion < CurrentSchemaVersion)
             {
                 string backupDirectory = Path.Combine(DataBackupDirectory);
                 Directory.CreateDirectory(backupDirectory);
@@ -41,7 +41,7 @@ public sealed partial class MenuAssistantService : IMenuAssistantService
             }
             await using var setup = new SqliteConnection(ConnectionString);
             await setup.OpenAsync();
-            (long, long, long)? countsBefore = createdOrEmpty || previousVersion >= 132 ? null : await GetCoreDataCountsAsync(setup);
+            (long, long, long)? countsBefore = createdOrEmpty || previousVersion >= CurrentSchemaVersion ? null : await GetCoreDataCountsAsync(setup);
             await ExecuteAsync(setup, """
 CREATE TABLE IF NOT EXISTS Menus(Id TEXT PRIMARY KEY, Name TEXT NOT NULL, MenuType INTEGER NOT NULL, CustomerName TEXT, Location TEXT, GuestCount INTEGER, PriceMode INTEGER, TotalPrice REAL, PricePerPerson REAL, MealCount INTEGER, UseDate TEXT NULL, UseTime TEXT, Notes TEXT, CreatedAt TEXT, UpdatedAt TEXT, IsTemplate INTEGER, IsArchived INTEGER, IsCompleted INTEGER);
 CREATE TABLE IF NOT EXISTS MenuDishes(Id TEXT PRIMARY KEY, MenuId TEXT NOT NULL, Category TEXT, DishName TEXT, SortOrder INTEGER, Quantity REAL, Unit TEXT, Notes TEXT, Annotation TEXT NOT NULL DEFAULT '');
