@@ -122,8 +122,7 @@ public sealed class BusinessSyncLocalStore : IWorkspaceSyncContributor
                 await local.SetFavoriteAsync(favorite.MenuId, true);
                 break;
             case "recent-actions":
-                var action = Read<MenuRecentAction>(payload);
-                await local.UpsertRecentActionAsync(action);
+                await local.UpsertRecentActionAsync(Read<MenuRecentAction>(payload));
                 break;
             case "workspace-preferences":
                 // Writes the setting and also keeps the raw payload as a sync item stamped with
@@ -193,8 +192,7 @@ public sealed class BusinessSyncLocalStore : IWorkspaceSyncContributor
     /// </summary>
     private static Guid DeterministicId(string value)
     {
-        byte[] hash = MD5.HashData(Encoding.UTF8.GetBytes(value));
-        return new Guid(hash);
+        return new Guid(MD5.HashData(Encoding.UTF8.GetBytes(value)));
     }
 
     /// <summary>

@@ -623,12 +623,11 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
             foreach (var record in await contributor.ReadAllAsync())
                 businessRecords[CreateBusinessKey(record.Category, record.ClientId)] = record;
         var localBusinessRecords = businessRecords.Values.ToList();
-        var localBusinessMap = businessRecords;
         // A known record is pending when its delete flag differs, or when its content hash changed
         // while live. A state with no local record counts only if it is not yet a deletion.
         var pendingBusiness = _businessSyncStates.Count(state => {
             var key = CreateBusinessKey(state.Category, state.ClientId);
-            if (localBusinessMap.TryGetValue(key, out var record))
+            if (businessRecords.TryGetValue(key, out var record))
                 return state.IsDeleted != record.IsDeleted || (!record.IsDeleted && state.PayloadHash != HashPayload(record.Payload));
             return !state.IsDeleted;
         }) + localBusinessRecords.Count(record => FindBusinessState(CreateBusinessKey(record.Category, record.ClientId)) is null);
@@ -1481,7 +1480,7 @@ public sealed class MenuDataSourceService : IMenuAssistantService, IMenuDataSour
         {
             // Reads in pages of 250 until a short page. An exact multiple of 250 costs one extra
             // request that returns an empty page.
-            var page = await _api.GetBusinessSyncRecordsAsync(ApiAddress, updatedAfter is null ? null : updatedAfter.Value, skip, 250, cancellationToken);
+            var page = await _api.GetBusinessSyncRecordsAsync(ApiAddress, updatedAfter, skip, 250, cancellationToken);
             records.AddRange(page);
             if (page.Count < 250)
                 return records;
