@@ -22,9 +22,9 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         {
             // Team groups are matched by record reference rather than by date, so only the menus
             // actually listed under the group's meals get selected.
-            var teamSelectedIds = group.Meals.SelectMany(meal => meal.Menus).ToHashSet();
+            var teamMenus = group.Meals.SelectMany(meal => meal.Menus).ToHashSet();
             foreach (var item in MenuLibraryRecords)
-                item.IsSelected = teamSelectedIds.Contains(item);
+                item.IsSelected = teamMenus.Contains(item);
         }
         else
         {
@@ -252,11 +252,11 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         table.Columns.Add(new System.Windows.Documents.TableColumn { Width = new GridLength(0.38, GridUnitType.Star) });
 
         // The header row and the data rows sit in a single row group.
-        var headerRows = new System.Windows.Documents.TableRowGroup();
-        headerRows.Rows.Add(CreateStatisticsPrintRow("菜名", "数量", "包厢/人数", isHeader: true));
+        var rowGroup = new System.Windows.Documents.TableRowGroup();
+        rowGroup.Rows.Add(CreateStatisticsPrintRow("菜名", "数量", "包厢/人数", isHeader: true));
         foreach (var row in rows)
-            headerRows.Rows.Add(CreateStatisticsPrintRow(row.Name, row.Quantity, row.Source, isHeader: false));
-        table.RowGroups.Add(headerRows);
+            rowGroup.Rows.Add(CreateStatisticsPrintRow(row.Name, row.Quantity, row.Source, isHeader: false));
+        table.RowGroups.Add(rowGroup);
         document.Blocks.Add(table);
         return document;
     }

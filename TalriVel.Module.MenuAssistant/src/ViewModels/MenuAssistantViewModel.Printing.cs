@@ -337,7 +337,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         var mealHeadingIndex = lines.Count >= 3 && Regex.IsMatch(lines[0], @"\d{1,2}月\d{1,2}日") && !string.IsNullOrWhiteSpace(lines[1]) && Regex.IsMatch(lines[2], @"\d+\s*位")
             ? 1
             : -1;
-        var annotationStartIndex = mealHeadingIndex < 0
+        var headerEndIndex = mealHeadingIndex < 0
             ? -1
             : lines.Count > 3 && Regex.IsMatch(lines[3].Trim(), @"^\d+\s*桌$") ? 3 : 2;
         var longestLineWidth = MeasureLongestPrintLine(lines, document.FontFamily, fontSize, mealHeadingIndex);
@@ -352,14 +352,14 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             var isMealHeading = index == mealHeadingIndex || (index == 1 && !string.IsNullOrWhiteSpace(locationHeading) && lineText.Trim() == locationHeading);
             document.Blocks.Add(new Paragraph(string.IsNullOrEmpty(lineText) ? null : new Run(lineText))
             {
-                Margin = index == annotationStartIndex ? new Thickness(horizontalMargin, 0, horizontalMargin, 6) : new Thickness(0),
+                Margin = index == headerEndIndex ? new Thickness(horizontalMargin, 0, horizontalMargin, 6) : new Thickness(0),
                 LineHeight = fontSize * 1.25 * lineSpacing,
                 TextAlignment = TextAlignment.Center,
                 FontWeight = isMealHeading ? FontWeights.Bold : FontWeights.Normal,
                 FontSize = isMealHeading ? fontSize + 2 : fontSize,
-                BorderBrush = index == annotationStartIndex ? Brushes.Gray : null,
-                BorderThickness = index == annotationStartIndex ? new Thickness(0, 0, 0, 1) : new Thickness(0),
-                Padding = index == annotationStartIndex ? new Thickness(0, 0, 0, 6) : new Thickness(0, 0, 0, 0)
+                BorderBrush = index == headerEndIndex ? Brushes.Gray : null,
+                BorderThickness = index == headerEndIndex ? new Thickness(0, 0, 0, 1) : new Thickness(0),
+                Padding = index == headerEndIndex ? new Thickness(0, 0, 0, 6) : new Thickness(0, 0, 0, 0)
             });
         }
 

@@ -159,15 +159,15 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
         return results;
     }
 
-    private static (string Period, string Text, int GuestCount, decimal? MealStandard) ParseMultiMealTemplateMeal(string text, int index, MultiMealTemplateOption template)
+    private static (string PackageTitle, string Text, int GuestCount, decimal? MealStandard) ParseMultiMealTemplateMeal(string text, int index, MultiMealTemplateOption template)
     {
         var lines = (text ?? string.Empty).Replace("\r", string.Empty).Split('\n').ToList();
         // The default label is a letter by index: index 0 gives "A套餐" and 2 gives "C套餐". An
         // explicit label on the first line replaces it and is removed from the text.
-        var period = $"{(char)('A' + index)}套餐";
+        var packageTitle = $"{(char)('A' + index)}套餐";
         if (lines.Count > 0 && Regex.IsMatch(lines[0].Trim(), @"^[A-Z]套餐$", RegexOptions.CultureInvariant))
         {
-            period = lines[0].Trim();
+            packageTitle = lines[0].Trim();
             lines.RemoveAt(0);
         }
 
@@ -187,7 +187,7 @@ public sealed partial class MenuAssistantViewModel : ObservableObject
             }
         }
 
-        return (period, string.Join(Environment.NewLine, lines).Trim(), guestCount, mealStandard);
+        return (packageTitle, string.Join(Environment.NewLine, lines).Trim(), guestCount, mealStandard);
     }
 
     [RelayCommand]
