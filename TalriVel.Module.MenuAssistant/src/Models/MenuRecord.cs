@@ -286,9 +286,7 @@ namespace TalriVel.Module.MenuAssistant.Models
             get
             {
                 // Parsing runs on every read, so this getter costs a full parse of the menu text.
-                var cardText = MenuDisplayText;
-
-                var parsed = MenuTextParser.Parse(cardText);
+                var parsed = MenuTextParser.Parse(MenuDisplayText);
 
                 // True when the parser found any header field in the text, not just dishes.
                 var hasStructuredCardData =

@@ -73,8 +73,7 @@ public static class MenuDuplicateDetectionService
     {
         // The same signature always gives the same Guid, because the 16-byte MD5 digest fills the
         // Guid exactly.
-        var bytes = MD5.HashData(Encoding.UTF8.GetBytes("menu-duplicate-review:" + signature));
-        return new Guid(bytes);
+        return new Guid(MD5.HashData(Encoding.UTF8.GetBytes("menu-duplicate-review:" + signature)));
     }
 
     private static string CreateBusinessKey(MenuRecord menu)

@@ -154,7 +154,7 @@ public sealed class WordMenuImportService
             document.Repaginate();
             // Page count is clamped to at least one so the loop always reads the document once
             // even if Word reports zero.
-            var pageCount = Convert.ToInt32(Math.Max(1, Convert.ToInt32(document.ComputeStatistics(2))));
+            var pageCount = Math.Max(1, Convert.ToInt32(document.ComputeStatistics(2)));
             diagnostic?.Invoke($"使用 Word 分页读取：共 {pageCount} 页");
 
             var candidates = new List<WordMenuCandidate>(pageCount);
