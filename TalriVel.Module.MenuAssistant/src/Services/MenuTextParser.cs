@@ -256,7 +256,7 @@ public static partial class MenuTextParser
     /// Accepts 月, dot, slash or hyphen separators, for example "5月12日" or "5/12".
     /// </summary>
     [GeneratedRegex(@"(?<!\d)(\d{1,2})\s*(?:月|[./-])\s*(\d{1,2})(?!\d)(?!\s*元)(?:日)?")]
-    private static partial Regex DatePattern();
+    internal static partial Regex DatePattern();
 
     [GeneratedRegex(@"^\s*[\d,]+(?:\.\d+)?\s*元(?:\s*/\s*位)?\s*$")]
     private static partial Regex StandaloneAmount();

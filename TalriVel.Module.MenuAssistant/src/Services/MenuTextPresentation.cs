@@ -503,7 +503,7 @@ public static class MenuTextPresentation
 
     private static DateTime? TryDate(string input)
     {
-        var match = Regex.Match(input, @"(?<!\d)(\d{1,2})\s*(?:月|[./-])\s*(\d{1,2})(?!\d)(?!\s*元)");
+        var match = MenuTextParser.DatePattern().Match(input);
         return match.Success &&
             int.TryParse(match.Groups[1].Value, out var month) &&
             int.TryParse(match.Groups[2].Value, out var day) &&
