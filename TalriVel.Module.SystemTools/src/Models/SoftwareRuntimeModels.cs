@@ -89,7 +89,7 @@ public sealed record SoftwareRuntimeSnapshot(
     /// <summary>
     /// 判断是否允许启动。
     /// </summary>
-    public bool CanStart => Registration.AllowManagement && State == SoftwareRuntimeState.Stopped;
+    public bool CanStart => State == SoftwareRuntimeState.Stopped;
 
     /// <summary>
     /// 判断是否允许停止。

@@ -152,7 +152,7 @@ public sealed class SystemToolsTests : IDisposable
     public async Task StopAndRestartRefusedWithoutManagement()
     {
         var vm = await OpenAsync(Entry("locked", allowManagement: false));
-        Assert.False(vm.Items[0].CanStart);
+        Assert.True(vm.Items[0].CanStart);
         await vm.StartCommand.ExecuteAsync(vm.Items[0]);
         var pid = Row(vm, "locked").ProcessId!.Value;
 
