@@ -102,21 +102,21 @@ internal sealed class PpOcrRuntime : IDisposable
                 return source.Clone();
             }
             var rect = Cv2.BoundingRect(contour);
-            // Padding is a tenth of the shorter side (at least 2 px), clamped to the resized
-            // bounds.
-            var margin = Math.Max(2, Math.Min(rect.Width, rect.Height) / 10);
+            // The model's text map is shrunk inside the glyphs, so the box is widened by its area
+            // times 1.5 over its perimeter (at least 2 px), clamped to the resized bounds.
+            var margin = Math.Max(2, (int)Math.Round(rect.Width * rect.Height * 1.5 / (2.0 * (rect.Width + rect.Height))));
             rect = new Rect(
                 Math.Max(0, rect.X - margin),
                 Math.Max(0, rect.Y - margin),
                 Math.Min(width - Math.Max(0, rect.X - margin), rect.Width + margin * 2),
                 Math.Min(height - Math.Max(0, rect.Y - margin), rect.Height + margin * 2));
-            // Dividing by scale returns to source pixels, and the result is then clipped to the
-            // source.
+            // Each axis is mapped back by its own resize ratio, since rounding to multiples of 32
+            // stretches the sides apart from scale, and the result is then clipped to the source.
             var original = new Rect(
-                (int)(rect.X / scale),
-                (int)(rect.Y / scale),
-                Math.Max(1, (int)(rect.Width / scale)),
-                Math.Max(1, (int)(rect.Height / scale)));
+                rect.X * source.Width / width,
+                rect.Y * source.Height / height,
+                Math.Max(1, rect.Width * source.Width / width),
+                Math.Max(1, rect.Height * source.Height / height));
             original = original.Intersect(new Rect(0, 0, source.Width, source.Height));
             return original.Width > 1 && original.Height > 1 ? new Mat(source, original).Clone() : source.Clone();
         }

@@ -161,6 +161,18 @@ public sealed class AttendanceRecognitionTests : IDisposable
         Assert.Equal([1, 2, 3], result.Employees[0].Cells.Select(cell => cell.Day));
         Assert.True(result.Quality.DateConfidence > 0.9);
         Assert.Equal("√", result.Employees[0].Cells[1].Status);
+
+        // Short cells are stretched unevenly when their sides are rounded up to multiples of 32, and the detector's text map
+        // is shrunk inside the glyphs: a right-aligned name and a name that starts at the cell edge are still read whole.
+        var recognizer = provider.GetRequiredService<IAttendanceTextRecognizer>();
+        foreach (var (name, width, height, right) in new[] { ("ANNA", 170, 30, true), ("WANG", 106, 36, false) })
+        {
+            var font = height / 40.0;
+            var size = Cv2.GetTextSize(name, HersheyFonts.HersheySimplex, font, 2, out _);
+            using var cell = new Mat(height, width, MatType.CV_8UC3, Scalar.White);
+            Cv2.PutText(cell, name, new Point(right ? width - size.Width - 5 : 5, (height + size.Height) / 2), HersheyFonts.HersheySimplex, font, Scalar.Black, 2);
+            Assert.Equal(name, (await recognizer.RecognizeAsync(cell)).Text);
+        }
     }
 
     private async Task<AttendanceRecognitionViewModel> PreviewedViewModelAsync(int days)
